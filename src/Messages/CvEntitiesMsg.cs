@@ -1,0 +1,9 @@
+namespace CvEntitiesMsg
+{
+    public class UserEntity
+    {
+        public int userId;
+        public string userName;
+        public string userGUID;
+    }
+}

@@ -1,0 +1,138 @@
+// Stand-in for the CommServe and its database: the users, user groups, clients and client groups
+// that the web server reads, the rows that it keeps in the database as typed in-memory tables,
+// and a job manager. It starts from commcell.json beside it and keeps its changes in memory.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace Stubs
+{
+    public class Row
+    {
+        public int id;
+    }
+
+    public class Table<T> : IEnumerable<T> where T : Row
+    {
+        private readonly List<T> rows = new List<T>();
+        private int lastId;
+
+        public T Insert(T row)
+        {
+            lock (rows)
+            {
+                row.id = row.id > 0 ? row.id : lastId + 1;
+                lastId = Math.Max(lastId, row.id);
+                rows.Add(row);
+            }
+            return row;
+        }
+
+        public T Find(int id)
+        {
+            lock (rows) return rows.FirstOrDefault(r => r.id == id);
+        }
+
+        public bool Update(T row)
+        {
+            lock (rows)
+            {
+                int index = rows.FindIndex(r => r.id == row.id);
+                if (index >= 0) rows[index] = row;
+                return index >= 0;
+            }
+        }
+
+        public int Delete(Predicate<T> match)
+        {
+            lock (rows) return rows.RemoveAll(match);
+        }
+
+        public IEnumerator<T> GetEnumerator()
+        {
+            lock (rows) return rows.ToList().GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CommServ
+    {
+        public class User : Row
+        {
+            public string name, email, domain, token;
+            public Guid guid;
+            public int userType, localeId;
+            public List<string> capabilities = new List<string>();
+        }
+
+        public class UserGroup : Row
+        {
+            public string name;
+            public List<int> users = new List<int>(), groups = new List<int>();
+        }
+
+        public class Client : Row
+        {
+            public string name, hostName;
+        }
+
+        public class ClientGroup : Row
+        {
+            public string name;
+            public List<int> clients = new List<int>();
+        }
+
+        public class Job : Row
+        {
+            public string jobType, entity, status, failureReason;
+            public DateTime startTime, endTime;
+        }
+
+        private class Seed
+        {
+            public List<User> users = new List<User>();
+            public List<UserGroup> userGroups = new List<UserGroup>();
+            public List<Client> clients = new List<Client>();
+            public List<ClientGroup> clientGroups = new List<ClientGroup>();
+        }
+
+        public static CommServ Instance { get; } = new CommServ(Path.Combine(AppContext.BaseDirectory, "commcell.json"));
+
+        public readonly Table<User> Users = new Table<User>();
+        public readonly Table<UserGroup> UserGroups = new Table<UserGroup>();
+        public readonly Table<Client> Clients = new Table<Client>();
+        public readonly Table<ClientGroup> ClientGroups = new Table<ClientGroup>();
+        public readonly Table<Job> Jobs = new Table<Job>();
+
+        public CommServ(string seedFile)
+        {
+            var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedFile), new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
+            seed.users.ForEach(r => Users.Insert(r));
+            seed.userGroups.ForEach(r => UserGroups.Insert(r));
+            seed.clients.ForEach(r => Clients.Insert(r));
+            seed.clientGroups.ForEach(r => ClientGroups.Insert(r));
+        }
+
+        // Runs work as a job: the job gets an id, its type, entity, start and end times and a status.
+        public Job RunJob(string jobType, string entity, Action<Job> work)
+        {
+            var job = Jobs.Insert(new Job { jobType = jobType, entity = entity, status = "Running", startTime = DateTime.UtcNow });
+            try
+            {
+                work(job);
+                job.status = "Completed";
+            }
+            catch (Exception e)
+            {
+                job.status = "Failed";
+                job.failureReason = e.Message;
+            }
+            job.endTime = DateTime.UtcNow;
+            return job;
+        }
+    }
+}

@@ -1,0 +1,105 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace WebServer.Tests
+{
+    public class CacheUtilTests : IClassFixture<WebApplicationFactory<Program>>
+    {
+        private const string ReviewerKey = "token:" + Users.Reviewer;
+        private readonly WebApplicationFactory<Program> factory;
+        private readonly HttpClient admin;
+        private readonly HttpClient reviewer;
+
+        public CacheUtilTests(WebApplicationFactory<Program> factory)
+        {
+            this.factory = factory;
+            this.admin = factory.Client(Users.Admin);
+            this.reviewer = factory.Client(Users.Reviewer);
+        }
+
+        private async Task<JsonElement> Json(Task<HttpResponseMessage> call)
+        {
+            var response = await call;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return await response.Content.ReadFromJsonAsync<JsonElement>();
+        }
+
+        private async Task<string[]> Keys()
+        {
+            var info = await Json(this.admin.GetAsync("cache/metaInfo"));
+            return info.EnumerateArray().Select(e => e.GetProperty("key").GetString()).ToArray();
+        }
+
+        [Fact]
+        public async Task MetaInfoListsTheSessionLookups()
+        {
+            await this.reviewer.GetAsync("cache/metaInfo");
+            await this.reviewer.GetAsync("cache/metaInfo");
+            var info = await Json(this.admin.GetAsync("cache/metaInfo"));
+            var entry = info.EnumerateArray().Single(e => e.GetProperty("key").GetString() == ReviewerKey);
+            Assert.Equal("User", entry.GetProperty("type").GetString());
+            Assert.True(entry.GetProperty("count").GetInt32() >= 2);
+        }
+
+        [Fact]
+        public async Task DumpAnswersTheCachedValueOrNothing()
+        {
+            await this.reviewer.GetAsync("cache/metaInfo");
+            var value = await Json(this.admin.PostAsync("cache/dump?key=" + ReviewerKey, null));
+            Assert.Equal("reviewer", value.GetProperty("name").GetString());
+            var unknown = await Json(this.admin.PostAsync("cache/dump?key=nosuchkey", null));
+            Assert.Equal("{}", unknown.GetRawText());
+        }
+
+        [Fact]
+        public async Task RemoveKeysRemovesThoseKeysOnly()
+        {
+            await this.reviewer.GetAsync("cache/metaInfo");
+            var removed = await Json(this.admin.GetAsync($"/cache/removeKeys?keys={ReviewerKey},nosuchkey"));
+            Assert.Equal($"[\"{ReviewerKey}\"]", removed.GetRawText());
+            Assert.DoesNotContain(ReviewerKey, await Keys());
+            Assert.Contains("token:" + Users.Admin, await Keys());
+        }
+
+        [Fact]
+        public async Task RefreshEmptiesTheCache()
+        {
+            await this.reviewer.GetAsync("cache/metaInfo");
+            var removed = await Json(this.admin.GetAsync("cache/refresh"));
+            Assert.Contains(ReviewerKey, removed.EnumerateArray().Select(e => e.GetString()));
+            Assert.Equal(new[] { "token:" + Users.Admin }, await Keys());
+        }
+
+        [Fact]
+        public async Task ClearRemovesTheKeysAndPrefixesOfTheBody()
+        {
+            await this.reviewer.GetAsync("cache/metaInfo");
+            var none = await Json(this.admin.PostAsJsonAsync("cache/clear", new { keys = new[] { "nosuchkey" } }));
+            Assert.Equal(0, none.GetArrayLength());
+            Assert.Contains(ReviewerKey, await Keys());
+            await Json(this.admin.PostAsJsonAsync("cache/clear", new { prefixes = new[] { "token:" } }));
+            Assert.Equal(new[] { "token:" + Users.Admin }, await Keys());
+        }
+
+        [Fact]
+        public async Task RequestsWithoutAKnownTokenGet401FromHandlerException()
+        {
+            foreach (var token in new[] { null, "nosuchtoken" })
+            {
+                var response = await this.factory.Client(token).GetAsync("cache/metaInfo");
+                Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+                var error = await response.Content.ReadFromJsonAsync<JsonElement>();
+                Assert.Equal(401, error.GetProperty("errorCode").GetInt32());
+                Assert.False(string.IsNullOrEmpty(error.GetProperty("errorMessage").GetString()));
+            }
+            Assert.DoesNotContain("token:nosuchtoken", await Keys());
+            Assert.Equal(HttpStatusCode.NotFound, (await this.factory.Client(null).GetAsync("/uns/nosuchroute")).StatusCode);
+        }
+    }
+}
