@@ -7,3 +7,4 @@ namespace GALLANIX.WebServer.Helpers { }
 namespace GALLANIX.WebServer.Utils { }
 namespace GALLANIX.Utils.Constants.CVEntityNames { }
 namespace ApiMsg { }
+namespace Dashboard { }

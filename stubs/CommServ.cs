@@ -1,12 +1,14 @@
-// Stand-in for the CommServe and its database: the users, user groups, clients and client groups
-// that the web server reads, the rows that it keeps in the database as typed in-memory tables,
-// and a job manager. It starts from commcell.json beside it and keeps its changes in memory.
+// Stand-in for the CommServe and its database: the users, user groups, clients, client groups and
+// index roles that the web server reads, the rows that it keeps in the database (clouds, data
+// sources) as typed in-memory tables, and a job manager with its job history. It starts from commcell.json beside it and keeps its changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using AppMsg;
 
 namespace Stubs
 {
@@ -15,17 +17,26 @@ namespace Stubs
         public int id;
     }
 
-    public class Table<T> : IEnumerable<T> where T : Row
+    // A table keyed by the row's int field named idField.
+    public class Table<T> : IEnumerable<T> where T : class
     {
         private readonly List<T> rows = new List<T>();
+        private readonly FieldInfo key;
         private int lastId;
+
+        public Table(string idField = "id")
+        {
+            key = typeof(T).GetField(idField);
+        }
+
+        private int Id(T row) => (int)key.GetValue(row);
 
         public T Insert(T row)
         {
             lock (rows)
             {
-                row.id = row.id > 0 ? row.id : lastId + 1;
-                lastId = Math.Max(lastId, row.id);
+                key.SetValue(row, Id(row) > 0 ? Id(row) : lastId + 1);
+                lastId = Math.Max(lastId, Id(row));
                 rows.Add(row);
             }
             return row;
@@ -33,14 +44,14 @@ namespace Stubs
 
         public T Find(int id)
         {
-            lock (rows) return rows.FirstOrDefault(r => r.id == id);
+            lock (rows) return rows.FirstOrDefault(r => Id(r) == id);
         }
 
         public bool Update(T row)
         {
             lock (rows)
             {
-                int index = rows.FindIndex(r => r.id == row.id);
+                int index = rows.FindIndex(r => Id(r) == Id(row));
                 if (index >= 0) rows[index] = row;
                 return index >= 0;
             }
@@ -78,6 +89,20 @@ namespace Stubs
         public class Client : Row
         {
             public string name, hostName;
+            public List<int> serverTypes = new List<int>();
+        }
+
+        public class IndexRole : Row
+        {
+            public string name;
+            public List<string> cores = new List<string>();
+        }
+
+        public class DataSource : Row
+        {
+            public string name, coreName;
+            public int cloudId;
+            public List<SchemaField> fields = new List<SchemaField>();
         }
 
         public class ClientGroup : Row
@@ -98,6 +123,8 @@ namespace Stubs
             public List<UserGroup> userGroups = new List<UserGroup>();
             public List<Client> clients = new List<Client>();
             public List<ClientGroup> clientGroups = new List<ClientGroup>();
+            public List<IndexRole> roles = new List<IndexRole>();
+            public List<Job> jobs = new List<Job>();
         }
 
         public static CommServ Instance { get; } = new CommServ(Path.Combine(AppContext.BaseDirectory, "commcell.json"));
@@ -107,6 +134,9 @@ namespace Stubs
         public readonly Table<Client> Clients = new Table<Client>();
         public readonly Table<ClientGroup> ClientGroups = new Table<ClientGroup>();
         public readonly Table<Job> Jobs = new Table<Job>();
+        public readonly Table<IndexRole> Roles = new Table<IndexRole>();
+        public readonly Table<CloudInfo> Clouds = new Table<CloudInfo>("cloudId");
+        public readonly Table<DataSource> DataSources = new Table<DataSource>();
 
         public CommServ(string seedFile)
         {
@@ -115,6 +145,8 @@ namespace Stubs
             seed.userGroups.ForEach(r => UserGroups.Insert(r));
             seed.clients.ForEach(r => Clients.Insert(r));
             seed.clientGroups.ForEach(r => ClientGroups.Insert(r));
+            seed.roles.ForEach(r => Roles.Insert(r));
+            seed.jobs.ForEach(r => Jobs.Insert(r));
         }
 
         // Runs work as a job: the job gets an id, its type, entity, start and end times and a status.

@@ -11,7 +11,7 @@ namespace WebServer.Tests
 {
     public class CacheUtilTests : IClassFixture<WebApplicationFactory<Program>>
     {
-        private const string ReviewerKey = "token:" + Users.Reviewer;
+        private const string ReviewerKey = "token:" + Api.Reviewer;
         private readonly WebApplicationFactory<Program> factory;
         private readonly HttpClient admin;
         private readonly HttpClient reviewer;
@@ -19,20 +19,13 @@ namespace WebServer.Tests
         public CacheUtilTests(WebApplicationFactory<Program> factory)
         {
             this.factory = factory;
-            this.admin = factory.Client(Users.Admin);
-            this.reviewer = factory.Client(Users.Reviewer);
-        }
-
-        private async Task<JsonElement> Json(Task<HttpResponseMessage> call)
-        {
-            var response = await call;
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            return await response.Content.ReadFromJsonAsync<JsonElement>();
+            this.admin = factory.Client(Api.Admin);
+            this.reviewer = factory.Client(Api.Reviewer);
         }
 
         private async Task<string[]> Keys()
         {
-            var info = await Json(this.admin.GetAsync("cache/metaInfo"));
+            var info = await this.admin.GetAsync("cache/metaInfo").Json();
             return info.EnumerateArray().Select(e => e.GetProperty("key").GetString()).ToArray();
         }
 
@@ -41,7 +34,7 @@ namespace WebServer.Tests
         {
             await this.reviewer.GetAsync("cache/metaInfo");
             await this.reviewer.GetAsync("cache/metaInfo");
-            var info = await Json(this.admin.GetAsync("cache/metaInfo"));
+            var info = await this.admin.GetAsync("cache/metaInfo").Json();
             var entry = info.EnumerateArray().Single(e => e.GetProperty("key").GetString() == ReviewerKey);
             Assert.Equal("User", entry.GetProperty("type").GetString());
             Assert.True(entry.GetProperty("count").GetInt32() >= 2);
@@ -51,9 +44,9 @@ namespace WebServer.Tests
         public async Task DumpAnswersTheCachedValueOrNothing()
         {
             await this.reviewer.GetAsync("cache/metaInfo");
-            var value = await Json(this.admin.PostAsync("cache/dump?key=" + ReviewerKey, null));
+            var value = await this.admin.PostAsync("cache/dump?key=" + ReviewerKey, null).Json();
             Assert.Equal("reviewer", value.GetProperty("name").GetString());
-            var unknown = await Json(this.admin.PostAsync("cache/dump?key=nosuchkey", null));
+            var unknown = await this.admin.PostAsync("cache/dump?key=nosuchkey", null).Json();
             Assert.Equal("{}", unknown.GetRawText());
         }
 
@@ -61,30 +54,30 @@ namespace WebServer.Tests
         public async Task RemoveKeysRemovesThoseKeysOnly()
         {
             await this.reviewer.GetAsync("cache/metaInfo");
-            var removed = await Json(this.admin.GetAsync($"/cache/removeKeys?keys={ReviewerKey},nosuchkey"));
+            var removed = await this.admin.GetAsync($"/cache/removeKeys?keys={ReviewerKey},nosuchkey").Json();
             Assert.Equal($"[\"{ReviewerKey}\"]", removed.GetRawText());
             Assert.DoesNotContain(ReviewerKey, await Keys());
-            Assert.Contains("token:" + Users.Admin, await Keys());
+            Assert.Contains("token:" + Api.Admin, await Keys());
         }
 
         [Fact]
         public async Task RefreshEmptiesTheCache()
         {
             await this.reviewer.GetAsync("cache/metaInfo");
-            var removed = await Json(this.admin.GetAsync("cache/refresh"));
+            var removed = await this.admin.GetAsync("cache/refresh").Json();
             Assert.Contains(ReviewerKey, removed.EnumerateArray().Select(e => e.GetString()));
-            Assert.Equal(new[] { "token:" + Users.Admin }, await Keys());
+            Assert.Equal(new[] { "token:" + Api.Admin }, await Keys());
         }
 
         [Fact]
         public async Task ClearRemovesTheKeysAndPrefixesOfTheBody()
         {
             await this.reviewer.GetAsync("cache/metaInfo");
-            var none = await Json(this.admin.PostAsJsonAsync("cache/clear", new { keys = new[] { "nosuchkey" } }));
+            var none = await this.admin.PostAsJsonAsync("cache/clear", new { keys = new[] { "nosuchkey" } }).Json();
             Assert.Equal(0, none.GetArrayLength());
             Assert.Contains(ReviewerKey, await Keys());
-            await Json(this.admin.PostAsJsonAsync("cache/clear", new { prefixes = new[] { "token:" } }));
-            Assert.Equal(new[] { "token:" + Users.Admin }, await Keys());
+            await this.admin.PostAsJsonAsync("cache/clear", new { prefixes = new[] { "token:" } }).Json();
+            Assert.Equal(new[] { "token:" + Api.Admin }, await Keys());
         }
 
         [Fact]

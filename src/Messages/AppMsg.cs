@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+
+namespace AppMsg
+{
+    public enum SortDir
+    {
+        ASC,
+        DESC
+    }
+
+    public class GenericResp
+    {
+        public int errorCode;
+        public string errorMessage;
+    }
+
+    public class CloudNode
+    {
+        public int clientId;
+        public string clientName;
+        public int port;
+        public string indexDirectory;
+    }
+
+    public class CloudRole
+    {
+        public int roleId;
+        public string roleName;
+    }
+
+    public class CloudInfo
+    {
+        public int cloudId;
+        public string cloudName;
+        public int serverType;
+        public List<CloudNode> nodes;
+        public List<CloudRole> roles;
+        public List<string> cores;
+        public Dictionary<string, string> properties;
+    }
+
+    public class IndexServerInfo : CloudInfo
+    {
+    }
+
+    public class CloudResp : GenericResp
+    {
+        public int cloudId;
+        public CloudInfo cloud;
+    }
+
+    public class RoleOperation
+    {
+        public int cloudId;
+        public CommonMsg.OperationType opType;
+        public CloudRole role;
+    }
+
+    public class NodeOperation
+    {
+        public int cloudId;
+        public CommonMsg.OperationType opType;
+        public CloudNode node;
+    }
+
+    public class CloudClient
+    {
+        public int clientId;
+        public string clientName;
+        public string hostName;
+        public int cloudId;
+    }
+
+    public class SchemaSyncResp : GenericResp
+    {
+        public bool synced;
+        public List<string> changedFields;
+    }
+}
+
+namespace CommonMsg
+{
+    public enum OperationType
+    {
+        OperationAdd = 1,
+        OperationDelete = 2,
+        OperationModify = 3
+    }
+}
