@@ -8,3 +8,5 @@ namespace GALLANIX.WebServer.Utils { }
 namespace GALLANIX.Utils.Constants.CVEntityNames { }
 namespace ApiMsg { }
 namespace Dashboard { }
+namespace DM2ContentIndexingMsg { }
+namespace SystemConfigInfo { }

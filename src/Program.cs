@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using GALLANIX.WebServer.Filters;
@@ -9,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Stubs;
 
 var builder = WebApplication.CreateBuilder(args);
+WebServerSettings.DataFolder = Path.GetFullPath(builder.Configuration["DataFolder"], builder.Environment.ContentRootPath);
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddControllers(options => options.Filters.Add<CVRequestResponseLogFilter>())
     .AddJsonOptions(options => options.JsonSerializerOptions.IncludeFields = true);
@@ -25,6 +27,7 @@ app.Use(async (context, next) =>
             throw new HandlerException(HttpStatusCode.Unauthorized, "The Authtoken header is missing or is not a valid token.", 401);
         }
         context.Items[nameof(WebSessionInfo)] = user;
+        context.Request.EnableBuffering();
         await next();
     }
     catch (HandlerException e)

@@ -1,6 +1,6 @@
 // Stand-in for the CommServe and its database: the users, user groups, clients, client groups and
 // index roles that the web server reads, the rows that it keeps in the database (clouds, data
-// sources) as typed in-memory tables, and a job manager with its job history. It starts from commcell.json beside it and keeps its changes in memory.
+// sources, their handlers and connections) as typed in-memory tables, and a job manager with its job history. It starts from commcell.json beside it and keeps its changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using AppMsg;
+using com.pelvevel.biz.sea;
 
 namespace Stubs
 {
@@ -89,20 +90,14 @@ namespace Stubs
         public class Client : Row
         {
             public string name, hostName;
-            public List<int> serverTypes = new List<int>();
+            public List<int> serverTypes = new List<int>(), crawlerTypes = new List<int>();
+            public List<string> jdbcDrivers = new List<string>();
         }
 
         public class IndexRole : Row
         {
             public string name;
             public List<string> cores = new List<string>();
-        }
-
-        public class DataSource : Row
-        {
-            public string name, coreName;
-            public int cloudId;
-            public List<SchemaField> fields = new List<SchemaField>();
         }
 
         public class ClientGroup : Row
@@ -136,7 +131,9 @@ namespace Stubs
         public readonly Table<Job> Jobs = new Table<Job>();
         public readonly Table<IndexRole> Roles = new Table<IndexRole>();
         public readonly Table<CloudInfo> Clouds = new Table<CloudInfo>("cloudId");
-        public readonly Table<DataSource> DataSources = new Table<DataSource>();
+        public readonly Table<SEDataSource> DataSources = new Table<SEDataSource>("datasourceId");
+        public readonly Table<SEHandler> Handlers = new Table<SEHandler>("handlerId");
+        public readonly Table<SEConnectionProperty> Connections = new Table<SEConnectionProperty>("connectionId");
 
         public CommServ(string seedFile)
         {

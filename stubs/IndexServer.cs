@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using com.pelvevel.biz.sea;
 using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Core;
 using Lucene.Net.Analysis.Miscellaneous;
@@ -43,12 +44,6 @@ namespace Stubs
         }
     }
 
-    public class SchemaField
-    {
-        public string name, type = "text_general";
-        public bool indexed = true, stored = true, multiValued;
-    }
-
     public class Core
     {
         private const LuceneVersion Version = LuceneVersion.LUCENE_48;
@@ -59,6 +54,8 @@ namespace Stubs
         public string Name { get; }
 
         public ConcurrentDictionary<string, SchemaField> Schema { get; } = new ConcurrentDictionary<string, SchemaField>();
+
+        public ConcurrentDictionary<string, JsonNode> FieldTypes { get; } = new ConcurrentDictionary<string, JsonNode>();
 
         public Core(string name)
         {
@@ -113,6 +110,16 @@ namespace Stubs
             {
                 writer.DeleteDocuments(Parse(query, AllText));
                 writer.Commit();
+            }
+        }
+
+        // The number of documents, and for each indexed field the number of documents that hold it.
+        public (int numDocs, Dictionary<string, int> fields) Luke()
+        {
+            using (var reader = DirectoryReader.Open(directory))
+            {
+                var fields = MultiFields.GetFields(reader)?.Where(f => f != AllText).ToDictionary(f => f, f => reader.GetDocCount(f));
+                return (reader.NumDocs, fields ?? new Dictionary<string, int>());
             }
         }
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using AppMsg;
+using com.pelvevel.biz.sea;
 using CommonMsg;
 using JobManagerMsg;
 using Stubs;
@@ -222,7 +223,7 @@ namespace GALLANIX.WebServer.Handlers
         }
 
         // Pushes the data source's schema fields to its core on the cloud and says which changed.
-        private static SchemaSyncResp PushSchema(CommServ.DataSource dataSource, int cloudId, bool forceSync, string missing)
+        private static SchemaSyncResp PushSchema(SEDataSource dataSource, int cloudId, bool forceSync, string missing)
         {
             var core = dataSource == null ? null : IndexServer.Instance.GetCore(cloudId, dataSource.coreName);
             if (core == null)

@@ -14,6 +14,16 @@ namespace AppMsg
         public string errorMessage;
     }
 
+    public class Error
+    {
+        public int errorCode;
+        public string errLogMessage;
+    }
+
+    public class UpdateSecurityAssociationRequest
+    {
+    }
+
     public class CloudNode
     {
         public int clientId;

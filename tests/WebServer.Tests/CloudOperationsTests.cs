@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Stubs;
+using com.pelvevel.biz.sea;
 using Xunit;
 
 namespace WebServer.Tests
@@ -127,8 +129,8 @@ namespace WebServer.Tests
         {
             var cloud = await Create(new[] { new { roleName = "DataAnalytics" } }, new { clientName = "commserve", port = 20300 });
             int id = cloud.GetProperty("cloudId").GetInt32();
-            var dataSource = CommServ.Instance.DataSources.Insert(new CommServ.DataSource { name = "ds", cloudId = id, coreName = "dataanalytics", fields = { new SchemaField { name = "subject" }, new SchemaField { name = "size", type = "plong" } } });
-            var first = await this.admin.PostAsync($"cloud/schema/sync/{dataSource.id}", null).Json();
+            var dataSource = CommServ.Instance.DataSources.Insert(new SEDataSource { datasourceName = "ds", cloudId = id, coreName = "dataanalytics", fields = new List<SchemaField> { new SchemaField { name = "subject" }, new SchemaField { name = "size", type = "plong" } } });
+            var first = await this.admin.PostAsync($"cloud/schema/sync/{dataSource.datasourceId}", null).Json();
             Assert.True(first.GetProperty("synced").GetBoolean());
             Assert.Equal(new[] { "subject", "size" }, Names(first, "changedFields", null));
             Assert.Equal("plong", IndexServer.Instance.GetCore(id, "dataanalytics").Schema["size"].type);
@@ -137,11 +139,11 @@ namespace WebServer.Tests
             dataSource.fields[1].type = "pint";
             var changed = await this.admin.GetAsync($"cloud/schema/sync/{id}/dataanalytics").Json();
             Assert.Equal(new[] { "size" }, Names(changed, "changedFields", null));
-            var forced = await this.admin.PostAsync($"cloud/schema/sync/{dataSource.id}?forceSync=true", null).Json();
+            var forced = await this.admin.PostAsync($"cloud/schema/sync/{dataSource.datasourceId}?forceSync=true", null).Json();
             Assert.True(forced.GetProperty("synced").GetBoolean());
-            var internalSync = await this.admin.GetAsync($"cloud/internal/schema/sync/{dataSource.id}?url=http://127.0.0.1:20300").Json();
+            var internalSync = await this.admin.GetAsync($"cloud/internal/schema/sync/{dataSource.datasourceId}?url=http://127.0.0.1:20300").Json();
             Assert.True(internalSync.GetProperty("synced").GetBoolean());
-            var nobody = await this.admin.GetAsync($"cloud/internal/schema/sync/{dataSource.id}?url=http://127.0.0.1:20399").Json();
+            var nobody = await this.admin.GetAsync($"cloud/internal/schema/sync/{dataSource.datasourceId}?url=http://127.0.0.1:20399").Json();
             Assert.Equal(2, nobody.GetProperty("errorCode").GetInt32());
             Assert.Equal(2, (await this.admin.GetAsync($"cloud/schema/sync/{id}/nosuchcore").Json()).GetProperty("errorCode").GetInt32());
         }

@@ -1,0 +1,7 @@
+namespace GALLANIX.WebServer.Services
+{
+    public static class WebServerSettings
+    {
+        public static string DataFolder;
+    }
+}
