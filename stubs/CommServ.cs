@@ -106,6 +106,13 @@ namespace Stubs
             public List<int> clients = new List<int>();
         }
 
+        // A permission on an entity ("datasource", "handler", "report", "cvapp") given to a user or group.
+        public class Permission : Row
+        {
+            public string entityType;
+            public int entityId, userId, userGroupId, permission;
+        }
+
         public class Job : Row
         {
             public string jobType, entity, status, failureReason;
@@ -114,16 +121,19 @@ namespace Stubs
 
         private class Seed
         {
+            public int commcellId;
             public List<User> users = new List<User>();
             public List<UserGroup> userGroups = new List<UserGroup>();
             public List<Client> clients = new List<Client>();
             public List<ClientGroup> clientGroups = new List<ClientGroup>();
             public List<IndexRole> roles = new List<IndexRole>();
             public List<Job> jobs = new List<Job>();
+            public List<EntityDetails> entities = new List<EntityDetails>();
         }
 
         public static CommServ Instance { get; } = new CommServ(Path.Combine(AppContext.BaseDirectory, "commcell.json"));
 
+        public readonly int CommcellId;
         public readonly Table<User> Users = new Table<User>();
         public readonly Table<UserGroup> UserGroups = new Table<UserGroup>();
         public readonly Table<Client> Clients = new Table<Client>();
@@ -134,16 +144,46 @@ namespace Stubs
         public readonly Table<SEDataSource> DataSources = new Table<SEDataSource>("datasourceId");
         public readonly Table<SEHandler> Handlers = new Table<SEHandler>("handlerId");
         public readonly Table<SEConnectionProperty> Connections = new Table<SEConnectionProperty>("connectionId");
+        public readonly Table<SEFederated> Federated = new Table<SEFederated>("federatedId");
+        public readonly Table<SESearchView> SearchViews = new Table<SESearchView>("viewId");
+        public readonly Table<SESearchView> ReportViews = new Table<SESearchView>("viewId");
+        public readonly Table<EntityDetails> Entities = new Table<EntityDetails>("entityId");
+        public readonly Table<AnalyticsJobRequest> AnalyticsJobs = new Table<AnalyticsJobRequest>("jobId");
+        public readonly Table<Permission> Permissions = new Table<Permission>();
 
         public CommServ(string seedFile)
         {
             var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedFile), new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
+            CommcellId = seed.commcellId;
             seed.users.ForEach(r => Users.Insert(r));
             seed.userGroups.ForEach(r => UserGroups.Insert(r));
             seed.clients.ForEach(r => Clients.Insert(r));
             seed.clientGroups.ForEach(r => ClientGroups.Insert(r));
             seed.roles.ForEach(r => Roles.Insert(r));
             seed.jobs.ForEach(r => Jobs.Insert(r));
+            seed.entities.ForEach(r => Entities.Insert(r));
+        }
+
+        // The groups that hold the user, directly or through the groups nested in them.
+        public List<UserGroup> GroupsOf(int userId)
+        {
+            var groups = UserGroups.Where(g => g.users.Contains(userId)).ToList();
+            for (int added = groups.Count; added > 0;)
+            {
+                var parents = UserGroups.Where(g => !groups.Contains(g) && g.groups.Any(c => groups.Any(x => x.id == c))).ToList();
+                groups.AddRange(parents);
+                added = parents.Count;
+            }
+            return groups;
+        }
+
+        // Whether the user holds the permission on the entity: every capability, or a permission
+        // given to the user or to one of the user's groups.
+        public bool HasPermission(int userId, string entityType, int entityId, int permission)
+        {
+            var groups = GroupsOf(userId).Select(g => g.id).ToList();
+            return Users.Find(userId)?.capabilities.Contains("*") == true || Permissions.Any(p => p.entityType == entityType && p.entityId == entityId
+                && p.permission == permission && (p.userId == userId || groups.Contains(p.userGroupId)));
         }
 
         // Runs work as a job: the job gets an id, its type, entity, start and end times and a status.

@@ -57,6 +57,11 @@ namespace Stubs
 
         public ConcurrentDictionary<string, JsonNode> FieldTypes { get; } = new ConcurrentDictionary<string, JsonNode>();
 
+        // When documents were indexed, and how many.
+        public ConcurrentQueue<(DateTime time, int count)> UpdateLog { get; } = new ConcurrentQueue<(DateTime, int)>();
+
+        public long SizeInBytes => directory.GetSizeInBytes();
+
         public Core(string name)
         {
             Name = name;
@@ -77,8 +82,10 @@ namespace Stubs
             lock (writer)
             {
                 var analyzer = Analyzer();
+                int count = 0;
                 foreach (var doc in docs)
                 {
+                    count++;
                     doc["id"] ??= Guid.NewGuid().ToString();
                     var fields = new Document { new StringField("id", doc["id"].ToString(), Field.Store.NO), new StoredField(Source, doc.ToJsonString()) };
                     foreach (var pair in doc.Where(p => p.Key != "id"))
@@ -92,6 +99,7 @@ namespace Stubs
                     writer.UpdateDocument(new Term("id", doc["id"].ToString()), fields, analyzer);
                 }
                 writer.Commit();
+                UpdateLog.Enqueue((DateTime.UtcNow, count));
             }
         }
 

@@ -44,7 +44,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return Search(HandlerById(handlerId), requestBody);
         }
 
-        private static SEHandler DataSourceHandler(string datasourceId, string handler)
+        internal static SEHandler DataSourceHandler(string datasourceId, string handler)
         {
             var ds = DataSource(datasourceId);
             return ds == null ? null : CommServe.Handlers.FirstOrDefault(h => h.datasourceId == ds.datasourceId && h.handlerName == handler);
@@ -56,9 +56,10 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return handler != null && DataSource(handler.datasourceId.ToString()) != null ? handler : null;
         }
 
-        // Runs the handler's saved parameters, joined with the request's query parameters and the
-        // body's (form fields, or a DCubeSearchRequest), on the core of the handler's data source.
-        internal static DcubeSearchResp Search(SEHandler handler, string requestBody)
+        // Runs the handler's saved parameters, joined with the request's query parameters, the
+        // body's (form fields, or a DCubeSearchRequest) and the extra ones, on the core of the
+        // handler's data source.
+        internal static DcubeSearchResp Search(SEHandler handler, string requestBody, IEnumerable<KeyValuePair<string, string>> extra = null)
         {
             if (handler == null)
             {
@@ -69,12 +70,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             parameters.AddRange(request?.Query.SelectMany(q => q.Value.Select(v => KeyValuePair.Create(q.Key, v))) ?? Enumerable.Empty<KeyValuePair<string, string>>());
             try
             {
-                if (!string.IsNullOrWhiteSpace(requestBody))
-                {
-                    parameters.AddRange(requestBody.TrimStart().StartsWith("{")
-                        ? (JsonSerializer.Deserialize<DCubeDataContract.DCubeSearchRequest>(requestBody, JsonOptions).searchParams ?? new List<DCubeDataContract.NameValuePair>()).Select(p => KeyValuePair.Create(p.key, p.value))
-                        : QueryHelpers.ParseQuery(requestBody).SelectMany(q => q.Value.Select(v => KeyValuePair.Create(q.Key, v))));
-                }
+                parameters.AddRange(BodyParameters(requestBody).Concat(extra ?? Enumerable.Empty<KeyValuePair<string, string>>()));
                 return new DcubeSearchResp { Response = Core(CommServe.DataSources.Find(handler.datasourceId)).Select(parameters) };
             }
             catch (Exception e) when (e is ParseException || e is JsonException || e is FormatException)
@@ -83,7 +79,19 @@ namespace GALLANIX.WebServer.Handlers.DM2
             }
         }
 
-        private static DcubeSearchResp SearchError(HttpStatusCode status, int errorCode, string message)
+        // The parameters of a body: form fields, or a DCubeSearchRequest.
+        internal static IEnumerable<KeyValuePair<string, string>> BodyParameters(string requestBody)
+        {
+            if (string.IsNullOrWhiteSpace(requestBody))
+            {
+                return Enumerable.Empty<KeyValuePair<string, string>>();
+            }
+            return requestBody.TrimStart().StartsWith("{")
+                ? (JsonSerializer.Deserialize<DCubeDataContract.DCubeSearchRequest>(requestBody, JsonOptions).searchParams ?? new List<DCubeDataContract.NameValuePair>()).Select(p => KeyValuePair.Create(p.key, p.value))
+                : QueryHelpers.ParseQuery(requestBody).SelectMany(q => q.Value.Select(v => KeyValuePair.Create(q.Key, v)));
+        }
+
+        internal static DcubeSearchResp SearchError(HttpStatusCode status, int errorCode, string message)
         {
             var error = new Error { errorCode = errorCode, errLogMessage = message };
             return new DcubeSearchResp { Statuscode = status, ErrorInfo = error, Response = JsonSerializer.Serialize(error, JsonOptions) };

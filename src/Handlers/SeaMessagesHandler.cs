@@ -24,7 +24,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             public string Response;
         }
 
-        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { IncludeFields = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { IncludeFields = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true };
 
         private static CommServ CommServe => CommServ.Instance;
 
@@ -73,7 +73,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             ds.coreName = "ds_" + ds.datasourceId;
             IndexServer.Instance.CreateCore(cloud.cloudId, ds.coreName);
             cloud.cores.Add(ds.coreName);
-            CommServe.Handlers.Insert(new SEHandler { datasourceId = ds.datasourceId, handlerName = "default", defaultParams = new List<DCubeDataContract.NameValuePair> { new DCubeDataContract.NameValuePair { key = "q", value = "*:*" } } });
+            CommServe.Handlers.Insert(new SEHandler { datasourceId = ds.datasourceId, handlerName = "default", ownerId = LoggedInUser().id, defaultParams = new List<DCubeDataContract.NameValuePair> { new DCubeDataContract.NameValuePair { key = "q", value = "*:*" } } });
             new DM2CloudOperations().SyncSchemaByDSId(ds.datasourceId, 0, true);
             return new SEDataSourceResp { datasource = ds };
         }
@@ -451,9 +451,15 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return ds?.deleted == false ? ds : null;
         }
 
+        internal static (int id, string name, Guid guid) LoggedInUser()
+        {
+            new WebSessionInfo(new Microsoft.AspNetCore.Http.HttpContextAccessor().HttpContext).GetLoggedInUserInfo(out Guid guid, out int id, out string name);
+            return (id, name, guid);
+        }
+
         internal static Core Core(SEDataSource ds) => ds == null ? null : IndexServer.Instance.GetCore(ds.cloudId, ds.coreName);
 
-        private static IEnumerable<SEDataSource> DataSources(int datasourceId, int coreId, int type, int cloudId)
+        internal static IEnumerable<SEDataSource> DataSources(int datasourceId, int coreId, int type, int cloudId)
         {
             return CommServe.DataSources.Where(ds => !ds.deleted && (datasourceId == 0 || ds.datasourceId == datasourceId) && (coreId == 0 || ds.coreId == coreId)
                 && (type == 0 || ds.datasourceType == type) && (cloudId == 0 || ds.cloudId == cloudId));

@@ -22,6 +22,16 @@ namespace AppMsg
 
     public class UpdateSecurityAssociationRequest
     {
+        public int entityId;
+        public List<SecurityAssociation> associations;
+    }
+
+    public class SecurityAssociation
+    {
+        public int userId;
+        public int userGroupId;
+        public int permission;
+        public CommonMsg.OperationType opType;
     }
 
     public class CloudNode

@@ -46,12 +46,42 @@ namespace com.pelvevel.biz.sea
         public string url;
     }
 
-    public class SEHandler
+    public class SEHandler : GenericResp
     {
         public int handlerId;
         public int datasourceId;
         public string handlerName;
+        public int ownerId;
         public List<DCubeDataContract.NameValuePair> defaultParams;
+    }
+
+    public class SEFederated : GenericResp
+    {
+        public int federatedId;
+        public string federatedName;
+        public int ownerId;
+        public List<int> handlerIds;
+    }
+
+    public class SEExportResp : GenericResp
+    {
+        public string token;
+        public string state;
+        public string file;
+    }
+
+    public class SETaggingResp : GenericResp
+    {
+        public int jobId;
+        public int taggedItems;
+    }
+
+    public class SECoreStats
+    {
+        public int cloudId;
+        public string coreName;
+        public int numDocs;
+        public long sizeInBytes;
     }
 
     public class SEDataSourceResp : GenericResp
@@ -121,16 +151,35 @@ namespace com.pelvevel.biz.sea
         public string id;
     }
 
-    public class SESearchView
+    public class SESearchView : GenericResp
     {
+        public int viewId;
+        public int datasourceId;
+        public int handlerId;
+        public string viewName;
+        public int ownerId;
+        public List<DCubeDataContract.NameValuePair> searchParams;
     }
 
-    public class EntityDetails
+    public class EntityDetails : GenericResp
     {
+        public int entityId;
+        public string entityName;
+        public string pattern;
+        public List<string> keywords;
+        public int sensitivity;
+        public bool enabled = true;
+        public bool isClassifier;
     }
 
-    public class AnalyticsJobRequest
+    public class AnalyticsJobRequest : GenericResp
     {
+        public int jobId;
+        public int datasourceId;
+        public string field;
+        public string query;
+        public string status;
+        public Dictionary<string, double> result;
     }
 }
 

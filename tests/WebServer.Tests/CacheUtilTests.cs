@@ -9,6 +9,9 @@ using Xunit;
 
 namespace WebServer.Tests
 {
+    // The cache is the whole program's: these tests run when no other test can fill it.
+    [CollectionDefinition(nameof(CacheUtilTests), DisableParallelization = true)]
+    [Collection(nameof(CacheUtilTests))]
     public class CacheUtilTests : IClassFixture<WebApplicationFactory<Program>>
     {
         private const string ReviewerKey = "token:" + Api.Reviewer;

@@ -129,7 +129,7 @@ namespace WebServer.Tests
         {
             var cloud = await Create(new[] { new { roleName = "DataAnalytics" } }, new { clientName = "commserve", port = 20300 });
             int id = cloud.GetProperty("cloudId").GetInt32();
-            var dataSource = CommServ.Instance.DataSources.Insert(new SEDataSource { datasourceName = "ds", cloudId = id, coreName = "dataanalytics", fields = new List<SchemaField> { new SchemaField { name = "subject" }, new SchemaField { name = "size", type = "plong" } } });
+            var dataSource = CommServ.Instance.DataSources.Insert(new SEDataSource { datasourceName = "ds", cloudId = id, coreName = "dataanalytics", properties = new Dictionary<string, string>(), fields = new List<SchemaField> { new SchemaField { name = "subject" }, new SchemaField { name = "size", type = "plong" } } });
             var first = await this.admin.PostAsync($"cloud/schema/sync/{dataSource.datasourceId}", null).Json();
             Assert.True(first.GetProperty("synced").GetBoolean());
             Assert.Equal(new[] { "subject", "size" }, Names(first, "changedFields", null));

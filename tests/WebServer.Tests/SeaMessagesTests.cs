@@ -15,20 +15,22 @@ namespace WebServer.Tests
     public class SeaMessagesTests : IClassFixture<WebApplicationFactory<Program>>
     {
         private readonly HttpClient admin;
+        private readonly HttpClient reviewer;
 
         public SeaMessagesTests(WebApplicationFactory<Program> factory)
         {
             this.admin = factory.Client(Api.Admin);
+            this.reviewer = factory.Client(Api.Reviewer);
         }
 
         private static StringContent Text(string text) => new StringContent(text, Encoding.UTF8, "text/plain");
 
-        private async Task<(int cloudId, int dsId)> DataSource(int connectionId = 0, string docs = null)
+        private async Task<(int cloudId, int dsId)> DataSource(int connectionId = 0, string docs = null, string clientId = "0")
         {
             var cloud = await this.admin.Post("cloud/create", new { cloudName = "dc-" + Guid.NewGuid(), nodes = new[] { new { clientId = 3, port = 20600 } } });
             int cloudId = cloud.GetProperty("cloudId").GetInt32();
             var fields = new[] { new { name = "subject", type = "text_general" }, new { name = "owner", type = "string" } };
-            var ds = await this.admin.Post("dcube/createDatasource", new { datasourceName = "ds-" + Guid.NewGuid(), datasourceType = 5, cloudId, connectionId, fields, properties = new { owner = "legal" } });
+            var ds = await this.admin.Post("dcube/createDatasource", new { datasourceName = "ds-" + Guid.NewGuid(), datasourceType = 5, cloudId, connectionId, fields, properties = new { owner = "legal", clientId } });
             int dsId = ds.GetProperty("datasource").GetProperty("datasourceId").GetInt32();
             if (docs != null)
             {
@@ -160,6 +162,132 @@ namespace WebServer.Tests
             var (cloudId, dsId) = await DataSource();
             Assert.Equal(2, (await this.admin.GetAsync($"dcube/GetJDBCDrivers/{cloudId}").Json()).GetArrayLength());
             Assert.Equal($"dcube/post/json/{dsId}", (await this.admin.GetAsync($"dcube/downloadFSCrawler?datasourceId={dsId}").Json()).GetProperty("jsonUrl").GetString());
+        }
+
+        private static string[] Ids(JsonElement answer) => answer.GetProperty("response").GetProperty("docs").EnumerateArray().Select(d => d.GetProperty("id").GetString()).OrderBy(i => i).ToArray();
+
+        [Fact]
+        public async Task HandlersAreSavedAndSharedHandlersListed()
+        {
+            var (_, dsId) = await DataSource(0, Mails);
+            string name = "bobs-" + Guid.NewGuid();
+            var saved = await this.admin.Post("dcube/savehandler", JsonSerializer.Serialize(new { datasourceId = dsId, handlerName = name, defaultParams = new[] { new { key = "fq", value = "owner:bob" } } }));
+            int handlerId = saved.GetProperty("handlerId").GetInt32();
+            Assert.Equal(new[] { "m1" }, Ids(await this.admin.GetAsync($"dcube/search/{dsId}/{name}").Json()));
+            Assert.Equal(1, (await this.admin.Post("dcube/savehandler", JsonSerializer.Serialize(new { datasourceId = dsId, handlerName = name }))).GetProperty("errorCode").GetInt32());
+            Assert.Equal(handlerId, (await this.admin.GetAsync($"dcube/getHandlerId/{dsId}/{name}").Json()).GetProperty("handlerId").GetInt32());
+            string url = $"dcube/getHandlersBasicInfo?datasourceId={dsId}&permission=31";
+            Assert.Equal(0, (await this.reviewer.GetAsync(url).Json()).GetArrayLength());
+            await this.admin.Post("dcube/share/handler", new { entityId = handlerId, associations = new[] { new { userGroupId = 2, permission = 31, opType = 1 } } });
+            Assert.Equal(0, (await this.reviewer.GetAsync(url).Json()).GetArrayLength());
+            await this.admin.Post("dcube/share/handler", new { entityId = handlerId, associations = new[] { new { userGroupId = 1, permission = 31, opType = 1 } } });
+            Assert.Equal(handlerId, (await this.reviewer.GetAsync(url).Json())[0].GetProperty("handlerId").GetInt32());
+            Assert.Equal(2, (await this.admin.Post("dcube/share/handler", new { entityId = 999999 })).GetProperty("errorCode").GetInt32());
+            await this.admin.PostAsync($"dcube/deletehandler/{handlerId}", null).Json();
+            Assert.Equal("default", (await this.admin.GetAsync($"dcube/gethandler?datasourceId={dsId}").Json()).EnumerateArray().Single().GetProperty("handlerName").GetString());
+        }
+
+        [Fact]
+        public async Task FederatedSearchMergesItsMembers()
+        {
+            var (_, first) = await DataSource(0, Mails);
+            var (_, second) = await DataSource(0, "[{\"id\":\"f1\",\"subject\":\"Report draft\"}]");
+            var handlerIds = CommServ.Instance.Handlers.Where(h => h.datasourceId == first || h.datasourceId == second).Select(h => h.handlerId).ToArray();
+            int id = (await this.admin.Post("dcube/savefederatedinfo", JsonSerializer.Serialize(new { federatedName = "both", handlerIds }))).GetProperty("federatedId").GetInt32();
+            Assert.Equal(new[] { "f1", "m1" }, Ids(await this.admin.GetAsync($"dcube/federated/{id}/select?q=report").Json()));
+            Assert.Equal(1, (await this.admin.Post("dcube/savefederatedinfo", JsonSerializer.Serialize(new { federatedName = "bad", handlerIds = new[] { 999999 } }))).GetProperty("errorCode").GetInt32());
+            Assert.Equal(HttpStatusCode.NotFound, (await this.admin.GetAsync("dcube/federated/999999/select")).StatusCode);
+        }
+
+        [Fact]
+        public async Task DynamicFederatedSearchPicksTheEntityAndHonoursAcl()
+        {
+            string client = Guid.NewGuid().ToString();
+            await DataSource(0, "[{\"id\":\"a1\",\"acl\":[\"legal\"]},{\"id\":\"a2\"}]", client);
+            await DataSource(0, "[{\"id\":\"a3\"}]", client);
+            Assert.Equal(new[] { "a2", "a3" }, Ids(await this.admin.GetAsync($"dcube/dynamicfederated/1/{client}/default").Json()));
+            Assert.Equal(new[] { "a1", "a2", "a3" }, Ids(await this.reviewer.GetAsync($"dcube/dynamicfederated/1/{client}/default").Json()));
+            Assert.Equal(3, (await this.admin.GetAsync($"dcube/dynamicfederated/1/{client}/default?applyExtendedFileSecurity=false").Json()).GetProperty("response").GetProperty("numFound").GetInt32());
+        }
+
+        [Fact]
+        public async Task ViewsAreKeptAndReportsCount()
+        {
+            var (_, dsId) = await DataSource(0, Mails);
+            int viewId = (await this.admin.Post("dcube/savesearchview", new { datasourceId = dsId, viewName = "recent" })).GetProperty("viewId").GetInt32();
+            Assert.Equal("recent", (await this.admin.GetAsync($"dcube/getsearchview?datasourceId={dsId}").Json())[0].GetProperty("viewName").GetString());
+            await this.admin.PostAsync($"dcube/deletesearchview/{viewId}", null).Json();
+            Assert.Equal(2, (await this.admin.PostAsync($"dcube/deletesearchview/{viewId}", null).Json()).GetProperty("errorCode").GetInt32());
+            var report = await this.admin.PostAsync($"dcube/report/owner?entityId={dsId}", Text("q=*:*")).Json();
+            Assert.Equal(1, report.GetProperty("counts").GetProperty("bob").GetInt32());
+        }
+
+        [Fact]
+        public async Task TagsAppliedAreFoundBySearch()
+        {
+            var (_, dsId) = await DataSource(0, Mails);
+            var tagged = await this.admin.Post("dcube/tagitems", new { opType = 1, entityType = 2, entityIds = new[] { dsId }, searchRequest = new { searchParams = new[] { new { name = "q", value = "owner:bob" } } }, tags = new[] { new { id = "hot" } } });
+            Assert.Equal(1, tagged.GetProperty("taggedItems").GetInt32());
+            Assert.Equal(new[] { "m1" }, Ids(await this.admin.GetAsync($"dcube/search/{dsId}/default?q=tags:hot").Json()));
+            await this.admin.Post("dcube/tagitems", new { opType = 2, entityType = 2, entityIds = new[] { dsId }, tags = new[] { new { id = "hot" } } });
+            Assert.Empty(Ids(await this.admin.GetAsync($"dcube/search/{dsId}/default?q=tags:hot").Json()));
+        }
+
+        [Fact]
+        public async Task EntitiesAreDefinedAndDisabled()
+        {
+            string name = "Phone-" + Guid.NewGuid();
+            int id = (await this.admin.Post("dcube/entity", new { entityName = name, pattern = "\\d{3}-\\d{4}", sensitivity = 2 })).GetProperty("entityId").GetInt32();
+            Assert.Equal(1, (await this.admin.Post("dcube/entity", new { entityName = name })).GetProperty("errorCode").GetInt32());
+            await this.admin.PutAsync($"dcube/entity/{id}", System.Net.Http.Json.JsonContent.Create(new { sensitivity = 3, enabled = false })).Json();
+            Assert.DoesNotContain(name, await this.admin.GetStringAsync("dcube/entity"));
+            Assert.Contains(name, await this.admin.GetStringAsync("dcube/entity?getDisabled=true"));
+            Assert.Equal("Confidential", (await this.admin.GetAsync("dcube/classifiers").Json())[0].GetProperty("entityName").GetString());
+            await this.admin.DeleteAsync($"dcube/entity/{id}").Json();
+            Assert.Equal(2, (await this.admin.GetAsync($"dcube/entity/{id}").Json()).GetProperty("errorCode").GetInt32());
+        }
+
+        [Fact]
+        public async Task ExportsWriteTheSearchedRows()
+        {
+            var (_, dsId) = await DataSource(0, Mails);
+            int handlerId = CommServ.Instance.Handlers.Single(h => h.datasourceId == dsId).handlerId;
+            var export = await this.admin.Post($"dcube/export/{handlerId}", "q=owner:alice");
+            Assert.Equal(new[] { "id,subject,owner", "m2,Lunch,alice" }, File.ReadAllLines(export.GetProperty("file").GetString()));
+            string token = export.GetProperty("token").GetString();
+            Assert.Equal("Completed", (await this.admin.GetAsync($"dcube/export/{handlerId}/status?token={token}").Json()).GetProperty("state").GetString());
+            Assert.Equal(2, (await this.admin.GetAsync($"dcube/export/{handlerId}/status?token=nosuchtoken").Json()).GetProperty("errorCode").GetInt32());
+            await this.admin.Post($"dcube/AuditCoreDetails/{dsId}", "[{\"id\":\"r1\",\"action\":\"export\"}]");
+            var audit = await this.admin.Post($"/dcube/auditcore/export/{dsId}", "q=action:export");
+            Assert.Equal("r1,export", File.ReadAllLines(audit.GetProperty("file").GetString())[1]);
+        }
+
+        [Fact]
+        public async Task MathAnalyticsJobComputesOverTheDocuments()
+        {
+            var (_, dsId) = await DataSource(0, "[{\"id\":\"1\",\"size\":10},{\"id\":\"2\",\"size\":4},{\"id\":\"3\",\"size\":7}]");
+            int jobId = (await this.admin.Post("dcube/mathanalytics/createJob", new { datasourceId = dsId, field = "size" })).GetProperty("jobId").GetInt32();
+            await this.admin.Post("dcube/mathanalytics/editJob", new { datasourceId = dsId, jobId, query = "size:1*" });
+            var result = (await this.admin.GetAsync($"dcube/mathanalytics/startJob/{dsId}?jobId={jobId}").Json()).GetProperty("result");
+            Assert.Equal((1, 10), (result.GetProperty("count").GetInt32(), result.GetProperty("max").GetInt32()));
+            Assert.Equal(1, (await this.admin.Post("dcube/mathanalytics/createJob", new { datasourceId = dsId })).GetProperty("errorCode").GetInt32());
+            await this.admin.PostAsync($"dcube/mathanalytics/deleteJob/{dsId}?jobId={jobId}", null).Json();
+            Assert.Equal(2, (await this.admin.GetAsync($"dcube/mathanalytics/getJobStatus/{dsId}?jobId={jobId}").Json()).GetProperty("errorCode").GetInt32());
+        }
+
+        [Fact]
+        public async Task EngineStatisticsCountTheCores()
+        {
+            var (cloudId, dsId) = await DataSource(0, Mails);
+            string core = CommServ.Instance.DataSources.Find(dsId).coreName;
+            var ping = await this.admin.GetAsync($"/dcube/ping/analytics/{cloudId}?coreNames={core},nosuchcore").Json();
+            Assert.Equal((true, false), (ping.GetProperty(core).GetBoolean(), ping.GetProperty("nosuchcore").GetBoolean()));
+            Assert.Equal(2, (await this.admin.GetAsync($"dcube/enginestats?cloudId={cloudId}&datasourceId={dsId}").Json())[0].GetProperty("numDocs").GetInt32());
+            await this.admin.PostAsync($"dcube/SyncIndexServerStats/{cloudId}", null).Json();
+            Assert.Equal("2", CommServ.Instance.Clouds.Find(cloudId).properties["numDocs"]);
+            var stats = await this.admin.GetAsync($"/dcube/indexing/stats?cvEntityType=2&cvEntityId={dsId}").Json();
+            Assert.Equal(2, stats.EnumerateObject().Sum(b => b.Value.GetInt32()));
+            Assert.Equal(2, (await this.admin.GetAsync("dcube/getcommcellinfo?commcellId=7").Json()).GetProperty("errorCode").GetInt32());
         }
     }
 }
