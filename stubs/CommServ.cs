@@ -1,6 +1,8 @@
-// Stand-in for the CommServe and its database: the users, user groups, clients, client groups and
-// index roles that the web server reads, the rows that it keeps in the database (clouds, data
-// sources, their handlers and connections) as typed in-memory tables, and a job manager with its job history. It starts from commcell.json beside it and keeps its changes in memory.
+// Stand-in for the CommServe and its database: the users, user groups, clients, client groups,
+// index roles, entities, SMTP settings and job history that the web server reads, the rows that it
+// keeps in the database (clouds, data sources and what the data cube keeps, events) as typed
+// in-memory tables, and a job manager. It starts from commcell.json beside it and keeps its
+// changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,6 +12,7 @@ using System.Reflection;
 using System.Text.Json;
 using AppMsg;
 using com.pelvevel.biz.sea;
+using Dashboard;
 
 namespace Stubs
 {
@@ -122,6 +125,7 @@ namespace Stubs
         private class Seed
         {
             public int commcellId;
+            public MailServerDetails smtp;
             public List<User> users = new List<User>();
             public List<UserGroup> userGroups = new List<UserGroup>();
             public List<Client> clients = new List<Client>();
@@ -134,6 +138,7 @@ namespace Stubs
         public static CommServ Instance { get; } = new CommServ(Path.Combine(AppContext.BaseDirectory, "commcell.json"));
 
         public readonly int CommcellId;
+        public readonly MailServerDetails Smtp;
         public readonly Table<User> Users = new Table<User>();
         public readonly Table<UserGroup> UserGroups = new Table<UserGroup>();
         public readonly Table<Client> Clients = new Table<Client>();
@@ -150,11 +155,13 @@ namespace Stubs
         public readonly Table<EntityDetails> Entities = new Table<EntityDetails>("entityId");
         public readonly Table<AnalyticsJobRequest> AnalyticsJobs = new Table<AnalyticsJobRequest>("jobId");
         public readonly Table<Permission> Permissions = new Table<Permission>();
+        public readonly Table<CvEvent> Events = new Table<CvEvent>("eventId");
 
         public CommServ(string seedFile)
         {
             var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedFile), new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
             CommcellId = seed.commcellId;
+            Smtp = seed.smtp;
             seed.users.ForEach(r => Users.Insert(r));
             seed.userGroups.ForEach(r => UserGroups.Insert(r));
             seed.clients.ForEach(r => Clients.Insert(r));

@@ -453,8 +453,8 @@ namespace GALLANIX.WebServer.Handlers.DM2
 
         internal static (int id, string name, Guid guid) LoggedInUser()
         {
-            new WebSessionInfo(new Microsoft.AspNetCore.Http.HttpContextAccessor().HttpContext).GetLoggedInUserInfo(out Guid guid, out int id, out string name);
-            return (id, name, guid);
+            var user = WebSessionInfo.CurrentUser;
+            return (user?.id ?? 0, user?.name, user?.guid ?? Guid.Empty);
         }
 
         internal static Core Core(SEDataSource ds) => ds == null ? null : IndexServer.Instance.GetCore(ds.cloudId, ds.coreName);

@@ -16,6 +16,9 @@ namespace GALLANIX.WebServer.Services
 
         public int LocaleId => this.user?.localeId ?? 0;
 
+        // The logged-in user of the request being served, for the handlers that the controllers make with new.
+        public static CommServ.User CurrentUser => new HttpContextAccessor().HttpContext?.Items[nameof(WebSessionInfo)] as CommServ.User;
+
         public void GetLoggedInUserInfo(out Guid userGuid, out int userId, out string userName)
         {
             userGuid = this.user?.guid ?? Guid.Empty;
