@@ -7,6 +7,6 @@ namespace GALLANIX.WebServer.Helpers { }
 namespace GALLANIX.WebServer.Utils { }
 namespace GALLANIX.Utils.Constants.CVEntityNames { }
 namespace ApiMsg { }
-namespace DM2ContentIndexingMsg { }
 namespace SystemConfigInfo { }
 namespace DM2ContentIndexingDataContract { }
+namespace GALLANIX.WebServer.Common { }

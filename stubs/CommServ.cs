@@ -1,8 +1,8 @@
 // Stand-in for the CommServe and its database: the users, user groups, clients, client groups,
 // index roles, entities, SMTP settings and job history that the web server reads, the rows that it
-// keeps in the database (clouds, data sources and what the data cube keeps, events) as typed
-// in-memory tables, and a job manager. It starts from commcell.json beside it and keeps its
-// changes in memory.
+// keeps in the database (clouds, data sources and what the data cube keeps, events, the download
+// center) as typed in-memory tables, and a job manager. It starts from commcell.json beside it and
+// keeps its changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -116,6 +116,13 @@ namespace Stubs
             public int entityId, userId, userGroupId, permission;
         }
 
+        public class DownloadAudit : Row
+        {
+            public int userId;
+            public string server, client, filePath, packageId, platformId, downloadType;
+            public DateTime time = DateTime.UtcNow;
+        }
+
         public class Job : Row
         {
             public string jobType, entity, status, failureReason;
@@ -156,6 +163,10 @@ namespace Stubs
         public readonly Table<AnalyticsJobRequest> AnalyticsJobs = new Table<AnalyticsJobRequest>("jobId");
         public readonly Table<Permission> Permissions = new Table<Permission>();
         public readonly Table<CvEvent> Events = new Table<CvEvent>("eventId");
+        public readonly Table<DCPackage> Packages = new Table<DCPackage>("packageId");
+        public readonly Table<DCLookupEntity> LookupEntities = new Table<DCLookupEntity>("entityId");
+        public readonly Table<DCPackageRepository> Repositories = new Table<DCPackageRepository>("repositoryId");
+        public readonly Table<DownloadAudit> DownloadAudits = new Table<DownloadAudit>();
 
         public CommServ(string seedFile)
         {

@@ -12,6 +12,8 @@ namespace AppMsg
     {
         public int errorCode;
         public string errorMessage;
+        public int warningCode;
+        public string warningMessage;
     }
 
     public class Error

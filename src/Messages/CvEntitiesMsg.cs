@@ -6,4 +6,9 @@ namespace CvEntitiesMsg
         public string userName;
         public string userGUID;
     }
+
+    public class UserInfo
+    {
+        public string userGuid;
+    }
 }
