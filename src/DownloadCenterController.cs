@@ -9,6 +9,7 @@ using GALLANIX.WebServer.Services;
 using CvEntitiesMsg;
 using DM2ContentIndexingDataContract;
 using DM2ContentIndexingMsg;
+using SiteMode = DM2ContentIndexingMsg.SiteMode;
 using DM2WebDB.DownloadCenter;
 using Microsoft.AspNetCore.Mvc;
 using com.pelvevel.biz.downloadCenter;

@@ -8,5 +8,8 @@ namespace GALLANIX.WebServer.Utils { }
 namespace GALLANIX.Utils.Constants.CVEntityNames { }
 namespace ApiMsg { }
 namespace SystemConfigInfo { }
-namespace DM2ContentIndexingDataContract { }
 namespace GALLANIX.WebServer.Common { }
+namespace com.pelvevel.biz.analytics { }
+namespace GALLANIX.WebServer.DM2DBCore { }
+namespace IndexingMsg { }
+namespace WebReportMsg { }

@@ -1,8 +1,9 @@
 // Stand-in for the CommServe and its database: the users, user groups, clients, client groups,
-// index roles, entities, SMTP settings and job history that the web server reads, the rows that it
-// keeps in the database (clouds, data sources and what the data cube keeps, events, the download
-// center) as typed in-memory tables, and a job manager. It starts from commcell.json beside it and
-// keeps its changes in memory.
+// subclients, domains, commands, index roles, entities, SMTP settings and job history that the
+// web server reads, the rows that it keeps in the database (clouds, data sources and what the
+// data cube keeps, events, the download center, review containers, work areas) as typed
+// in-memory tables, and a job manager. It starts from commcell.json beside it and keeps its
+// changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ using System.Text.Json;
 using AppMsg;
 using com.pelvevel.biz.sea;
 using Dashboard;
+using DM2ContentIndexingDataContract;
 
 namespace Stubs
 {
@@ -78,7 +80,8 @@ namespace Stubs
     {
         public class User : Row
         {
-            public string name, email, domain, token;
+            public string name, email, domain, token, secretKey;
+            public Dictionary<string, string> prefs = new Dictionary<string, string>();
             public Guid guid;
             public int userType, localeId;
             public List<string> capabilities = new List<string>();
@@ -101,6 +104,24 @@ namespace Stubs
         {
             public string name;
             public List<string> cores = new List<string>();
+        }
+
+        public class Subclient : Row
+        {
+            public int clientId;
+            public string name;
+            public Dictionary<string, string> properties = new Dictionary<string, string>();
+        }
+
+        public class Domain
+        {
+            public string domainName, serviceUserName, servicePassword;
+            public bool secureLDAP;
+        }
+
+        public class Command : Row
+        {
+            public string name, entityType, capability;
         }
 
         public class ClientGroup : Row
@@ -131,7 +152,11 @@ namespace Stubs
 
         private class Seed
         {
-            public int commcellId;
+            public int commcellId, publicSharingUserId;
+            public List<int> adminDeleteAppTypes = new List<int>();
+            public List<Domain> domains = new List<Domain>();
+            public List<Subclient> subclients = new List<Subclient>();
+            public List<Command> commands = new List<Command>();
             public MailServerDetails smtp;
             public List<User> users = new List<User>();
             public List<UserGroup> userGroups = new List<UserGroup>();
@@ -144,7 +169,9 @@ namespace Stubs
 
         public static CommServ Instance { get; } = new CommServ(Path.Combine(AppContext.BaseDirectory, "commcell.json"));
 
-        public readonly int CommcellId;
+        public readonly int CommcellId, PublicSharingUserId;
+        public readonly List<int> AdminDeleteAppTypes;
+        public readonly List<Domain> Domains;
         public readonly MailServerDetails Smtp;
         public readonly Table<User> Users = new Table<User>();
         public readonly Table<UserGroup> UserGroups = new Table<UserGroup>();
@@ -167,11 +194,17 @@ namespace Stubs
         public readonly Table<DCLookupEntity> LookupEntities = new Table<DCLookupEntity>("entityId");
         public readonly Table<DCPackageRepository> Repositories = new Table<DCPackageRepository>("repositoryId");
         public readonly Table<DownloadAudit> DownloadAudits = new Table<DownloadAudit>();
+        public readonly Table<Subclient> Subclients = new Table<Subclient>();
+        public readonly Table<Command> Commands = new Table<Command>();
+        public readonly Table<Container> Containers = new Table<Container>("containerId");
+        public readonly Table<WARegisterSiteData> WorkAreas = new Table<WARegisterSiteData>("id");
 
         public CommServ(string seedFile)
         {
             var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedFile), new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
-            CommcellId = seed.commcellId;
+            (CommcellId, PublicSharingUserId, AdminDeleteAppTypes, Domains) = (seed.commcellId, seed.publicSharingUserId, seed.adminDeleteAppTypes, seed.domains);
+            seed.subclients.ForEach(r => Subclients.Insert(r));
+            seed.commands.ForEach(r => Commands.Insert(r));
             Smtp = seed.smtp;
             seed.users.ForEach(r => Users.Insert(r));
             seed.userGroups.ForEach(r => UserGroups.Insert(r));

@@ -22,6 +22,10 @@ namespace AppMsg
         public string errLogMessage;
     }
 
+    public class NameValueMaps
+    {
+    }
+
     public class UpdateSecurityAssociationRequest
     {
         public int entityId;
@@ -106,6 +110,8 @@ namespace CommonMsg
     {
         OperationAdd = 1,
         OperationDelete = 2,
-        OperationModify = 3
+        OperationModify = 3,
+        OPERATION_TYPE_CREATE = OperationAdd,
+        OPERATION_TYPE_MODIFY = OperationModify
     }
 }

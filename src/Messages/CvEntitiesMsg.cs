@@ -10,5 +10,23 @@ namespace CvEntitiesMsg
     public class UserInfo
     {
         public string userGuid;
+        public DomainInfo domain;
+    }
+
+    public class DomainInfo
+    {
+        public string domainName, serviceUserName, servicePassword;
+        public bool secureLDAP;
+    }
+
+    public class CvEventUser
+    {
+        public int userId;
+        public string userName, email, userGuid;
+    }
+
+    public class CvEventUsers
+    {
+        public System.Collections.Generic.List<CvEventUser> users;
     }
 }

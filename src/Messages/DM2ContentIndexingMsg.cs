@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using CvEntitiesMsg;
 
 namespace DM2ContentIndexingMsg
@@ -18,4 +19,27 @@ namespace DM2ContentIndexingMsg
         public UserInfo userInformation;
         public SiteMode mode;
     }
+
+    public enum DM2EntityType
+    {
+        ET_NONE
+    }
+
+    public class GetContainerItemReq
+    {
+        public int containerId;
+    }
+
+    public class GetLogonListReq
+    {
+        public SiteMode mode;
+    }
+
+    public class GetLogonListResp
+    {
+        public List<string> domains;
+    }
+
+    public class PITCompareSearchReq { }
+    public class AsyncTaskReq { }
 }

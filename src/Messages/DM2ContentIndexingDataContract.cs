@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using AppMsg;
+
+namespace DM2ContentIndexingDataContract
+{
+    public enum DM2EntityType
+    {
+        ET_NONE, ET_EDISCOVERY_CASE, ET_EDISCOVERY_TAG_SET, ET_EDISCOVERY_TAG, ET_EDISCOVERY_REVIEW_SET, ET_EDISCOVERY_COLLECTION
+    }
+
+    public enum SiteMode
+    {
+        NONE, SERVER
+    }
+
+    public enum DM2GetEntityOptions
+    {
+        NONE, OWNED, SHARED
+    }
+
+    // Cases, tag sets, tags, review sets and collections.
+    public class Container
+    {
+        public int containerId, ownerId, parentId;
+        public string containerGuid, containerName, description;
+        public DM2EntityType containerType;
+        public List<ContainerShare> shares;
+        public List<ContainerItem> items;
+        public List<SearchQuery> searches;
+        public List<int> custodians, clients, appTypes;
+    }
+
+    public class ContainerShare
+    {
+        public int userId, userGroupId, permissions;
+        public bool accepted;
+    }
+
+    public class ContainerItem
+    {
+        public string itemId;
+        public List<int> tags;
+    }
+
+    public class SearchQuery
+    {
+        public int containerId;
+        public string query;
+        public DateTime time;
+    }
+
+    public class Tag
+    {
+        public int tagId;
+        public string name, description;
+    }
+
+    public class GetContainersReq
+    {
+        public DM2EntityType entityType;
+        public SiteMode site;
+        public DM2GetEntityOptions getContainerOptions;
+        public List<Container> containers;
+        public string userGuid;
+    }
+
+    public class GetContainersResp : GenericResp
+    {
+        public int totalRecords;
+        public List<Container> containers;
+    }
+
+    public class ContainerOperationReq
+    {
+        public string operation;
+        public Container container;
+    }
+
+    public class ContainerDeleteRequest
+    {
+        public List<int> containerIds;
+    }
+
+    public class ContainerTags
+    {
+        public Container container;
+        public List<Tag> tags;
+    }
+
+    public class ContainerItemOpearationReq
+    {
+        public int containerId;
+        public string operation;
+        public List<ContainerItem> items;
+    }
+
+    public class TagSetTags
+    {
+        public Container tagSet;
+        public List<Container> tags;
+    }
+
+    public class GetAllContainerResp
+    {
+        public List<TagSetTags> listOftagSetList;
+    }
+
+    public class GetContainerItemReq
+    {
+    }
+
+    public class CaseInfo
+    {
+        public int caseId;
+    }
+
+    public class CaseOperation
+    {
+        public string operation;
+        public int caseId;
+        public string caseName;
+        public List<int> custodians, clients;
+    }
+
+    public class CaseClientEntities
+    {
+        public int caseId;
+    }
+
+    public class CaseJobDetailsReq
+    {
+        public int caseId;
+    }
+
+    public class PagingConfig
+    {
+        public int offset, limit;
+        public string sortField;
+    }
+
+    public class DM2CmdRequest
+    {
+        public string entityType;
+    }
+
+    // A work area: a site that its GUID names, with its title, owner e-mail and id, domains,
+    // view-only users, data and reports.
+    public class WARegisterSiteData : GenericResp
+    {
+        public string guid, title, email, data;
+        public int id;
+        public List<string> domains, viewOnlyUsers, reports;
+    }
+
+    public class GetAdminPrefOperReq
+    {
+        public Dictionary<string, string> prefs;
+    }
+
+    public class CIServerReq
+    {
+        public int subclientId;
+    }
+
+    public class GetAllUserAndGroupListReq
+    {
+        public string namePattern;
+    }
+
+    public class AnalyzeDataReq { }
+    public class CEConfigParam { }
+    public class CITaskMsgReq { }
+    public class CVExchangeIndexItemReq { }
+    public class CVSearchGroup { }
+    public class CommcellProfileReq { }
+    public class DownloadRequest { }
+    public class ExchangeIdxReparationReq { }
+    public class ExchangeIdxStatsReq { }
+    public class GDownLoadItem { }
+    public class GetSearchServerInfoReq { }
+    public class IdxRetentionReq { }
+    public class OpenFileReq { }
+    public class PopulateIdxStatsReq { }
+    public class PostProcessDownloadReq { }
+    public class StartSpaceReclamationReq { }
+    public class DM2CmdValidateActionReq { }
+    public class RestoreAllReq { }
+    public class EditDownloadReq { }
+    public class GetResultItemsMetaDataReq { }
+
+    public enum CIState
+    {
+        NOT_INDEXED, INDEXED, FAILED, SKIPPED, DELETED
+    }
+
+    public enum SearchType
+    {
+        SYNC_SEARCH, MATH_ANALYTICS_SEARCH
+    }
+
+    public enum EDMDownloadFileType
+    {
+        NONE
+    }
+
+    public class CVSimpleSearchResp
+    {
+        public string searchResult;
+    }
+
+    public class CVIndexOperationReq
+    {
+        public int jobId;
+    }
+
+    public class CVIndexOperationResp
+    {
+        public List<Error> errList;
+    }
+
+    public class CVCentralIndexItem
+    {
+        public int entityId;
+    }
+
+    public class CVCentralIndexItemReq
+    {
+        public List<CVCentralIndexItem> items;
+    }
+}
+
+namespace databrowseMsg
+{
+    public class PITCompareBrowseRequest
+    {
+        public object browseReq, timeRange1, timeRange2;
+    }
+}
