@@ -1,9 +1,9 @@
 // Stand-in for the CommServe and its database: the users, user groups, clients, client groups,
-// subclients, domains, commands, index roles, entities, SMTP settings and job history that the
-// web server reads, the rows that it keeps in the database (clouds, data sources and what the
-// data cube keeps, events, the download center, review containers, work areas) as typed
-// in-memory tables, and a job manager. It starts from commcell.json beside it and keeps its
-// changes in memory.
+// subclients, domains, commands, index roles, entities, SMTP settings, archive rule and job
+// history that the web server reads, the rows that it keeps in the database (clouds, data
+// sources and what the data cube keeps, events, the download center, review containers, work
+// areas, content indexing tasks) as typed in-memory tables, and a job manager. It starts from
+// commcell.json beside it and keeps its changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -157,6 +157,7 @@ namespace Stubs
             public List<Domain> domains = new List<Domain>();
             public List<Subclient> subclients = new List<Subclient>();
             public List<Command> commands = new List<Command>();
+            public Dictionary<string, string> archiveRule = new Dictionary<string, string>();
             public MailServerDetails smtp;
             public List<User> users = new List<User>();
             public List<UserGroup> userGroups = new List<UserGroup>();
@@ -172,6 +173,7 @@ namespace Stubs
         public readonly int CommcellId, PublicSharingUserId;
         public readonly List<int> AdminDeleteAppTypes;
         public readonly List<Domain> Domains;
+        public readonly Dictionary<string, string> ArchiveRule, Profile = new Dictionary<string, string>();
         public readonly MailServerDetails Smtp;
         public readonly Table<User> Users = new Table<User>();
         public readonly Table<UserGroup> UserGroups = new Table<UserGroup>();
@@ -198,11 +200,12 @@ namespace Stubs
         public readonly Table<Command> Commands = new Table<Command>();
         public readonly Table<Container> Containers = new Table<Container>("containerId");
         public readonly Table<WARegisterSiteData> WorkAreas = new Table<WARegisterSiteData>("id");
+        public readonly Table<CITaskMsgReq> CITasks = new Table<CITaskMsgReq>("taskId");
 
         public CommServ(string seedFile)
         {
             var seed = JsonSerializer.Deserialize<Seed>(File.ReadAllText(seedFile), new JsonSerializerOptions { IncludeFields = true, PropertyNameCaseInsensitive = true });
-            (CommcellId, PublicSharingUserId, AdminDeleteAppTypes, Domains) = (seed.commcellId, seed.publicSharingUserId, seed.adminDeleteAppTypes, seed.domains);
+            (CommcellId, PublicSharingUserId, AdminDeleteAppTypes, Domains, ArchiveRule) = (seed.commcellId, seed.publicSharingUserId, seed.adminDeleteAppTypes, seed.domains, seed.archiveRule);
             seed.subclients.ForEach(r => Subclients.Insert(r));
             seed.commands.ForEach(r => Commands.Insert(r));
             Smtp = seed.smtp;

@@ -2,13 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Xml.Serialization;
 using AppMsg;
 using CvEntitiesMsg;
 using DM2ContentIndexingDataContract;
 using DM2ContentIndexingMsg;
 using GALLANIX.WebServer.Handlers.DM2;
+using GALLANIX.WebServer.Services;
 using Stubs;
 
 namespace com.pelvevel.biz.common
@@ -65,27 +69,147 @@ namespace com.pelvevel.biz.tags
 
 namespace com.pelvevel.biz.search
 {
-    public class SearchImpl
+    // The central index: its items are documents of a core of the index server.
+    internal static class CentralIndex
     {
-        public GenericResp SubmitTransaction(CVCentralIndexItemReq req) => throw Part2();
+        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions { IncludeFields = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true };
 
-        public GenericResp UpdateMetadata(CVCentralIndexItemReq req) => throw Part2();
+        internal static Core Core
+        {
+            get
+            {
+                var core = IndexServer.Instance.CreateCore(0, "centralindex");
+                foreach (var name in new[] { "parentGuid", "owner", "clientName", "path" })
+                {
+                    core.Schema.TryAdd(name, new com.pelvevel.biz.sea.SchemaField { name = name, type = "string" });
+                }
+                return core;
+            }
+        }
 
-        public GenericResp UpdatePath(CVCentralIndexItemReq req) => throw Part2();
+        internal static string Term(string field, string value) => $"{field}:\"{value?.Replace("\"", "\\\"")}\"";
 
-        public GenericResp UpdateItems(CVCentralIndexItemReq req) => throw Part2();
+        internal static void Put(IEnumerable<CVCentralIndexItem> items)
+        {
+            Core.Update(items.Select(i =>
+            {
+                var doc = JsonSerializer.SerializeToNode(i, Options).AsObject();
+                doc["id"] = i.contentId ?? Guid.NewGuid().ToString();
+                foreach (var pair in i.metadata ?? new Dictionary<string, string>())
+                {
+                    doc[pair.Key] = pair.Value;
+                }
+                return doc;
+            }).ToList());
+        }
 
-        public object GetNextSearchResults(string resultId) => throw Part2();
+        // The documents that q and the filters select, all of them from start.
+        internal static List<JsonObject> Docs(string q, params string[] filters)
+        {
+            var answer = Core.Select(filters.Select(f => KeyValuePair.Create("fq", f)).Append(KeyValuePair.Create("q", q)).Append(KeyValuePair.Create("rows", int.MaxValue.ToString())));
+            return JsonNode.Parse(answer)["response"]["docs"].AsArray().Select(d => d.AsObject()).ToList();
+        }
 
-        public object EndReadSearchResults(string resultId) => throw Part2();
+        internal static List<CVCentralIndexItem> Items(string q, params string[] filters) => Docs(q, filters).Select(d => d.Deserialize<CVCentralIndexItem>(Options)).ToList();
 
-        public virtual CVSimpleSearchResp SearchEx(CVSearchReq searchReq, SearchType searchType) => throw Part2();
+        internal static List<string> Remove(string q, params string[] filters)
+        {
+            var ids = Docs(q, filters).Select(d => d["id"].ToString()).ToList();
+            Core.DeleteById(ids);
+            return ids;
+        }
 
-        protected static NotImplementedException Part2() => new NotImplementedException("Review and case management, part 2");
+        internal static string Query(CVSearchReq req) => string.IsNullOrWhiteSpace(req?.keyword) ? "*:*" : req.keyword;
+
+        internal static string[] Filters(CVSearchReq req) => (req?.filters ?? new List<string>()).Append("deleted:false").ToArray();
+
+        // count, sum, min, max and mean of the field's numbers in the documents.
+        internal static Dictionary<string, double> Stats(IEnumerable<JsonObject> docs, string field)
+        {
+            var numbers = docs.Select(d => double.TryParse(d[field]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? (double?)n : null).Where(n => n != null).Select(n => n.Value).ToList();
+            var stats = new Dictionary<string, double> { ["count"] = numbers.Count, ["sum"] = numbers.Sum() };
+            if (numbers.Count > 0)
+            {
+                (stats["min"], stats["max"], stats["mean"]) = (numbers.Min(), numbers.Max(), numbers.Average());
+            }
+            return stats;
+        }
     }
 
+    public class SearchImpl
+    {
+        // Puts the items in the index, in their order, or removes those whose operation is "delete".
+        public GenericResp SubmitTransaction(CVCentralIndexItemReq req)
+        {
+            foreach (var item in req?.items ?? new List<CVCentralIndexItem>())
+            {
+                if (item.operation == "delete") CentralIndex.Core.DeleteById(new[] { item.contentId });
+                else CentralIndex.Put(new[] { item });
+            }
+            return new GenericResp();
+        }
+
+        public GenericResp UpdateMetadata(CVCentralIndexItemReq req) => Change(req, (item, given) => item.metadata = (item.metadata ?? new Dictionary<string, string>()).Concat(given.metadata ?? new Dictionary<string, string>()).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.Last().Value));
+
+        public GenericResp UpdatePath(CVCentralIndexItemReq req) => Change(req, (item, given) => item.path = given.path);
+
+        public GenericResp UpdateItems(CVCentralIndexItemReq req)
+        {
+            CentralIndex.Put(req?.items ?? new List<CVCentralIndexItem>());
+            return new GenericResp();
+        }
+
+        // A change to items of the index that exist.
+        internal static GenericResp Change(CVCentralIndexItemReq req, Action<CVCentralIndexItem, CVCentralIndexItem> change)
+        {
+            var given = (req?.items ?? new List<CVCentralIndexItem>()).ToDictionary(i => i.contentId ?? string.Empty);
+            var items = given.Count == 0 ? new List<CVCentralIndexItem>() : CentralIndex.Items("id:(" + string.Join(" OR ", given.Keys.Select(k => $"\"{k}\"")) + ")");
+            items.ForEach(i => change(i, given[i.contentId]));
+            CentralIndex.Put(items);
+            var missing = given.Keys.Except(items.Select(i => i.contentId)).ToList();
+            return missing.Count == 0 ? new GenericResp() : new GenericResp { errorCode = 2, errorMessage = $"Items [{string.Join(", ", missing)}] are not in the index." };
+        }
+
+        // A page of the search; when more remain, the answer names a resultId whose next pages
+        // getNextSearchResults reads until endReadSearchResults releases it.
+        public virtual CVSimpleSearchResp SearchEx(CVSearchReq searchReq, SearchType searchType) => Page(searchReq ?? new CVSearchReq(), Guid.NewGuid().ToString("N"));
+
+        public string GetNextSearchResults(string resultId)
+        {
+            var next = WebServerCache.Entries.TryRemove("search:" + resultId, out var entry) ? entry.value as CVSearchReq : null;
+            return next == null ? "{\"errorCode\":2,\"errorMessage\":\"The result is not being read.\"}" : Page(next, resultId).searchResult;
+        }
+
+        private static CVSimpleSearchResp Page(CVSearchReq req, string resultId)
+        {
+            req.rows = req.rows > 0 ? req.rows : 10;
+            var parameters = CentralIndex.Filters(req).Select(f => KeyValuePair.Create("fq", f)).Concat(new[]
+            {
+                KeyValuePair.Create("q", CentralIndex.Query(req)), KeyValuePair.Create("start", req.start.ToString()), KeyValuePair.Create("rows", req.rows.ToString()),
+                KeyValuePair.Create("sort", req.sort ?? "")
+            }).Concat((req.facetFields ?? new List<string>()).Select(f => KeyValuePair.Create("facet.field", f)));
+            var answer = JsonNode.Parse(CentralIndex.Core.Select(parameters)).AsObject();
+            if (answer["response"]["numFound"].GetValue<int>() > req.start + req.rows)
+            {
+                answer["resultId"] = resultId;
+                WebServerCache.Entries["search:" + resultId] = new CacheEntry { value = new CVSearchReq { keyword = req.keyword, filters = req.filters, sort = req.sort, rows = req.rows, start = req.start + req.rows } };
+            }
+            return new CVSimpleSearchResp { searchResult = answer.ToJsonString() };
+        }
+
+        public bool EndReadSearchResults(string resultId) => WebServerCache.Entries.TryRemove("search:" + resultId, out _);
+    }
+
+    // The search with the statistics of the facet fields' numbers over all the documents found.
     public class SearchImplMathAnalytics : SearchImpl
     {
+        public override CVSimpleSearchResp SearchEx(CVSearchReq searchReq, SearchType searchType)
+        {
+            var answer = JsonNode.Parse(base.SearchEx(searchReq, searchType).searchResult).AsObject();
+            var docs = CentralIndex.Docs(CentralIndex.Query(searchReq), CentralIndex.Filters(searchReq));
+            answer["stats"] = JsonSerializer.SerializeToNode((searchReq.facetFields ?? new List<string>()).ToDictionary(f => f, f => CentralIndex.Stats(docs, f)));
+            return new CVSimpleSearchResp { searchResult = answer.ToJsonString() };
+        }
     }
 }
 
@@ -93,7 +217,13 @@ namespace CVWebService
 {
     public class BrowseConverter
     {
-        public object PITCompareBrowse(UserEntity loggedInUser, databrowseMsg.PITCompareBrowseRequest request, int writer) => throw new NotImplementedException("Review and case management, part 2");
+        // The items of the client under the browse path that are in one time range and not the other.
+        public Dictionary<string, List<string>> PITCompareBrowse(UserEntity loggedInUser, databrowseMsg.PITCompareBrowseRequest request, int writer)
+        {
+            var items = com.pelvevel.biz.search.CentralIndex.Items("*:*", "deleted:false", com.pelvevel.biz.search.CentralIndex.Term("clientName", request.browseReq.clientName))
+                .Where(i => (i.path ?? "").StartsWith((request.browseReq.path ?? "").TrimEnd('/') + "/")).ToList();
+            return DM2MessagesHandler.Compare(items, request.timeRange1, request.timeRange2);
+        }
     }
 
     public static class BrowseConverterFactory

@@ -24,6 +24,24 @@ namespace AppMsg
 
     public class NameValueMaps
     {
+        public Dictionary<string, string> nameValues;
+    }
+
+    // An item of the central index: a document with its place in the tree, metadata, extents and state.
+    public class CVCentralIndexItem
+    {
+        public int entityId;
+        public string contentId, parentGuid, path, name, content, clientName, owner, operation;
+        public System.DateTime mtime;
+        public DM2ContentIndexingDataContract.CIState state;
+        public bool deleted;
+        public Dictionary<string, string> metadata;
+        public List<string> extents;
+    }
+
+    public class CVCentralIndexItemReq
+    {
+        public List<CVCentralIndexItem> items;
     }
 
     public class UpdateSecurityAssociationRequest

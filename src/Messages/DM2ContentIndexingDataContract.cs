@@ -108,6 +108,7 @@ namespace DM2ContentIndexingDataContract
 
     public class GetContainerItemReq
     {
+        public int containerId;
     }
 
     public class CaseInfo
@@ -168,22 +169,10 @@ namespace DM2ContentIndexingDataContract
         public string namePattern;
     }
 
-    public class AnalyzeDataReq { }
-    public class CEConfigParam { }
-    public class CITaskMsgReq { }
-    public class CVExchangeIndexItemReq { }
-    public class CVSearchGroup { }
-    public class CommcellProfileReq { }
     public class DownloadRequest { }
-    public class ExchangeIdxReparationReq { }
-    public class ExchangeIdxStatsReq { }
     public class GDownLoadItem { }
-    public class GetSearchServerInfoReq { }
-    public class IdxRetentionReq { }
     public class OpenFileReq { }
-    public class PopulateIdxStatsReq { }
     public class PostProcessDownloadReq { }
-    public class StartSpaceReclamationReq { }
     public class DM2CmdValidateActionReq { }
     public class RestoreAllReq { }
     public class EditDownloadReq { }
@@ -212,28 +201,80 @@ namespace DM2ContentIndexingDataContract
     public class CVIndexOperationReq
     {
         public int jobId;
+        public List<string> contentIds;
     }
 
     public class CVIndexOperationResp
     {
         public List<Error> errList;
+        public List<string> removed;
     }
 
-    public class CVCentralIndexItem
+    public class CVSearchGroup
     {
-        public int entityId;
+        public List<DM2ContentIndexingMsg.CVSearchReq> searches;
     }
 
-    public class CVCentralIndexItemReq
+    public class AnalyzeDataReq
     {
-        public List<CVCentralIndexItem> items;
+        public int containerId;
+        public List<int> entityIds;
     }
+
+    public class CEConfigParam
+    {
+        public string text;
+        public List<int> entityIds;
+    }
+
+    public class CITaskMsgReq : GenericResp
+    {
+        public int taskId, jobId;
+        public string taskName, state;
+        public List<string> contentIds;
+    }
+
+    public class CommcellProfileReq
+    {
+        public Dictionary<string, string> properties;
+    }
+
+    public class GetSearchServerInfoReq
+    {
+        public int clientId;
+    }
+
+    // What the index maintenance requests name: the mailbox (owner) and the retention in days.
+    public class IdxMaintenanceReq
+    {
+        public string owner;
+        public int retentionDays;
+    }
+
+    public class CVExchangeIndexItemReq : IdxMaintenanceReq { }
+    public class ExchangeIdxReparationReq : IdxMaintenanceReq { }
+    public class ExchangeIdxStatsReq : IdxMaintenanceReq { }
+    public class IdxRetentionReq : IdxMaintenanceReq { }
+    public class PopulateIdxStatsReq : IdxMaintenanceReq { }
+    public class StartSpaceReclamationReq : IdxMaintenanceReq { }
+
 }
 
 namespace databrowseMsg
 {
     public class PITCompareBrowseRequest
     {
-        public object browseReq, timeRange1, timeRange2;
+        public BrowseReq browseReq;
+        public TimeRange timeRange1, timeRange2;
+    }
+
+    public class BrowseReq
+    {
+        public string clientName, path;
+    }
+
+    public class TimeRange
+    {
+        public System.DateTime fromTime, toTime;
     }
 }

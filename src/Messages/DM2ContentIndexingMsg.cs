@@ -16,6 +16,8 @@ namespace DM2ContentIndexingMsg
         public int start;
         public int rows;
         public int maxEngineVersion;
+        public string sort;
+        public List<string> filters, facetFields;
         public UserInfo userInformation;
         public SiteMode mode;
     }
@@ -40,6 +42,10 @@ namespace DM2ContentIndexingMsg
         public List<string> domains;
     }
 
-    public class PITCompareSearchReq { }
+    public class PITCompareSearchReq
+    {
+        public CVSearchReq searchReq;
+        public databrowseMsg.TimeRange timeRange1, timeRange2;
+    }
     public class AsyncTaskReq { }
 }

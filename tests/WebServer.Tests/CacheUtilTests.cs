@@ -80,7 +80,7 @@ namespace WebServer.Tests
             Assert.Equal(0, none.GetArrayLength());
             Assert.Contains(ReviewerKey, await Keys());
             await this.admin.PostAsJsonAsync("cache/clear", new { prefixes = new[] { "token:" } }).Json();
-            Assert.Equal(new[] { "token:" + Api.Admin }, await Keys());
+            Assert.Equal(new[] { "token:" + Api.Admin }, (await Keys()).Where(k => k.StartsWith("token:")));
         }
 
         [Fact]
