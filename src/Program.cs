@@ -12,7 +12,11 @@ using Stubs;
 var builder = WebApplication.CreateBuilder(args);
 WebServerSettings.DataFolder = Path.GetFullPath(builder.Configuration["DataFolder"], builder.Environment.ContentRootPath);
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddControllers(options => options.Filters.Add<CVRequestResponseLogFilter>())
+builder.Services.AddControllers(options =>
+    {
+        options.Filters.Add<CVRequestResponseLogFilter>();
+        options.InputFormatters.Insert(0, new StreamInputFormatter());
+    })
     .AddJsonOptions(options => options.JsonSerializerOptions.IncludeFields = true);
 
 var app = builder.Build();

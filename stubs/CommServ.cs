@@ -2,8 +2,8 @@
 // subclients, domains, commands, index roles, entities, SMTP settings, archive rule and job
 // history that the web server reads, the rows that it keeps in the database (clouds, data
 // sources and what the data cube keeps, events, the download center, review containers, work
-// areas, content indexing tasks) as typed in-memory tables, and a job manager. It starts from
-// commcell.json beside it and keeps its changes in memory.
+// areas, content indexing tasks, downloads, async tasks) as typed in-memory tables, and a job
+// manager. It starts from commcell.json beside it and keeps its changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -201,6 +201,8 @@ namespace Stubs
         public readonly Table<Container> Containers = new Table<Container>("containerId");
         public readonly Table<WARegisterSiteData> WorkAreas = new Table<WARegisterSiteData>("id");
         public readonly Table<CITaskMsgReq> CITasks = new Table<CITaskMsgReq>("taskId");
+        public readonly Table<DownloadInfo> Downloads = new Table<DownloadInfo>("downloadId");
+        public readonly Table<DM2ContentIndexingMsg.AsyncTaskReq> AsyncTasks = new Table<DM2ContentIndexingMsg.AsyncTaskReq>("jobId");
 
         public CommServ(string seedFile)
         {

@@ -293,14 +293,3 @@ namespace DM2WebLib.Security
         }
     }
 }
-
-namespace GALLANIX.WebServer.Handlers
-{
-    public class DownloadHandler
-    {
-        public string downloadFilePath, restoreFolderToDelete;
-        public long downloadFileSize = -1;
-
-        public Stream getDownloadCenterFileStream(OpenFileReq req, bool deleteFileAfterStreaming) => throw new NotImplementedException("Review and case management, part 3");
-    }
-}

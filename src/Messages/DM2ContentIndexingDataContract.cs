@@ -169,14 +169,6 @@ namespace DM2ContentIndexingDataContract
         public string namePattern;
     }
 
-    public class DownloadRequest { }
-    public class GDownLoadItem { }
-    public class OpenFileReq { }
-    public class PostProcessDownloadReq { }
-    public class DM2CmdValidateActionReq { }
-    public class RestoreAllReq { }
-    public class EditDownloadReq { }
-    public class GetResultItemsMetaDataReq { }
 
     public enum CIState
     {
@@ -190,7 +182,50 @@ namespace DM2ContentIndexingDataContract
 
     public enum EDMDownloadFileType
     {
-        NONE
+        NONE, CSV, JSON, ZIP
+    }
+
+    // The items of a request: those of a container or a download, those named, or those that a
+    // search finds.
+    public class DownloadItems : GenericResp
+    {
+        public int containerId, downloadId;
+        public List<string> contentIds;
+        public DM2ContentIndexingMsg.CVSearchReq searchReq;
+    }
+
+    public class DownloadRequest : DownloadItems
+    {
+        public string name, description;
+        public EDMDownloadFileType fileType;
+    }
+
+    public class DownloadInfo : DownloadRequest
+    {
+        public int ownerId, restoreJobId;
+        public string state, filePath;
+    }
+
+    public class DM2CmdValidateActionReq : DownloadItems { }
+    public class GDownLoadItem : DownloadRequest { }
+    public class RestoreAllReq : DownloadItems { }
+    public class GetResultItemsMetaDataReq : DownloadItems { }
+
+    public class EditDownloadReq
+    {
+        public string name, description;
+    }
+
+    public class OpenFileReq
+    {
+        public int downloadId;
+        public string filePath;
+    }
+
+    public class PostProcessDownloadReq
+    {
+        public int downloadId;
+        public string operation;
     }
 
     public class CVSimpleSearchResp

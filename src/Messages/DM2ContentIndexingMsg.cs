@@ -47,5 +47,10 @@ namespace DM2ContentIndexingMsg
         public CVSearchReq searchReq;
         public databrowseMsg.TimeRange timeRange1, timeRange2;
     }
-    public class AsyncTaskReq { }
+    public class AsyncTaskReq : AppMsg.GenericResp
+    {
+        public int jobId, state, percent;
+        public long size;
+        public string name, processName, exportLocation;
+    }
 }
