@@ -5,6 +5,7 @@ using CVDM2WebBusiness;
 using CVWebController;
 using DM2ContentIndexingDataContract;
 using DM2ContentIndexingMsg;
+using GetContainerItemReq = DM2ContentIndexingDataContract.GetContainerItemReq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 

@@ -242,6 +242,16 @@ namespace Stubs
                 && p.permission == permission && (p.userId == userId || groups.Contains(p.userGroupId)));
         }
 
+        // The CommServe's reply to a request message.
+        public object ProcessMessage(object request, int userId)
+        {
+            return request switch
+            {
+                EVGuiMsg.FASTCloudListReq => new EVGuiMsg.FASTCloudListResp { clouds = Clouds.ToList() },
+                _ => throw new GALLANIX.WebServer.Handlers.HandlerException(System.Net.HttpStatusCode.BadRequest, $"The CommServe does not answer {request?.GetType().Name}.", 1)
+            };
+        }
+
         // Runs work as a job: the job gets an id, its type, entity, start and end times and a status.
         public Job RunJob(string jobType, string entity, Action<Job> work)
         {

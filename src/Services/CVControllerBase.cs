@@ -43,6 +43,12 @@ namespace GALLANIX.WebServer.Controllers
             return this.Request.Query.ToDictionary(q => q.Key, q => q.Value.ToString());
         }
 
+        // Hands the message to the CommServe and answers its reply.
+        public object ProcessMessage(object request, Type responseType, int userId, int localeId, string caller, int transactionId)
+        {
+            return Stubs.CommServ.Instance.ProcessMessage(request, userId);
+        }
+
         private static T ConvertValue<T>(StringValues value, T defaultValue)
         {
             if (StringValues.IsNullOrEmpty(value))
