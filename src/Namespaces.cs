@@ -6,10 +6,8 @@ namespace GALLANIX.WebServer.RestHelpers { }
 namespace GALLANIX.WebServer.Helpers { }
 namespace GALLANIX.WebServer.Utils { }
 namespace GALLANIX.Utils.Constants.CVEntityNames { }
-namespace ApiMsg { }
 namespace SystemConfigInfo { }
 namespace GALLANIX.WebServer.Common { }
 namespace com.pelvevel.biz.analytics { }
 namespace GALLANIX.WebServer.DM2DBCore { }
 namespace IndexingMsg { }
-namespace WebReportMsg { }

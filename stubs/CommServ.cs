@@ -2,8 +2,9 @@
 // subclients, domains, commands, index roles, entities, SMTP settings, archive rule and job
 // history that the web server reads, the rows that it keeps in the database (clouds, data
 // sources and what the data cube keeps, events, the download center, review containers, work
-// areas, content indexing tasks, downloads, async tasks) as typed in-memory tables, and a job
-// manager. It starts from commcell.json beside it and keeps its changes in memory.
+// areas, content indexing tasks, downloads, async tasks, eDiscovery requests) as typed in-memory
+// tables, and a job manager. It starts from commcell.json beside it and keeps its changes in
+// memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -98,6 +99,9 @@ namespace Stubs
             public string name, hostName;
             public List<int> serverTypes = new List<int>(), crawlerTypes = new List<int>();
             public List<string> jdbcDrivers = new List<string>();
+            public bool pseudo, archived;
+            public string plan, subType;
+            public Dictionary<string, string> eDiscoveryProps = new Dictionary<string, string>();
         }
 
         public class IndexRole : Row
@@ -201,6 +205,7 @@ namespace Stubs
         public readonly Table<Container> Containers = new Table<Container>("containerId");
         public readonly Table<WARegisterSiteData> WorkAreas = new Table<WARegisterSiteData>("id");
         public readonly Table<CITaskMsgReq> CITasks = new Table<CITaskMsgReq>("taskId");
+        public readonly Table<EDiscoveryActionReq> Requests = new Table<EDiscoveryActionReq>("requestId");
         public readonly Table<DownloadInfo> Downloads = new Table<DownloadInfo>("downloadId");
         public readonly Table<DM2ContentIndexingMsg.AsyncTaskReq> AsyncTasks = new Table<DM2ContentIndexingMsg.AsyncTaskReq>("jobId");
 

@@ -390,11 +390,11 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return new GenericResp();
         }
 
-        // Reads the data source's uploaded files, and the files at its connection's path, into
-        // its core.
+        // Reads the data source's uploaded files, and the files at its connection's path (or at
+        // its path property), into its core.
         private static void Crawl(SEDataSource ds)
         {
-            string path = CommServe.Connections.Find(ds.connectionId)?.path;
+            string path = CommServe.Connections.Find(ds.connectionId)?.path ?? ds.properties.GetValueOrDefault("path");
             var files = Directory.Exists(UploadFolder(ds)) ? Directory.GetFiles(UploadFolder(ds)).ToList() : new List<string>();
             files.AddRange(Directory.Exists(path) ? Directory.GetFiles(path) : File.Exists(path) ? new[] { path } : new string[0]);
             foreach (var file in files.Where(f => f.EndsWith(".csv") || f.EndsWith(".json")))
