@@ -32,5 +32,11 @@ namespace WebServer.Tests
         }
 
         public static Task<JsonElement> Post(this HttpClient client, string url, object body) => client.PostAsJsonAsync(url, body).Json();
+
+        public static Task<JsonElement> Get(this HttpClient client, string url) => client.GetAsync(url).Json();
+
+        public static int Int(this JsonElement e, string name) => e.GetProperty(name).GetInt32();
+
+        public static string Str(this JsonElement e, string name) => e.GetProperty(name).GetString();
     }
 }

@@ -28,8 +28,8 @@ namespace WebServer.Tests
 
         private async Task<string[]> Keys()
         {
-            var info = await this.admin.GetAsync("cache/metaInfo").Json();
-            return info.EnumerateArray().Select(e => e.GetProperty("key").GetString()).ToArray();
+            var info = await this.admin.Get("cache/metaInfo");
+            return info.EnumerateArray().Select(e => e.Str("key")).ToArray();
         }
 
         [Fact]
@@ -37,10 +37,10 @@ namespace WebServer.Tests
         {
             await this.reviewer.GetAsync("cache/metaInfo");
             await this.reviewer.GetAsync("cache/metaInfo");
-            var info = await this.admin.GetAsync("cache/metaInfo").Json();
-            var entry = info.EnumerateArray().Single(e => e.GetProperty("key").GetString() == ReviewerKey);
-            Assert.Equal("User", entry.GetProperty("type").GetString());
-            Assert.True(entry.GetProperty("count").GetInt32() >= 2);
+            var info = await this.admin.Get("cache/metaInfo");
+            var entry = info.EnumerateArray().Single(e => e.Str("key") == ReviewerKey);
+            Assert.Equal("User", entry.Str("type"));
+            Assert.True(entry.Int("count") >= 2);
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace WebServer.Tests
         {
             await this.reviewer.GetAsync("cache/metaInfo");
             var value = await this.admin.PostAsync("cache/dump?key=" + ReviewerKey, null).Json();
-            Assert.Equal("reviewer", value.GetProperty("name").GetString());
+            Assert.Equal("reviewer", value.Str("name"));
             var unknown = await this.admin.PostAsync("cache/dump?key=nosuchkey", null).Json();
             Assert.Equal("{}", unknown.GetRawText());
         }
@@ -57,7 +57,7 @@ namespace WebServer.Tests
         public async Task RemoveKeysRemovesThoseKeysOnly()
         {
             await this.reviewer.GetAsync("cache/metaInfo");
-            var removed = await this.admin.GetAsync($"/cache/removeKeys?keys={ReviewerKey},nosuchkey").Json();
+            var removed = await this.admin.Get($"/cache/removeKeys?keys={ReviewerKey},nosuchkey");
             Assert.Equal($"[\"{ReviewerKey}\"]", removed.GetRawText());
             Assert.DoesNotContain(ReviewerKey, await Keys());
             Assert.Contains("token:" + Api.Admin, await Keys());
@@ -67,7 +67,7 @@ namespace WebServer.Tests
         public async Task RefreshEmptiesTheCache()
         {
             await this.reviewer.GetAsync("cache/metaInfo");
-            var removed = await this.admin.GetAsync("cache/refresh").Json();
+            var removed = await this.admin.Get("cache/refresh");
             Assert.Contains(ReviewerKey, removed.EnumerateArray().Select(e => e.GetString()));
             Assert.Equal(new[] { "token:" + Api.Admin }, await Keys());
         }
@@ -91,8 +91,8 @@ namespace WebServer.Tests
                 var response = await this.factory.Client(token).GetAsync("cache/metaInfo");
                 Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
                 var error = await response.Content.ReadFromJsonAsync<JsonElement>();
-                Assert.Equal(401, error.GetProperty("errorCode").GetInt32());
-                Assert.False(string.IsNullOrEmpty(error.GetProperty("errorMessage").GetString()));
+                Assert.Equal(401, error.Int("errorCode"));
+                Assert.False(string.IsNullOrEmpty(error.Str("errorMessage")));
             }
             Assert.DoesNotContain("token:nosuchtoken", await Keys());
             Assert.Equal(HttpStatusCode.NotFound, (await this.factory.Client(null).GetAsync("/uns/nosuchroute")).StatusCode);

@@ -32,7 +32,7 @@ namespace WebServer.Tests
             return o;
         }
 
-        private static string[] Ids(JsonElement items) => items.EnumerateArray().Select(i => i.GetProperty("contentId").GetString()).ToArray();
+        private static string[] Ids(JsonElement items) => items.EnumerateArray().Select(i => i.Str("contentId")).ToArray();
 
         private static string[] Removed(JsonElement resp) => resp.GetProperty("removed").EnumerateArray().Select(i => i.GetString()).ToArray();
 
@@ -41,18 +41,18 @@ namespace WebServer.Tests
         {
             string o = await Mailbox();
             var first = await this.admin.Post("doSync", new { keyword = "name:merger OR name:lunch", filters = new[] { "owner:" + o }, rows = 1, sort = "path asc" });
-            string next = await this.admin.GetStringAsync($"getNextSearchResults?resultId={first.GetProperty("resultId").GetString()}");
+            string next = await this.admin.GetStringAsync($"getNextSearchResults?resultId={first.Str("resultId")}");
             Assert.Contains(o + "m2", next);
-            Assert.Equal("false", await this.admin.GetStringAsync($"endReadSearchResults?resultId={first.GetProperty("resultId").GetString()}"));
+            Assert.Equal("false", await this.admin.GetStringAsync($"endReadSearchResults?resultId={first.Str("resultId")}"));
             var math = await this.admin.Post("doMathAnalyticsSearch", new { filters = new[] { "owner:" + o }, facetFields = new[] { "size" } });
-            Assert.Equal(150, math.GetProperty("stats").GetProperty("size").GetProperty("sum").GetInt32());
-            Assert.Equal(1, (await this.admin.Post("GetFLAAggregates", new { filters = new[] { "owner:" + o }, facetFields = new[] { "state" } })).GetProperty("state").GetProperty("2").GetInt32());
-            Assert.Equal(4, (await this.admin.Post("getStats", new { filters = new[] { "owner:" + o } })).GetProperty("numFound").GetInt32());
+            Assert.Equal(150, math.GetProperty("stats").GetProperty("size").Int("sum"));
+            Assert.Equal(1, (await this.admin.Post("GetFLAAggregates", new { filters = new[] { "owner:" + o }, facetFields = new[] { "state" } })).GetProperty("state").Int("2"));
+            Assert.Equal(4, (await this.admin.Post("getStats", new { filters = new[] { "owner:" + o } })).Int("numFound"));
             await this.admin.Post("InsertNewItems", new { items = new[] { new { contentId = o + "s", name = "sug" + o, owner = "admin" } } });
             Assert.Equal($"[\"sug{o}\"]", await (await this.admin.PostAsync($"getSuggestionsForField?fieldName=name&prefix=sug{o}", null)).Content.ReadAsStringAsync());
             Assert.Contains($"<link>p/{o}m1</link>", await this.admin.GetStringAsync($"doGetRSSFeed?keyword=merger&pageSize=50&userName={o}&previewUrlPrefix=p/"));
             Assert.StartsWith("<b>merger</b>", await this.admin.GetStringAsync($"GetDocPreview?docid={o}m1&keyword=merger"));
-            Assert.Equal(new[] { o + "m1", o + "m2" }, Ids(await this.admin.GetAsync($"/doContentBrowse/?clientName={o}&path=/{o}/Inbox").Json()));
+            Assert.Equal(new[] { o + "m1", o + "m2" }, Ids(await this.admin.Get($"/doContentBrowse/?clientName={o}&path=/{o}/Inbox")));
             var range = new { fromTime = DateTime.UtcNow.AddDays(-3), toTime = DateTime.UtcNow.AddDays(-1) };
             var diff = await this.admin.Post("/doWebSearch/PITCompare", new { searchReq = new { filters = new[] { "owner:" + o } }, timeRange1 = range, timeRange2 = new { fromTime = DateTime.UtcNow.AddDays(-1), toTime = DateTime.UtcNow.AddDays(1) } });
             Assert.Equal($"/{o}/Inbox/m1", diff.GetProperty("onlyInFirst")[0].GetString());
@@ -64,7 +64,7 @@ namespace WebServer.Tests
         {
             string o = await Mailbox();
             await this.admin.Post("UpdateMetadata", new { items = new[] { new { contentId = o + "m2", metadata = new { size = "35" } } } });
-            Assert.Equal(2, (await this.admin.Post("UpdatePath", new { items = new[] { new { contentId = "nosuchitem", path = "/x" } } })).GetProperty("errorCode").GetInt32());
+            Assert.Equal(2, (await this.admin.Post("UpdatePath", new { items = new[] { new { contentId = "nosuchitem", path = "/x" } } })).Int("errorCode"));
             await this.admin.Post("SubmitTransaction", new { items = new object[] { new { contentId = o + "t", owner = o }, new { contentId = o + "m1", operation = "delete" } } });
             var children = await this.admin.Post("GetAllChildren?INCLUDE_CURRENT_ITEM=true&RETURN_FROM_TOP_TO_BOTTOM=true", new { items = new[] { new { contentId = o } } });
             Assert.Equal(new[] { o, o + "f", o + "m2" }, Ids(children));
@@ -78,7 +78,7 @@ namespace WebServer.Tests
             string o = await Mailbox();
             Assert.Equal(new[] { o + "m1" }, Removed(await this.admin.Post("/DeleteDocuments", new { contentIds = new[] { o + "m1" } })));
             var uns = await this.factory.Client(null).Post("/uns/DeleteDocuments", new { jobId = 0, contentIds = new[] { o + "m2" } });
-            Assert.Equal(1001, uns.GetProperty("errList")[0].GetProperty("errorCode").GetInt32());
+            Assert.Equal(1001, uns.GetProperty("errList")[0].Int("errorCode"));
             Assert.Equal(new[] { o + "m2" }, Removed(await this.admin.Post("EraseByQuery", new { keyword = "name:lunch", filters = new[] { "owner:" + o } })));
             Assert.Equal(new[] { o + "f" }, Removed(await this.admin.Post("EraseItems", new { items = new[] { new { contentId = o + "f" } } })));
             Assert.Empty(Removed(await this.admin.Post("EraseDocs", new { searches = new[] { new { filters = new[] { "owner:nosuchowner" } } } })));
@@ -88,14 +88,14 @@ namespace WebServer.Tests
         public async Task TasksIndexTheirItemsAndMaintenanceCounts()
         {
             string o = await Mailbox();
-            int taskId = (await this.admin.Post("CreateCITask", new { taskName = "t", contentIds = new[] { o + "m1", o + "m2" } })).GetProperty("taskId").GetInt32();
-            Assert.Equal("Completed", (await this.admin.Post("DoCITask", new { taskId })).GetProperty("state").GetString());
-            Assert.Equal(2, (await this.admin.Post("DoCITask", new { taskId })).GetProperty("errorCode").GetInt32());
-            Assert.Equal("Ended", (await this.admin.Post("EndCITask", new { taskId })).GetProperty("state").GetString());
+            int taskId = (await this.admin.Post("CreateCITask", new { taskName = "t", contentIds = new[] { o + "m1", o + "m2" } })).Int("taskId");
+            Assert.Equal("Completed", (await this.admin.Post("DoCITask", new { taskId })).Str("state"));
+            Assert.Equal(2, (await this.admin.Post("DoCITask", new { taskId })).Int("errorCode"));
+            Assert.Equal("Ended", (await this.admin.Post("EndCITask", new { taskId })).Str("state"));
             var stats = await this.admin.Post("PopulateExchangeIdxStats", new { owner = o });
-            Assert.Equal((1, 1), (stats.GetProperty("INDEXED").GetInt32(), stats.GetProperty("FAILED").GetInt32()));
+            Assert.Equal((1, 1), (stats.Int("INDEXED"), stats.Int("FAILED")));
             Assert.Equal(new[] { o, o + "f" }, Removed(await this.admin.Post("/Office365/ProcessIdxRetentionRules", new { owner = o, retentionDays = 30 })));
-            Assert.Equal(new[] { o + "m1", o + "m2" }, Ids(await this.admin.GetAsync($"GetDataForFolder?user={o}&folder=/{o}/Inbox").Json()));
+            Assert.Equal(new[] { o + "m1", o + "m2" }, Ids(await this.admin.Get($"GetDataForFolder?user={o}&folder=/{o}/Inbox")));
         }
 
         [Fact]
@@ -103,9 +103,9 @@ namespace WebServer.Tests
         {
             var found = await this.admin.Post("DoAnalysis", new { text = "mail bob@beta.test, SSN 123-45-6789, confidential" });
             Assert.Equal(("bob@beta.test", "123-45-6789"), (found.GetProperty("Email")[0].GetString(), found.GetProperty("US SSN")[0].GetString()));
-            Assert.NotEqual("valid", (await this.admin.Post("ContentAnalyzer/ValidateRegularExpression", new { nameValues = new { bad = "([" } })).GetProperty("bad").GetString());
+            Assert.NotEqual("valid", (await this.admin.Post("ContentAnalyzer/ValidateRegularExpression", new { nameValues = new { bad = "([" } })).Str("bad"));
             var role = await this.admin.PostAsync("/configureAnalyticsRole?clientID=3&indexPath=/idx&roleType=2&memory=8", null).Json();
-            Assert.Equal("DataAnalytics", role.GetProperty("cloud").GetProperty("roles")[0].GetProperty("roleName").GetString());
+            Assert.Equal("DataAnalytics", role.GetProperty("cloud").GetProperty("roles")[0].Str("roleName"));
             Assert.Contains("\"fileserver01\"", await this.admin.GetStringAsync("getAnalyticsGroups"));
         }
     }

@@ -20,21 +20,21 @@ namespace WebServer.Tests
 
         private async Task<JsonElement> Text(Task<HttpResponseMessage> call) => JsonDocument.Parse(await (await call).Content.ReadAsStringAsync()).RootElement;
 
-        private static string[] Names(JsonElement clouds) => clouds.EnumerateArray().Select(c => c.GetProperty("cloudName").GetString()).ToArray();
+        private static string[] Names(JsonElement clouds) => clouds.EnumerateArray().Select(c => c.Str("cloudName")).ToArray();
 
         [Fact]
         public async Task AnalyticsAndIndexServersAreFound()
         {
             string name = "ws-" + Guid.NewGuid();
             var cloud = (await this.admin.Post("cloud/create", new { cloudName = name, serverType = 9, nodes = new[] { new { clientId = 5 } }, roles = new[] { new { roleId = 1 }, new { roleId = 3 } } })).GetProperty("cloud");
-            int id = cloud.GetProperty("cloudId").GetInt32();
-            Assert.Contains((await this.admin.GetAsync("AnalyticsServers").Json()).EnumerateArray(), s => s.GetString().Contains(name));
-            Assert.Equal(name, (await Text(this.admin.GetAsync($"AnalyticsServers/id/{id}"))).GetProperty("cloudName").GetString());
+            int id = cloud.Int("cloudId");
+            Assert.Contains((await this.admin.Get("AnalyticsServers")).EnumerateArray(), s => s.GetString().Contains(name));
+            Assert.Equal(name, (await Text(this.admin.GetAsync($"AnalyticsServers/id/{id}"))).Str("cloudName"));
             Assert.Equal(new[] { name }, Names(await Text(this.admin.GetAsync($"AnalyticsServers/FileSystemIndex/{id}"))));
             Assert.Contains(name, Names(await Text(this.admin.GetAsync("AnalyticsServers/indexserverclient/5"))));
             Assert.Equal(new[] { name }, Names(await Text(this.admin.GetAsync("IndexServers?cloudType=9&roleIds=1,3&roleOp=AND"))));
             Assert.Empty(Names(await Text(this.admin.GetAsync("IndexServers?cloudType=9&roleIds=1,2&roleOp=AND"))));
-            Assert.Contains(name, Names((await this.admin.GetAsync("SearchEngines").Json()).GetProperty("clouds")));
+            Assert.Contains(name, Names((await this.admin.Get("SearchEngines")).GetProperty("clouds")));
         }
 
         [Fact]
@@ -46,9 +46,9 @@ namespace WebServer.Tests
             Assert.Equal("[]", await this.admin.GetStringAsync("getClientNameSuggestions?name=mail&exactMatch=1"));
             string item = "h" + Guid.NewGuid().ToString("N");
             await this.admin.Post("InsertNewItems", new { items = new[] { new { contentId = item, owner = "admin" } } });
-            Assert.True((await Text(this.admin.PostAsJsonAsync("submitLegalHoldJob", new { items = new[] { new { itemId = item } } }))).GetProperty("jobId").GetInt32() > 0);
+            Assert.True((await Text(this.admin.PostAsJsonAsync("submitLegalHoldJob", new { items = new[] { new { itemId = item } } }))).Int("jobId") > 0);
             var found = await this.admin.Post("performSearch", new { keyword = "legalHold:true", filters = new[] { "id:" + item } });
-            Assert.Equal(1, found.GetProperty("response").GetProperty("numFound").GetInt32());
+            Assert.Equal(1, found.GetProperty("response").Int("numFound"));
         }
 
         [Fact]
@@ -56,15 +56,15 @@ namespace WebServer.Tests
         {
             var cloud = await this.admin.Post("cloud/create", new { cloudName = "wt-" + Guid.NewGuid() });
             string source = "src-" + Guid.NewGuid();
-            var ds = await this.admin.Post("dcube/createDatasource", new { datasourceName = source, cloudId = cloud.GetProperty("cloudId").GetInt32() });
-            await this.admin.Post($"dcube/post/json/{ds.GetProperty("datasource").GetProperty("datasourceId").GetInt32()}", "[{\"id\":\"w1\",\"subject\":\"Quarterly report\"},{\"id\":\"w2\",\"subject\":\"Lunch\"}]");
+            var ds = await this.admin.Post("dcube/createDatasource", new { datasourceName = source, cloudId = cloud.Int("cloudId") });
+            await this.admin.Post($"dcube/post/json/{ds.GetProperty("datasource").Int("datasourceId")}", "[{\"id\":\"w1\",\"subject\":\"Quarterly report\"},{\"id\":\"w2\",\"subject\":\"Lunch\"}]");
             var found = await Text(this.admin.GetAsync($"default/Search?keyword=report&searchengine={source}"));
-            Assert.Equal("w1", found.GetProperty("response").GetProperty("docs")[0].GetProperty("id").GetString());
+            Assert.Equal("w1", found.GetProperty("response").GetProperty("docs")[0].Str("id"));
             string set = "set-" + Guid.NewGuid();
-            int containerId = (await Text(this.admin.PostAsync($"default/addToReviewSet?rawquery=subject:lunch&searchengine={source}&containerName={set}", null))).GetProperty("containerId").GetInt32();
+            int containerId = (await Text(this.admin.PostAsync($"default/addToReviewSet?rawquery=subject:lunch&searchengine={source}&containerName={set}", null))).Int("containerId");
             await this.admin.PostAsJsonAsync($"addSearchResultsToReviewSet?containerName={set}", "{\"docs\":[{\"id\":\"w1\"}]}");
             var items = await Text(this.admin.PostAsJsonAsync("getContainerItems", new { containerId }));
-            Assert.Equal(new[] { "w2", "w1" }, items.EnumerateArray().Select(i => i.GetProperty("itemId").GetString()));
+            Assert.Equal(new[] { "w2", "w1" }, items.EnumerateArray().Select(i => i.Str("itemId")));
         }
     }
 }
