@@ -2,9 +2,9 @@
 // subclients, domains, commands, index roles, entities, SMTP settings, archive rule and job
 // history that the web server reads, the rows that it keeps in the database (clouds, data
 // sources and what the data cube keeps, events, the download center, review containers, work
-// areas, content indexing tasks, downloads, async tasks, eDiscovery requests) as typed in-memory
-// tables, and a job manager. It starts from commcell.json beside it and keeps its changes in
-// memory.
+// areas, content indexing tasks, downloads, async tasks, eDiscovery requests, collections, tasks,
+// archive rules, audit rows) as typed in-memory tables, and a job manager. It starts from
+// commcell.json beside it and keeps its changes in memory.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -148,6 +148,13 @@ namespace Stubs
             public DateTime time = DateTime.UtcNow;
         }
 
+        public class Audit : Row
+        {
+            public int entityType, entityId;
+            public string action, userName;
+            public DateTime time = DateTime.UtcNow;
+        }
+
         public class Job : Row
         {
             public string jobType, entity, status, failureReason;
@@ -206,6 +213,10 @@ namespace Stubs
         public readonly Table<WARegisterSiteData> WorkAreas = new Table<WARegisterSiteData>("id");
         public readonly Table<CITaskMsgReq> CITasks = new Table<CITaskMsgReq>("taskId");
         public readonly Table<EDiscoveryActionReq> Requests = new Table<EDiscoveryActionReq>("requestId");
+        public readonly Table<ApiMsg.InventoryInfo> Inventories = new Table<ApiMsg.InventoryInfo>("inventoryId");
+        public readonly Table<WebReportMsg.EDiscoveryCreateTaskReq> Tasks = new Table<WebReportMsg.EDiscoveryCreateTaskReq>("taskId");
+        public readonly Table<DM2ContentIndexingMsg.EdiscoveryArchiveReq> ArchiveRules = new Table<DM2ContentIndexingMsg.EdiscoveryArchiveReq>("datasourceId");
+        public readonly Table<Audit> Audits = new Table<Audit>();
         public readonly Table<DownloadInfo> Downloads = new Table<DownloadInfo>("downloadId");
         public readonly Table<DM2ContentIndexingMsg.AsyncTaskReq> AsyncTasks = new Table<DM2ContentIndexingMsg.AsyncTaskReq>("jobId");
 

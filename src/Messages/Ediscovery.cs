@@ -28,8 +28,18 @@ namespace ApiMsg
         COMMCELL, BACKUP_PLAN, CLIENT
     }
 
-    public class InventoryInfo
+    // An evidence gathering collection: assets (clients, data sources, object stores) with notes.
+    public class InventoryInfo : AppMsg.GenericResp
     {
+        public int inventoryId, ownerId;
+        public string name, notes;
+        public List<InventoryAsset> assets, removedAssets;
+    }
+
+    public class InventoryAsset
+    {
+        public string assetType;
+        public int assetId;
     }
 }
 
@@ -57,19 +67,29 @@ namespace DM2ContentIndexingMsg
         public Dictionary<string, long> counts;
     }
 
+    // An archive rule of a data source (olderThanDays, minimumSizeKB) and the subclient that archives for it.
     public class EdiscoveryArchiveReq
     {
+        public int datasourceId, subclientId;
+        public Dictionary<string, string> rule;
     }
 
     public class EDiscoveryBrowseReq
     {
+        public string assetType;
+        public int assetId;
     }
 }
 
 namespace WebReportMsg
 {
-    public class EDiscoveryCreateTaskReq
+    // A review or processing task: a filter over the documents of data sources, with its configuration.
+    public class EDiscoveryCreateTaskReq : AppMsg.GenericResp
     {
+        public int taskId, ownerId;
+        public string name, filter;
+        public List<int> datasourceIds;
+        public Dictionary<string, string> configuration;
     }
 
     public class GetCommcellProfileReq
