@@ -249,13 +249,27 @@ namespace Stubs
             return groups;
         }
 
-        // Whether the user holds the permission on the entity: every capability, or a permission
-        // given to the user or to one of the user's groups.
+        // Whether the user holds the permission (any, when 0) on the entity: every capability, or a
+        // permission given to the user or to one of the user's groups.
         public bool HasPermission(int userId, string entityType, int entityId, int permission)
         {
             var groups = GroupsOf(userId).Select(g => g.id).ToList();
             return Users.Find(userId)?.capabilities.Contains("*") == true || Permissions.Any(p => p.entityType == entityType && p.entityId == entityId
-                && p.permission == permission && (p.userId == userId || groups.Contains(p.userGroupId)));
+                && (permission == 0 || p.permission == permission) && (p.userId == userId || groups.Contains(p.userGroupId)));
+        }
+
+        // Gives the users and groups their permission on the entity, or takes it (OperationDelete);
+        // perPermission keeps each permission apart, else a user's or group's access is replaced whole.
+        public void SetPermissions(string entityType, int entityId, IEnumerable<SecurityAssociation> associations, bool perPermission)
+        {
+            foreach (var a in associations ?? new List<SecurityAssociation>())
+            {
+                Permissions.Delete(p => p.entityType == entityType && p.entityId == entityId && p.userId == a.userId && p.userGroupId == a.userGroupId && (!perPermission || p.permission == a.permission));
+                if (a.opType != CommonMsg.OperationType.OperationDelete)
+                {
+                    Permissions.Insert(new Permission { entityType = entityType, entityId = entityId, userId = a.userId, userGroupId = a.userGroupId, permission = a.permission });
+                }
+            }
         }
 
         // The CommServe's reply to a request message.

@@ -121,6 +121,14 @@ namespace Stubs
             }
         }
 
+        public int NumDocs
+        {
+            get
+            {
+                using (var reader = DirectoryReader.Open(directory)) return reader.NumDocs;
+            }
+        }
+
         // The number of documents, and for each indexed field the number of documents that hold it.
         public (int numDocs, Dictionary<string, int> fields) Luke()
         {

@@ -76,7 +76,7 @@ namespace GALLANIX.WebServer.Handlers
             return new Dictionary<string, object>
             {
                 ["isSetUp"] = CommServe.LookupEntities.Any(e => e.entityType == 1), ["localRepository"] = local.path, ["packages"] = CommServe.Packages.Count(p => !p.deleted),
-                ["indexed"] = PackageMgmt.Engine.Luke().numDocs, ["fullImportNeeded"] = PackageMgmt.IsFullImportNeededPostUpgrade()
+                ["indexed"] = PackageMgmt.Engine.NumDocs, ["fullImportNeeded"] = PackageMgmt.IsFullImportNeededPostUpgrade()
             };
         }
 

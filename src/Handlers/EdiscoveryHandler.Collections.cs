@@ -216,25 +216,13 @@ namespace GALLANIX.WebServer.Handlers
             {
                 return new GenericResp { errorCode = 2, errorMessage = $"Entity [{request?.entityId}] of app type [{appType}] does not exist." };
             }
-            foreach (var a in request.associations ?? new List<SecurityAssociation>())
-            {
-                CommServe.Permissions.Delete(p => p.entityType == EntityNames[appType] && p.entityId == request.entityId && p.userId == a.userId && p.userGroupId == a.userGroupId);
-                if (a.opType != CommonMsg.OperationType.OperationDelete)
-                {
-                    CommServe.Permissions.Insert(new CommServ.Permission { entityType = EntityNames[appType], entityId = request.entityId, userId = a.userId, userGroupId = a.userGroupId, permission = a.permission });
-                }
-            }
+            CommServe.SetPermissions(EntityNames[appType], request.entityId, request.associations, false);
             this.Audit(appType, request.entityId, "security edited");
             return new GenericResp();
         }
 
         // The owner, a user with every capability, or one given access (any permission) to the entity.
-        private bool May(int entityType, int entityId, int ownerId)
-        {
-            var groups = CommServe.GroupsOf(this.user.id).Select(g => g.id).ToList();
-            return ownerId == this.user.id || this.user.capabilities.Contains("*")
-                || CommServe.Permissions.Any(p => p.entityType == EntityNames[entityType] && p.entityId == entityId && (p.userId == this.user.id || groups.Contains(p.userGroupId)));
-        }
+        private bool May(int entityType, int entityId, int ownerId) => ownerId == this.user.id || CommServe.HasPermission(this.user.id, EntityNames[entityType], entityId, 0);
 
         private void Audit(int entityType, int entityId, string action)
         {

@@ -109,7 +109,7 @@ namespace GALLANIX.WebServer.Handlers
             return c == null ? Error(2, "The client does not exist.") : new Dictionary<string, object>
             {
                 ["clientId"] = c.id, ["clientName"] = c.name, ["pseudo"] = c.pseudo, ["plan"] = c.plan, ["subType"] = c.subType, ["archived"] = c.archived, ["properties"] = c.eDiscoveryProps,
-                ["datasources"] = Sources(c.id).Count(), ["documents"] = docCount ? Sources(c.id).Sum(d => (long)(SeaMessagesHandler.Core(d)?.Luke().numDocs ?? 0)) : 0
+                ["datasources"] = Sources(c.id).Count(), ["documents"] = docCount ? Sources(c.id).Sum(d => (long)(SeaMessagesHandler.Core(d)?.NumDocs ?? 0)) : 0
             };
         }
 
@@ -119,7 +119,7 @@ namespace GALLANIX.WebServer.Handlers
             return new Dictionary<string, object>
             {
                 ["datasourceId"] = d.datasourceId, ["datasourceName"] = d.datasourceName, ["datasourceType"] = d.datasourceType, ["crawlType"] = d.properties.GetValueOrDefault("crawlType"),
-                ["documents"] = docCount ? core?.Luke().numDocs ?? 0 : 0, ["sizeInBytes"] = core?.SizeInBytes ?? 0, ["status"] = d.status,
+                ["documents"] = docCount ? core?.NumDocs ?? 0 : 0, ["sizeInBytes"] = core?.SizeInBytes ?? 0, ["status"] = d.status,
                 ["errors"] = CommServe.Jobs.Count(j => j.entity == "datasource/" + d.datasourceId && j.status == "Failed")
             };
         }
@@ -280,7 +280,7 @@ namespace GALLANIX.WebServer.Handlers
             var sources = SeaMessagesHandler.DataSources(0, 0, 0, 0).Select(d => SeaMessagesHandler.Core(d)).Where(c => c != null).ToList();
             var counts = summaryType switch
             {
-                "content" => new Dictionary<string, long> { ["clients"] = Clients().Count(), ["datasources"] = sources.Count, ["documents"] = sources.Sum(c => (long)c.Luke().numDocs), ["sizeInBytes"] = sources.Sum(c => c.SizeInBytes) },
+                "content" => new Dictionary<string, long> { ["clients"] = Clients().Count(), ["datasources"] = sources.Count, ["documents"] = sources.Sum(c => (long)c.NumDocs), ["sizeInBytes"] = sources.Sum(c => c.SizeInBytes) },
                 "inventory" => InventoryCounts(),
                 _ => null
             };
@@ -292,7 +292,7 @@ namespace GALLANIX.WebServer.Handlers
         public Dictionary<string, Dictionary<string, long>> GetIndexServerNodeStats(bool getStatsByRole, int indexServerClientId)
         {
             var clouds = CommServe.Clouds.Where(c => indexServerClientId == 0 || c.nodes.Any(n => n.clientId == indexServerClientId)).ToList();
-            long Docs(CloudInfo c, IEnumerable<string> cores) => cores.Sum(core => (long)(IndexServer.Instance.GetCore(c.cloudId, core)?.Luke().numDocs ?? 0));
+            long Docs(CloudInfo c, IEnumerable<string> cores) => cores.Sum(core => (long)(IndexServer.Instance.GetCore(c.cloudId, core)?.NumDocs ?? 0));
             var rows = getStatsByRole ? clouds.SelectMany(c => c.roles.Select(r => (key: r.roleName, cores: CommServe.Roles.Find(r.roleId).cores.Count, docs: Docs(c, CommServe.Roles.Find(r.roleId).cores))))
                 : clouds.SelectMany(c => c.nodes.Select(n => (key: n.clientName, cores: c.cores.Count, docs: Docs(c, c.cores))));
             return rows.GroupBy(r => r.key).ToDictionary(g => g.Key, g => new Dictionary<string, long> { ["cores"] = g.Sum(r => r.cores), ["documents"] = g.Sum(r => r.docs) });

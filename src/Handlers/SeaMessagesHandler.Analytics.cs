@@ -227,15 +227,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             var run = CommServe.RunJob("Math Analytics", Entity(ds), j =>
             {
                 var query = AllRows.Append(KeyValuePair.Create("q", string.IsNullOrWhiteSpace(job.query) ? "*:*" : job.query));
-                var numbers = Docs(Search(DataSourceHandler(datasourceId, "default"), null, query)).Select(d => d[job.field]?.ToString())
-                    .Select(v => double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? (double?)n : null).Where(n => n != null).Select(n => n.Value).ToList();
-                job.result = new Dictionary<string, double> { ["count"] = numbers.Count, ["sum"] = numbers.Sum() };
-                if (numbers.Count > 0)
-                {
-                    job.result["min"] = numbers.Min();
-                    job.result["max"] = numbers.Max();
-                    job.result["mean"] = numbers.Average();
-                }
+                job.result = com.pelvevel.biz.search.CentralIndex.Stats(Docs(Search(DataSourceHandler(datasourceId, "default"), null, query)), job.field);
             });
             job.status = run.status;
             return job;
@@ -272,7 +264,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             var cores = ds != null ? new List<string> { ds.coreName } : CommServe.Clouds.Find(cloudId)?.cores ?? new List<string>();
             int id = ds?.cloudId ?? cloudId;
             return cores.Select(c => IndexServer.Instance.GetCore(id, c)).Where(c => c != null)
-                .Select(c => new SECoreStats { cloudId = id, coreName = c.Name, numDocs = c.Luke().numDocs, sizeInBytes = c.SizeInBytes }).ToList();
+                .Select(c => new SECoreStats { cloudId = id, coreName = c.Name, numDocs = c.NumDocs, sizeInBytes = c.SizeInBytes }).ToList();
         }
 
         // Keeps the documents and size of the cloud's cores on the cloud's properties.
@@ -304,7 +296,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
         public Dictionary<string, long> GetApplicationDetails(string dsType)
         {
             var sources = DataSources(0, 0, int.TryParse(dsType, out var type) ? type : 0, 0).ToList();
-            return new Dictionary<string, long> { ["datasourceType"] = type, ["datasources"] = sources.Count, ["documents"] = sources.Sum(ds => (long)(Core(ds)?.Luke().numDocs ?? 0)) };
+            return new Dictionary<string, long> { ["datasourceType"] = type, ["datasources"] = sources.Count, ["documents"] = sources.Sum(ds => (long)(Core(ds)?.NumDocs ?? 0)) };
         }
 
         // Documents indexed into the entity's data sources (cvApp a data source type, or all) per

@@ -259,14 +259,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             {
                 return Fail<GenericResp>(2, $"The {entityType} [{shareMsg?.entityId}] does not exist.");
             }
-            foreach (var a in shareMsg.associations ?? new List<SecurityAssociation>())
-            {
-                CommServe.Permissions.Delete(p => p.entityType == entityType && p.entityId == shareMsg.entityId && p.userId == a.userId && p.userGroupId == a.userGroupId && p.permission == a.permission);
-                if (a.opType != CommonMsg.OperationType.OperationDelete)
-                {
-                    CommServe.Permissions.Insert(new CommServ.Permission { entityType = entityType, entityId = shareMsg.entityId, userId = a.userId, userGroupId = a.userGroupId, permission = a.permission });
-                }
-            }
+            CommServe.SetPermissions(entityType, shareMsg.entityId, shareMsg.associations, true);
             return new GenericResp();
         }
 

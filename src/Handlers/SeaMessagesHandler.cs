@@ -414,7 +414,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
 
         private static SEStatusResp Status(SEDataSource ds, CommServ.Job job)
         {
-            return new SEStatusResp { datasourceId = ds.datasourceId, status = ds.status, jobId = job?.id ?? 0, jobStatus = job?.status, numFound = Core(ds)?.Luke().numDocs ?? 0, pushCount = ds.pushCount };
+            return new SEStatusResp { datasourceId = ds.datasourceId, status = ds.status, jobId = job?.id ?? 0, jobStatus = job?.status, numFound = Core(ds)?.NumDocs ?? 0, pushCount = ds.pushCount };
         }
 
         #endregion
