@@ -228,9 +228,8 @@ namespace GALLANIX.WebServer.Handlers.DM2
             }
             else
             {
-                string Csv(string v) => v == null ? "" : v.IndexOfAny(new[] { ',', '"', '\n' }) < 0 ? v : "\"" + v.Replace("\"", "\"\"") + "\"";
                 File.WriteAllText(path, type == EDMDownloadFileType.JSON ? JsonSerializer.Serialize(items, Options)
-                    : string.Join("\n", items.Select(i => string.Join(",", new[] { i.contentId, i.name, i.path, i.owner, i.clientName, i.mtime.ToString("o") }.Select(Csv))).Prepend("contentId,name,path,owner,clientName,mtime")) + "\n");
+                    : string.Join("\n", items.Select(i => string.Join(",", new[] { i.contentId, i.name, i.path, i.owner, i.clientName, i.mtime.ToString("o") }.Select(SeaMessagesHandler.CsvField))).Prepend("contentId,name,path,owner,clientName,mtime")) + "\n");
             }
             return path;
         }

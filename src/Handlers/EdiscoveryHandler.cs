@@ -25,7 +25,7 @@ namespace GALLANIX.WebServer.Handlers
 
         public EdiscoveryHandler(IServiceProvider provider)
         {
-            this.user = provider.GetRequiredService<IHttpContextAccessor>().HttpContext?.Items[nameof(Services.WebSessionInfo)] as CommServ.User;
+            this.user = Services.WebSessionInfo.UserOf(provider.GetRequiredService<IHttpContextAccessor>().HttpContext);
         }
 
         #region Clients

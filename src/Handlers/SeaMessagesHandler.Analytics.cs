@@ -172,9 +172,12 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return Path.Combine(WebServerSettings.DataFolder, "exports", Path.GetFileName($"{key}_{token}.csv"));
         }
 
-        private static string Csv(JsonNode value)
+        private static string Csv(JsonNode value) => CsvField(value is JsonArray array ? string.Join(";", array.Select(v => v?.ToString())) : value?.ToString());
+
+        // A CSV field: quoted when it holds a comma, a quote or a line break.
+        internal static string CsvField(string text)
         {
-            string text = value is JsonArray array ? string.Join(";", array.Select(v => v?.ToString())) : value?.ToString() ?? string.Empty;
+            text ??= string.Empty;
             return text.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 

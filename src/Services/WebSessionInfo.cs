@@ -11,13 +11,16 @@ namespace GALLANIX.WebServer.Services
 
         public WebSessionInfo(HttpContext context)
         {
-            this.user = context?.Items[nameof(WebSessionInfo)] as CommServ.User;
+            this.user = UserOf(context);
         }
 
         public int LocaleId => this.user?.localeId ?? 0;
 
         // The logged-in user of the request being served, for the handlers that the controllers make with new.
-        public static CommServ.User CurrentUser => new HttpContextAccessor().HttpContext?.Items[nameof(WebSessionInfo)] as CommServ.User;
+        public static CommServ.User CurrentUser => UserOf(new HttpContextAccessor().HttpContext);
+
+        // The user that the sign-in found for the request.
+        public static CommServ.User UserOf(HttpContext context) => context?.Items[nameof(WebSessionInfo)] as CommServ.User;
 
         public void GetLoggedInUserInfo(out Guid userGuid, out int userId, out string userName)
         {
