@@ -64,6 +64,12 @@ namespace Stubs
             }
         }
 
+        // Puts the row in place of the row with its id, else adds it (with a new id when it has none).
+        public T Put(T row)
+        {
+            lock (rows) return Update(row) ? row : Insert(row);
+        }
+
         public int Delete(Predicate<T> match)
         {
             lock (rows) return rows.RemoveAll(match);

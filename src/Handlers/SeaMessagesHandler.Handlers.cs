@@ -270,17 +270,11 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return items.Skip(start).Take(offset > 0 ? offset : int.MaxValue).ToList();
         }
 
-        // Inserts the row as new when no row has its id, else puts it in place of that row.
+        // Puts the row in its table, once keep has seen the row that it replaces (null when new).
         private static T Save<T>(Table<T> table, T row, int id, Action<T> keep) where T : class
         {
-            var existing = table.Find(id);
-            keep(existing);
-            if (existing == null)
-            {
-                return table.Insert(row);
-            }
-            table.Update(row);
-            return row;
+            keep(table.Find(id));
+            return table.Put(row);
         }
 
         private static T Read<T>(string json) where T : class

@@ -56,10 +56,7 @@ namespace DM2WebDB.DownloadCenter
             foreach (var entity in entities)
             {
                 entity.properties ??= new Dictionary<string, string>();
-                if (!CommServ.Instance.LookupEntities.Update(entity))
-                {
-                    CommServ.Instance.LookupEntities.Insert(entity);
-                }
+                CommServ.Instance.LookupEntities.Put(entity);
             }
             return req;
         }
@@ -96,11 +93,7 @@ namespace com.pelvevel.biz.downloadCenter
             dcPackage.savedTime = DateTime.UtcNow;
             dcPackage.platforms ??= new List<DCPlatform>();
             dcPackage.platforms.ForEach(p => p.files ??= new List<string>());
-            if (!CommServ.Instance.Packages.Update(dcPackage))
-            {
-                CommServ.Instance.Packages.Insert(dcPackage);
-            }
-            return dcPackage;
+            return CommServ.Instance.Packages.Put(dcPackage);
         }
 
         public static CVDownloadCenterResp deletePackages(List<int> packageIds, bool softDelete, bool isNodeCleanup, bool proceedOnFailure)
