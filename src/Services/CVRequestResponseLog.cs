@@ -38,7 +38,7 @@ namespace GALLANIX.WebServer.Filters
 
         public void OnActionExecuting(ActionExecutingContext context)
         {
-            if (Setting(context)?.LogRequest ?? true)
+            if (this.Logs(context, s => s.LogRequest))
             {
                 var request = context.HttpContext.Request;
                 this.logger.Write(Severity.Information, $"Request {request.Method} {request.Path}{request.QueryString} [{Describe(context.ActionArguments)}]", context.ActionDescriptor.DisplayName);
@@ -47,15 +47,18 @@ namespace GALLANIX.WebServer.Filters
 
         public void OnActionExecuted(ActionExecutedContext context)
         {
-            if ((Setting(context)?.LogResponse ?? true) && context.Result is ObjectResult result)
+            if (context.Result is ObjectResult result && this.Logs(context, s => s.LogResponse))
             {
                 this.logger.Write(Severity.Information, $"Response {result.StatusCode} [{Describe(result.Value)}]", context.ActionDescriptor.DisplayName);
             }
         }
 
-        private static CVRequestResponseLogAttribute Setting(FilterContext context)
+        // Whether the action's attribute leaves that part logged, and the log takes information at all
+        // (so nothing is serialized for a log that would drop it).
+        private bool Logs(FilterContext context, Func<CVRequestResponseLogAttribute, bool> part)
         {
-            return context.ActionDescriptor.EndpointMetadata.OfType<CVRequestResponseLogAttribute>().LastOrDefault();
+            var setting = context.ActionDescriptor.EndpointMetadata.OfType<CVRequestResponseLogAttribute>().LastOrDefault();
+            return (setting == null || part(setting)) && this.logger.IsLogVerboseEnough(DM2WebLib.dmConst.dmLogMsgCategory.CV_INFO, null);
         }
 
         private static string Describe(object value)
