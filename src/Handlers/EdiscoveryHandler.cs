@@ -106,10 +106,11 @@ namespace GALLANIX.WebServer.Handlers
 
         private static Dictionary<string, object> Client(CommServ.Client c, bool docCount)
         {
+            var sources = c == null ? null : Sources(c.id).ToList();
             return c == null ? Error(2, "The client does not exist.") : new Dictionary<string, object>
             {
                 ["clientId"] = c.id, ["clientName"] = c.name, ["pseudo"] = c.pseudo, ["plan"] = c.plan, ["subType"] = c.subType, ["archived"] = c.archived, ["properties"] = c.eDiscoveryProps,
-                ["datasources"] = Sources(c.id).Count(), ["documents"] = docCount ? Sources(c.id).Sum(d => (long)(SeaMessagesHandler.Core(d)?.NumDocs ?? 0)) : 0
+                ["datasources"] = sources.Count, ["documents"] = docCount ? sources.Sum(d => (long)(SeaMessagesHandler.Core(d)?.NumDocs ?? 0)) : 0
             };
         }
 
