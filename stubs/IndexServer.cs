@@ -167,14 +167,7 @@ namespace Stubs
                 docs = searcher.Search(query, Math.Max(1, reader.MaxDoc)).ScoreDocs
                     .Select(hit => JsonNode.Parse(searcher.Doc(hit.Doc).Get(Source)).AsObject()).ToList();
             }
-            var comparer = Comparer<string>.Create(CompareValues);
-            foreach (var clause in Param("sort", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Reverse())
-            {
-                var parts = clause.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                Func<JsonObject, string> key = d => Values(d[parts[0]]).FirstOrDefault();
-                bool descending = parts.Length > 1 && parts[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
-                docs = parts[0] == "score" ? docs : (descending ? docs.OrderByDescending(key, comparer) : docs.OrderBy(key, comparer)).ToList();
-            }
+            docs = Sort(docs, Param("sort", ""));
             int start = int.Parse(Param("start", "0")), rows = int.Parse(Param("rows", "10"));
             var fl = Param("fl", "*").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             var page = docs.Skip(start).Take(rows).Select(d => fl.Contains("*") ? d : new JsonObject(d.Where(p => fl.Contains(p.Key)).Select(p => KeyValuePair.Create(p.Key, p.Value?.DeepClone()))));
@@ -196,10 +189,30 @@ namespace Stubs
             return answer.ToJsonString();
         }
 
+        // Documents sorted by a Solr sort ("field [asc|desc], ..."); score keeps their order.
+        public static List<JsonObject> Sort(List<JsonObject> docs, string sort)
+        {
+            var comparer = Comparer<string>.Create(CompareValues);
+            foreach (var clause in sort.Split(',', StringSplitOptions.RemoveEmptyEntries).Reverse())
+            {
+                var parts = clause.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                Func<JsonObject, string> key = d => Values(d[parts[0]]).FirstOrDefault();
+                bool descending = parts.Length > 1 && parts[1].Equals("desc", StringComparison.OrdinalIgnoreCase);
+                docs = parts[0] == "score" ? docs : (descending ? docs.OrderByDescending(key, comparer) : docs.OrderBy(key, comparer)).ToList();
+            }
+            return docs;
+        }
+
+        // A query of MUST_NOT clauses alone matches every document but those, as in Solr.
         private Query Parse(string query, string defaultField)
         {
             var parser = new QueryParser(Version, defaultField, Analyzer()) { AllowLeadingWildcard = true };
-            return parser.Parse(query);
+            var parsed = parser.Parse(query);
+            if (parsed is BooleanQuery clauses && clauses.Clauses.Count > 0 && clauses.Clauses.All(c => c.Occur == Occur.MUST_NOT))
+            {
+                clauses.Add(new MatchAllDocsQuery(), Occur.MUST);
+            }
+            return parsed;
         }
 
         private static IEnumerable<string> Values(JsonNode node)

@@ -133,7 +133,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             var batch = items.SkipWhile(i => lastResultSetId != null && i.itemId != lastResultSetId).Skip(lastResultSetId == null ? 0 : 1).Take(dbBatchSize > 0 ? dbBatchSize : int.MaxValue).ToList();
             foreach (var chunk in batch.Chunk(solrBatchSize > 0 ? solrBatchSize : int.MaxValue))
             {
-                new SearchImpl().UpdateMetadata(new CVCentralIndexItemReq { items = chunk.Select(i => new CVCentralIndexItem { contentId = i.itemId, metadata = new Dictionary<string, string> { ["tags"] = string.Join(",", i.tags) } }).ToList() });
+                new SearchImpl().UpdateMetadata(new CVCentralIndexItemReq { items = chunk.Select(i => new CVCentralIndexItem { contentId = i.itemId, metadata = new Dictionary<string, string> { ["tags"] = string.Join(" ", i.tags) } }).ToList() });
             }
             return batch.LastOrDefault()?.itemId;
         }

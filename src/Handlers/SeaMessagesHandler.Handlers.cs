@@ -108,7 +108,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
         {
             var federated = CommServe.Federated.Find(int.TryParse(handlerId, out var id) ? id : 0);
             return federated == null ? SearchError(HttpStatusCode.NotFound, 2, $"Federated handler [{handlerId}] does not exist.")
-                : Merge(federated.handlerIds.Select(h => Search(HandlerById(h.ToString()), requestBody)));
+                : Merge(federated.handlerIds.Select(h => HandlerById(h.ToString())), requestBody);
         }
 
         // The parameters that the index server's search takes, saved in a handler or sent with a search.
@@ -126,7 +126,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
         public DcubeSearchResp PerformDynamicFederatedSearch(string entityType, string entityId, string handler, int datasourceType, bool applyExtendedFileSecurity, bool isVirtualServerData, string requestBody, bool isExport)
         {
             var extra = applyExtendedFileSecurity ? new[] { KeyValuePair.Create("fq", SecurityFilter()) } : null;
-            return Merge(EntityDataSources(entityType, entityId, datasourceType).Select(ds => DataSourceHandler(ds.datasourceId.ToString(), handler)).Where(h => h != null).Select(h => Search(h, requestBody, extra)));
+            return Merge(EntityDataSources(entityType, entityId, datasourceType).Select(ds => DataSourceHandler(ds.datasourceId.ToString(), handler)).Where(h => h != null), requestBody, extra);
         }
 
         public ManageSchemaReq GetDynamicFederatedSchema(string entityType, string entityId, string handler, bool internalCopyField, int datasourceType, bool applyExtendedFileSecurity, bool isVirtualServerData)
@@ -155,10 +155,17 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return "(*:* -acl:*) OR " + string.Join(" OR ", names.Select(n => $"acl:\"{n}\""));
         }
 
-        // The documents of several searches together, numFound summed.
-        private static DcubeSearchResp Merge(IEnumerable<DcubeSearchResp> results)
+        // The searches of several handlers together: each asked from 0 for start + rows documents,
+        // numFound summed, the documents sorted by the request's sort and paged by its start and rows.
+        private static DcubeSearchResp Merge(IEnumerable<SEHandler> handlers, string requestBody, IEnumerable<KeyValuePair<string, string>> extra = null)
         {
-            var list = results.ToList();
+            var given = new List<KeyValuePair<string, string>>();
+            try { given.AddRange(RequestParameters(requestBody)); } catch (Exception e) when (e is JsonException || e is FormatException) { } // the members' searches answer it
+            string Param(string name, string fallback) => given.LastOrDefault(p => p.Key == name && !string.IsNullOrWhiteSpace(p.Value)).Value ?? fallback;
+            int.TryParse(Param("start", "0"), out var start);
+            int.TryParse(Param("rows", "10"), out var rows);
+            var paging = new[] { KeyValuePair.Create("start", "0"), KeyValuePair.Create("rows", (start + rows).ToString()) };
+            var list = handlers.Select(h => Search(h, requestBody, (extra ?? paging).Concat(paging))).ToList();
             var failed = list.FirstOrDefault(r => r.ErrorInfo != null);
             var answers = list.Select(r => JsonNode.Parse(r.Response)["response"]).ToList();
             return failed ?? new DcubeSearchResp
@@ -166,7 +173,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
                 Response = new JsonObject
                 {
                     ["responseHeader"] = new JsonObject { ["status"] = 0 },
-                    ["response"] = new JsonObject { ["numFound"] = answers.Sum(a => a["numFound"].GetValue<int>()), ["start"] = 0, ["docs"] = new JsonArray(answers.SelectMany(a => a["docs"].AsArray().Select(d => d.DeepClone())).ToArray()) }
+                    ["response"] = new JsonObject { ["numFound"] = answers.Sum(a => a["numFound"].GetValue<int>()), ["start"] = start, ["docs"] = new JsonArray(Stubs.Core.Sort(answers.SelectMany(a => a["docs"].AsArray().Select(d => d.DeepClone().AsObject())).ToList(), Param("sort", "")).Skip(start).Take(rows).ToArray<JsonNode>()) }
                 }.ToJsonString()
             };
         }

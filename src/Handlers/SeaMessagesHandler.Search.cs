@@ -66,17 +66,22 @@ namespace GALLANIX.WebServer.Handlers.DM2
                 return SearchError(HttpStatusCode.NotFound, 2, "The data source or handler does not exist.");
             }
             var parameters = handler.defaultParams.Select(p => KeyValuePair.Create(p.key, p.value)).ToList();
-            var request = new HttpContextAccessor().HttpContext?.Request;
-            parameters.AddRange(request?.Query.SelectMany(q => q.Value.Select(v => KeyValuePair.Create(q.Key, v))) ?? Enumerable.Empty<KeyValuePair<string, string>>());
             try
             {
-                parameters.AddRange(BodyParameters(requestBody).Concat(extra ?? Enumerable.Empty<KeyValuePair<string, string>>()));
+                parameters.AddRange(RequestParameters(requestBody).Concat(extra ?? Enumerable.Empty<KeyValuePair<string, string>>()));
                 return new DcubeSearchResp { Response = Core(CommServe.DataSources.Find(handler.datasourceId)).Select(parameters) };
             }
             catch (Exception e) when (e is ParseException || e is JsonException || e is FormatException)
             {
                 return SearchError(HttpStatusCode.BadRequest, 1, "The search can't be read: " + e.Message);
             }
+        }
+
+        // The parameters of the request's query, then of its body.
+        internal static IEnumerable<KeyValuePair<string, string>> RequestParameters(string requestBody)
+        {
+            var request = new HttpContextAccessor().HttpContext?.Request;
+            return (request?.Query.SelectMany(q => q.Value.Select(v => KeyValuePair.Create(q.Key, v))) ?? Enumerable.Empty<KeyValuePair<string, string>>()).Concat(BodyParameters(requestBody));
         }
 
         // The parameters of a body: form fields, or a DCubeSearchRequest.

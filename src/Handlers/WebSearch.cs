@@ -106,7 +106,7 @@ namespace GALLANIX.WebServer.Handlers
         // The ids of the documents in the results added to the review set, made when missing.
         private static string AddToReviewSet(string containerName, string results)
         {
-            var ids = Regex.Matches(results ?? "", "\"(?:id|contentId)\":\"([^\"]+)\"").Select(m => m.Groups[1].Value).Distinct().ToList();
+            var ids = Regex.Matches(results ?? "", "\"(?:id|contentId)\"\\s*:\\s*\"([^\"]+)\"").Select(m => m.Groups[1].Value).Distinct().ToList();
             var handler = new DM2MessagesHandler();
             var set = CommServe.Containers.FirstOrDefault(c => c.containerType == DM2EntityType.ET_EDISCOVERY_REVIEW_SET && c.containerName == containerName)
                 ?? handler.PerformContainerOperation(new ContainerOperationReq { operation = "create", container = new Container { containerName = containerName, containerType = DM2EntityType.ET_EDISCOVERY_REVIEW_SET } }).containers?.FirstOrDefault();

@@ -195,6 +195,8 @@ namespace WebServer.Tests
             var handlerIds = CommServ.Instance.Handlers.Where(h => h.datasourceId == first || h.datasourceId == second).Select(h => h.handlerId).ToArray();
             int id = (await this.admin.Post("dcube/savefederatedinfo", JsonSerializer.Serialize(new { federatedName = "both", handlerIds }))).Int("federatedId");
             Assert.Equal(new[] { "f1", "m1" }, Ids(await this.admin.Get($"dcube/federated/{id}/select?q=report")));
+            var top = (await this.admin.Get($"dcube/federated/{id}/select?rows=2&sort=id desc")).GetProperty("response").GetProperty("docs");
+            Assert.Equal(new[] { "m2", "m1" }, top.EnumerateArray().Select(d => d.Str("id")));
             Assert.Equal(1, (await this.admin.Post("dcube/savefederatedinfo", JsonSerializer.Serialize(new { federatedName = "bad", handlerIds = new[] { 999999 } }))).Int("errorCode"));
             Assert.Equal(HttpStatusCode.NotFound, (await this.admin.GetAsync("dcube/federated/999999/select")).StatusCode);
         }
