@@ -254,7 +254,7 @@ namespace GALLANIX.WebServer.Handlers
                 files.ForEach(f => f.MoveTo(Path.Combine(archive, f.Name), true));
             });
             var client = CommServe.Clients.Find(int.Parse(ds.properties.GetValueOrDefault("clientId", "0")));
-            if (client != null && job.status == "Completed")
+            if (client != null && job.status == "Completed" && files.Count > 0)
             {
                 client.archived = true;
             }

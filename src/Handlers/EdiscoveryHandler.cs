@@ -48,23 +48,23 @@ namespace GALLANIX.WebServer.Handlers
         }
 
         // The clients with data sources of the type, in the group, whose names hold clientName,
-        // sorted by name (sortBy 0) or id (1), ascending with sortDir 0, paged.
+        // sorted by the column that sortBy names (name where the rows have none), ascending with sortDir 0, paged.
         public Dictionary<string, object> GetEdiscoveryClients(string datasourceType, int clientGroup, int offset, int limit, string clientName, int clientGroupFilter, int sortBy, int sortDir)
         {
             var groups = new[] { clientGroup, clientGroupFilter }.Where(g => g > 0).Select(g => CommServe.ClientGroups.Find(g)?.clients ?? new List<int>()).ToList();
             var clients = Clients().Where(c => (string.IsNullOrEmpty(datasourceType) || Sources(c.id).Any(d => d.datasourceType.ToString() == datasourceType)) && groups.All(g => g.Contains(c.id))
                 && c.name.Contains(clientName ?? "", StringComparison.OrdinalIgnoreCase));
-            return Page(clients.Select(c => Client(c, true)), offset, limit, sortBy == 1 ? "clientId" : "clientName", sortDir == 0);
+            return Page(clients.Select(c => Client(c, true)), offset, limit, ClientColumns.ElementAtOrDefault(sortBy) ?? "clientName", sortDir == 0);
         }
 
-        // The client's data sources, filtered, sorted by name (sortBy 0) or documents (1), descending
-        // with sortDir 0, paged.
+        // The client's data sources, filtered, sorted by the column that sortBy names (name where the
+        // rows have none), descending with sortDir 0, paged.
         public Dictionary<string, object> GetEdiscoveryClientDetails(int clientId, int includeDocCount, int offset, int limit, string datasourceType, string datasourceName, string planNameFilter, string crawlTypeFilter, int sortBy, int sortDir)
         {
             var client = CommServe.Clients.Find(clientId);
             var sources = Sources(clientId).Where(d => (string.IsNullOrEmpty(datasourceType) || d.datasourceType.ToString() == datasourceType) && d.datasourceName.Contains(datasourceName ?? "", StringComparison.OrdinalIgnoreCase)
                 && (string.IsNullOrEmpty(planNameFilter) || client?.plan == planNameFilter) && (string.IsNullOrEmpty(crawlTypeFilter) || d.properties.GetValueOrDefault("crawlType") == crawlTypeFilter));
-            return Page(sources.Select(d => Source(d, includeDocCount > 0)), offset, limit, sortBy == 1 ? "documents" : "datasourceName", sortDir != 0);
+            return Page(sources.Select(d => Source(d, includeDocCount > 0)), offset, limit, SourceColumns.ElementAtOrDefault(sortBy) ?? "datasourceName", sortDir != 0);
         }
 
         public Dictionary<string, object> GetEdiscoveryClientGroupDetails(int clientGroupId, int includeDocCount)
@@ -125,11 +125,16 @@ namespace GALLANIX.WebServer.Handlers
             };
         }
 
+        // The fields of the rows that the sortBy codes of the client and data source lists name.
+        private static readonly string[] ClientColumns = { "clientName", null, "archived", null, "plan", "documents" };
+        private static readonly string[] SourceColumns = { null, "datasourceName", "status", "errors", "datasourceType", null, null, null, null, "crawlType", null, null, "sizeInBytes" };
+
+        // A page of the sorted rows: offset counts pages of limit rows.
         private static Dictionary<string, object> Page(IEnumerable<Dictionary<string, object>> rows, int offset, int limit, string sortField, bool ascending)
         {
             var list = rows.ToList();
             var sorted = ascending ? list.OrderBy(r => r[sortField]) : list.OrderByDescending(r => r[sortField]);
-            return new Dictionary<string, object> { ["totalCount"] = list.Count, ["items"] = sorted.Skip(offset).Take(limit > 0 ? limit : int.MaxValue).ToList() };
+            return new Dictionary<string, object> { ["totalCount"] = list.Count, ["items"] = sorted.Skip(limit > 0 ? offset * limit : offset).Take(limit > 0 ? limit : int.MaxValue).ToList() };
         }
 
         private static Dictionary<string, object> Error(int errorCode, string errorMessage) => new Dictionary<string, object> { ["errorCode"] = errorCode, ["errorMessage"] = errorMessage };
@@ -172,10 +177,10 @@ namespace GALLANIX.WebServer.Handlers
             return new SeaMessagesHandler().GetDataSources(datasourceId, coreId, type, summary, handlersonly, ignoreFedSearch, edit);
         }
 
-        // Documents, size and failed crawls of the data sources (id and type 0 any) whose names hold search, paged.
+        // Documents, size and failed crawls of the client's data sources (id 0 any client, type 0 any) whose names hold search, paged.
         public List<Dictionary<string, object>> GetEDiscoveryDatasourceStats(int id, int type, int start, int count, string search)
         {
-            return SeaMessagesHandler.DataSources(id, 0, type, 0).Where(d => d.datasourceName.Contains(search ?? "", StringComparison.OrdinalIgnoreCase))
+            return SeaMessagesHandler.DataSources(0, 0, type, 0).Where(d => (id == 0 || d.properties.GetValueOrDefault("clientId") == id.ToString()) && d.datasourceName.Contains(search ?? "", StringComparison.OrdinalIgnoreCase))
                 .Select(d => Source(d, true)).Skip(start).Take(count > 0 ? count : int.MaxValue).ToList();
         }
 

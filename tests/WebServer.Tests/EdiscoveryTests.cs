@@ -49,6 +49,7 @@ namespace WebServer.Tests
             Assert.Equal(1, Count(await this.admin.Get($"V2/EDiscoveryClients/Clients?clientName={name}&datasourceType=9")));
             var details = await this.admin.Get($"/V2/EDiscoveryClients/Clients/{client}?crawlTypeFilter=mails&limit=1");
             Assert.Equal("mails", details.GetProperty("items")[0].Str("crawlType"));
+            Assert.Equal("mails", (await this.admin.Get($"/V2/EDiscoveryClients/Clients/{client}?sortBy=1")).GetProperty("items")[0].Str("crawlType"));
             Assert.Equal(0, Count(await this.admin.Get("/V2/EDiscoveryClients/ClientGroups/1")));
             await this.admin.DeleteAsync($"EDiscoveryClients/Clients/{client}");
             Assert.Equal(2, (await this.admin.Get($"EDiscoveryClients/{client}")).Int("errorCode"));
