@@ -105,7 +105,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
         // The results of the body's search (and filters), written as a download of the file type.
         public DownloadInfo ExportSearchResults(int exportType, int writer, string statsField, string statsFacetField, string filters, string exportName, string containerName, string containerGUID, EDMDownloadFileType downloadFileType, DM2ContentIndexingMsg.DM2EntityType containerType, Stream reqStream)
         {
-            var search = JsonSerializer.Deserialize<CVSearchReq>(new StreamReader(reqStream).ReadToEndAsync().GetAwaiter().GetResult() is var body && body.Length > 0 ? body : "{}", Files.Options);
+            var search = JsonSerializer.Deserialize<CVSearchReq>((reqStream == null ? "" : new StreamReader(reqStream).ReadToEndAsync().GetAwaiter().GetResult()) is var body && body.Length > 0 ? body : "{}", Files.Options);
             search.filters = (search.filters ?? new List<string>()).Concat((filters ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries)).ToList();
             return this.Download(new DownloadRequest { name = string.IsNullOrEmpty(exportName) ? "export" : exportName, searchReq = search, fileType = downloadFileType });
         }

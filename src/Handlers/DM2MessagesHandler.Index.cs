@@ -248,7 +248,7 @@ namespace GALLANIX.WebServer.Handlers.DM2
             return ids.Count == 0 ? new List<CVCentralIndexItem>() : CentralIndex.Items(string.Join(" OR ", ids.Select(i => CentralIndex.Term("id", i))));
         }
 
-        // The client as an analytics node: of the cloud named after it, made when missing, with the role.
+        // The client as an analytics node: of the cloud named after it, made when missing, with the role (added when missing) and memory.
         public CloudResp configureAnalyticsRole(int clientID, string indexPath, int roleType, int memory)
         {
             var client = CommServe.Clients.Find(clientID);
@@ -256,11 +256,11 @@ namespace GALLANIX.WebServer.Handlers.DM2
             var clouds = new DM2CloudOperations();
             var resp = cloud == null ? clouds.CreateCloud(new CloudInfo { cloudName = client?.name, nodes = new List<CloudNode> { new CloudNode { clientId = clientID, indexDirectory = indexPath } } }, Me.id, 0)
                 : new CloudResp { cloudId = cloud.cloudId, cloud = cloud };
-            if (resp.errorCode == 0)
+            if (resp.errorCode == 0 && !resp.cloud.roles.Any(r => r.roleId == roleType))
             {
                 resp = clouds.UpdateRole(new RoleOperation { cloudId = resp.cloudId, opType = CommonMsg.OperationType.OperationAdd, role = new CloudRole { roleId = roleType } }, Me.id, 0);
-                resp.cloud?.properties.TryAdd("memory", memory.ToString());
             }
+            resp.cloud?.properties["memory"] = memory.ToString();
             return resp;
         }
 

@@ -75,7 +75,10 @@ namespace GALLANIX.WebServer.Handlers
         {
             var ids = (requestObj?.items ?? new List<ContainerItem>()).Select(i => i.itemId).Concat(CommServe.Containers.Find(requestObj?.containerId ?? 0)?.items.Select(i => i.itemId) ?? new string[0]).Distinct();
             var job = CommServe.RunJob("Legal Hold", "container/" + requestObj?.containerId, j =>
-                new SearchImpl().UpdateMetadata(new CVCentralIndexItemReq { items = ids.Select(i => new CVCentralIndexItem { contentId = i, metadata = new Dictionary<string, string> { ["legalHold"] = "true" } }).ToList() }));
+            {
+                var held = new SearchImpl().UpdateMetadata(new CVCentralIndexItemReq { items = ids.Select(i => new CVCentralIndexItem { contentId = i, metadata = new Dictionary<string, string> { ["legalHold"] = "true" } }).ToList() });
+                if (held.errorCode != 0) throw new InvalidOperationException(held.errorMessage);
+            });
             return Json(new JobManagerMsg.JobStartResp { jobId = job.id, errorCode = job.status == "Completed" ? 0 : 1, errorMessage = job.failureReason });
         }
 
@@ -83,16 +86,19 @@ namespace GALLANIX.WebServer.Handlers
 
         // The search of the data cube handler named templatename (on the data source that searchengine
         // names, when given) with the raw query or the keyword.
-        public string TemplateSearch(string templatename, string keyword, int offset, uint pagesize, string rawquery, string searchengine, Dictionary<string, string> searchParams)
+        public string TemplateSearch(string templatename, string keyword, int offset, uint pagesize, string rawquery, string searchengine, Dictionary<string, string> searchParams) => Find(templatename, keyword, offset, pagesize, rawquery, searchengine).Response;
+
+        private static SeaMessagesHandler.DcubeSearchResp Find(string templatename, string keyword, int offset, uint pagesize, string rawquery, string searchengine)
         {
             var handler = CommServe.Handlers.FirstOrDefault(h => h.handlerName == templatename && (string.IsNullOrEmpty(searchengine) || CommServe.DataSources.Find(h.datasourceId)?.datasourceName == searchengine));
             var query = new[] { KeyValuePair.Create("q", string.IsNullOrEmpty(rawquery) ? (string.IsNullOrEmpty(keyword) ? "*:*" : keyword) : rawquery), KeyValuePair.Create("start", offset.ToString()), KeyValuePair.Create("rows", (pagesize > 0 ? pagesize : 10).ToString()) };
-            return SeaMessagesHandler.Search(handler, null, query).Response;
+            return SeaMessagesHandler.Search(handler, null, query);
         }
 
         public string addItemsToReviewSet(string templatename, string keyword, string containerName, string rawquery, string searchengine, Dictionary<string, string> searchParams)
         {
-            return AddToReviewSet(containerName, this.TemplateSearch(templatename, keyword, 0, int.MaxValue, rawquery, searchengine, searchParams));
+            var found = Find(templatename, keyword, 0, int.MaxValue, rawquery, searchengine);
+            return found.ErrorInfo != null ? found.Response : AddToReviewSet(containerName, found.Response);
         }
 
         // The results in the body (the JSON of a search, or SOAP XML) added to the review set.

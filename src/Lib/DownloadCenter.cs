@@ -114,6 +114,10 @@ namespace com.pelvevel.biz.downloadCenter
                     CommServ.Instance.Packages.Delete(p => p.packageId == id);
                     Engine.DeleteById(new[] { id.ToString() });
                 }
+                else
+                {
+                    Engine.Update(new[] { Document(package) });
+                }
             }
             return resp;
         }
@@ -121,19 +125,24 @@ namespace com.pelvevel.biz.downloadCenter
         // Indexes every package on the download center's engine (after emptying it when clear).
         public static GenericResp importPackages(bool clear)
         {
-            var entities = CommServ.Instance.LookupEntities;
-            string Name(int id) => entities.Find(id)?.name;
             if (clear)
             {
                 Engine.DeleteByQuery("*:*");
             }
-            Engine.Update(CommServ.Instance.Packages.Select(p => new JsonObject
+            Engine.Update(CommServ.Instance.Packages.Select(Document).ToList());
+            return new GenericResp();
+        }
+
+        // The package's document on the download center's engine.
+        private static JsonObject Document(DCPackage p)
+        {
+            string Name(int id) => CommServ.Instance.LookupEntities.Find(id)?.name;
+            return new JsonObject
             {
                 ["id"] = p.packageId.ToString(), ["name"] = p.name, ["description"] = p.description, ["category"] = Name(p.categoryId), ["subcategory"] = Name(p.subCategoryId),
                 ["vendor"] = Name(p.vendorId), ["platforms"] = new JsonArray(p.platforms.Select(f => (JsonNode)Name(f.platformId)).ToArray()),
                 ["reportGUID"] = p.reportGUID, ["engineVersion"] = p.engineVersion.ToString("D4"), ["deleted"] = p.deleted.ToString().ToLower()
-            }).ToList());
-            return new GenericResp();
+            };
         }
 
         public static bool IsFullImportNeededPostUpgrade() => fullImportNeeded;

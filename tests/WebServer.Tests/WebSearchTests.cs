@@ -47,6 +47,7 @@ namespace WebServer.Tests
             string item = "h" + Guid.NewGuid().ToString("N");
             await this.admin.Post("InsertNewItems", new { items = new[] { new { contentId = item, owner = "admin" } } });
             Assert.True((await Text(this.admin.PostAsJsonAsync("submitLegalHoldJob", new { items = new[] { new { itemId = item } } }))).Int("jobId") > 0);
+            Assert.Equal(1, (await Text(this.admin.PostAsJsonAsync("submitLegalHoldJob", new { items = new[] { new { itemId = "nosuchitem" } } }))).Int("errorCode"));
             var found = await this.admin.Post("performSearch", new { keyword = "legalHold:true", filters = new[] { "id:" + item } });
             Assert.Equal(1, found.GetProperty("response").Int("numFound"));
         }
