@@ -289,21 +289,41 @@ namespace Stubs
         }
 
         // Runs work as a job: the job gets an id, its type, entity, start and end times and a status.
-        public Job RunJob(string jobType, string entity, Action<Job> work)
+        // With ended, the work runs in the background: the job answers Running, and ended is called
+        // when the work ends. A job killed meanwhile stays Killed.
+        public Job RunJob(string jobType, string entity, Action<Job> work, Action<Job> ended = null)
         {
             var job = Jobs.Insert(new Job { jobType = jobType, entity = entity, status = "Running", startTime = DateTime.UtcNow });
-            try
+            void Run()
             {
-                work(job);
-                job.status = "Completed";
+                string status = "Completed", reason = null;
+                try
+                {
+                    work(job);
+                }
+                catch (Exception e)
+                {
+                    (status, reason) = ("Failed", e.Message);
+                }
+                lock (job)
+                {
+                    if (job.status == "Running") (job.status, job.failureReason, job.endTime) = (status, reason, DateTime.UtcNow);
+                }
+                ended?.Invoke(job);
             }
-            catch (Exception e)
-            {
-                job.status = "Failed";
-                job.failureReason = e.Message;
-            }
-            job.endTime = DateTime.UtcNow;
+            if (ended == null) Run(); else System.Threading.Tasks.Task.Run(Run);
             return job;
+        }
+
+        // Marks a running job Killed; false when it does not run.
+        public bool Kill(Job job)
+        {
+            lock (job)
+            {
+                if (job.status != "Running") return false;
+                (job.status, job.endTime) = ("Killed", DateTime.UtcNow);
+                return true;
+            }
         }
     }
 }

@@ -321,8 +321,8 @@ namespace GALLANIX.WebServer.Handlers.DM2
             {
                 return NotFound<SEStatusResp>(datasourceId);
             }
-            var job = CommServe.RunJob("Data Source Crawl", Entity(ds), j => Crawl(ds));
-            ds.status = job.status;
+            ds.status = "Running";
+            var job = CommServe.RunJob("Data Source Crawl", Entity(ds), j => Crawl(ds, j), j => ds.status = j.status);
             return Status(ds, job);
         }
 
@@ -330,12 +330,11 @@ namespace GALLANIX.WebServer.Handlers.DM2
         {
             var ds = DataSource(datasourceId);
             var job = ds == null ? null : Job(ds, jobId);
-            if (job?.status != "Running")
+            if (job == null || !CommServe.Kill(job))
             {
                 return Fail<SEStatusResp>(2, $"Data source [{datasourceId}] has no running job{(jobId > 0 ? " " + jobId : "")}.");
             }
-            job.status = ds.status = "Killed";
-            job.endTime = DateTime.UtcNow;
+            ds.status = "Killed";
             return Status(ds, job);
         }
 
@@ -391,13 +390,13 @@ namespace GALLANIX.WebServer.Handlers.DM2
         }
 
         // Reads the data source's uploaded files, and the files at its connection's path (or at
-        // its path property), into its core.
-        private static void Crawl(SEDataSource ds)
+        // its path property), into its core, until the job is killed.
+        private static void Crawl(SEDataSource ds, CommServ.Job job)
         {
             string path = CommServe.Connections.Find(ds.connectionId)?.path ?? ds.properties.GetValueOrDefault("path");
             var files = Directory.Exists(UploadFolder(ds)) ? Directory.GetFiles(UploadFolder(ds)).ToList() : new List<string>();
             files.AddRange(Directory.Exists(path) ? Directory.GetFiles(path) : File.Exists(path) ? new[] { path } : new string[0]);
-            foreach (var file in files.Where(f => f.EndsWith(".csv") || f.EndsWith(".json")))
+            foreach (var file in files.Where(f => f.EndsWith(".csv") || f.EndsWith(".json")).TakeWhile(f => job.status == "Running"))
             {
                 var docs = FileDocuments(file);
                 Core(ds).Update(docs);

@@ -35,6 +35,17 @@ namespace WebServer.Tests
 
         public static Task<JsonElement> Get(this HttpClient client, string url) => client.GetAsync(url).Json();
 
+        // The data source's status once its crawl no longer runs.
+        public static async Task<JsonElement> Crawled(this HttpClient client, int datasourceId)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                var status = await client.Get($"dcube/GetStatus/{datasourceId}");
+                if (status.Str("jobStatus") != "Running" || tries == 50) return status;
+                await Task.Delay(100);
+            }
+        }
+
         public static int Int(this JsonElement e, string name) => e.GetProperty(name).GetInt32();
 
         public static string Str(this JsonElement e, string name) => e.GetProperty(name).GetString();

@@ -29,6 +29,7 @@ namespace WebServer.Tests
             int client = (await this.admin.Post("EDiscoveryClients/Clients", new { clientName = name })).Int("clientId");
             int ds = (await this.admin.Post("EDiscoveryClients/Datasources", new { clientId = client, datasourceName = name, cloudId, properties = new { path = folder } })).GetProperty("datasource").Int("datasourceId");
             await this.admin.Get($"EDiscoveryClients/Clients/{client}/Jobs?datasourceId={ds}");
+            await this.admin.Crawled(ds);
             return (client, ds, folder);
         }
 

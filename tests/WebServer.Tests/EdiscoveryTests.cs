@@ -61,7 +61,7 @@ namespace WebServer.Tests
         {
             var (client, docs, mails, name) = await Client();
             var status = await this.admin.Get($"EDiscoveryClients/Clients/{client}/Jobs?datasourceId={docs}&operation=1");
-            Assert.Equal(2, status.Int("numFound"));
+            Assert.Equal(2, (await this.admin.Crawled(docs)).Int("numFound"));
             Assert.Equal(status.Int("jobId"), (await this.admin.Get($"EDiscoveryClients/Clients/{client}/Jobs/History?datasourceId={docs}")).GetProperty("jobs")[0].Int("jobId"));
             Assert.Equal("Completed", (await this.admin.Get($"EDiscoveryClients/Clients/{client}/Jobs/Status?datasourceId={docs}")).Str("status"));
             Assert.Equal(2, (await this.admin.Get($"EDiscoveryClients/Datasources?search=docs{name}"))[0].Int("documents"));
@@ -72,7 +72,7 @@ namespace WebServer.Tests
             Assert.Equal(HttpStatusCode.NoContent, (await this.admin.PostAsJsonAsync("EDiscoveryClients/Datasources/Actions", new { clientId = client, datasourceId = 999999 })).StatusCode);
             int request = (await this.admin.Post("EDiscoveryClients/Datasources/Actions/Requests", new { clientId = client, datasourceId = mails, action = "refresh" })).Int("requestId");
             Assert.Contains($"\"requestId\":{request}", await this.admin.GetStringAsync("EDiscoveryClients/RequestManager/NotStarted"));
-            Assert.Equal("Completed", (await this.admin.Post("EDiscoveryClients/RequestManager/RetryAction", new { requestIds = new[] { request } }))[0].Str("status"));
+            Assert.NotEqual("Failed", (await this.admin.Post("EDiscoveryClients/RequestManager/RetryAction", new { requestIds = new[] { request } }))[0].Str("status"));
             Assert.Equal(2, (await this.admin.DeleteAsync($"EDiscoveryClients/Datasources?clientId={client}&datasourceId=999999").Json()).Int("errorCode"));
         }
 

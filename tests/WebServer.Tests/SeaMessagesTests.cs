@@ -141,9 +141,9 @@ namespace WebServer.Tests
             File.WriteAllText(Path.Combine(share, "a.csv"), "id,subject\nf1,Contract draft\nf2,Budget");
             int connectionId = (await this.admin.Post("dcube/createConnection", new { connectionName = "share", path = share })).Int("connectionId");
             var (_, dsId) = await DataSource(connectionId);
-            var started = await this.admin.PostAsync($"dcube/startjob/{dsId}", null).Json();
-            Assert.Equal(("Completed", 2), (started.Str("jobStatus"), started.Int("numFound")));
-            int jobId = started.Int("jobId");
+            int jobId = (await this.admin.PostAsync($"dcube/startjob/{dsId}", null).Json()).Int("jobId");
+            var crawled = await this.admin.Crawled(dsId);
+            Assert.Equal(("Completed", 2), (crawled.Str("jobStatus"), crawled.Int("numFound")));
             Assert.Equal(jobId, (await this.admin.Get($"dcube/GetStatus/{dsId}?jobId={jobId}")).Int("jobId"));
             Assert.Equal("Paused", (await this.admin.PostAsync($"dcube/SetStatus/{dsId}", Text("Paused")).Json()).Str("status"));
             var synced = await this.admin.PostAsync("dcube/syncdsstatus", null).Json();
