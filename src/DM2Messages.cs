@@ -285,6 +285,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception exp)
             {
                 this.Logger.Write(Services.Severity.Error, exp, "SubmitTransaction", 220);
+                resp = new GenericResp { errorCode = 1, errorMessage = exp.Message };
             }
 
             return Ok(resp);
@@ -335,6 +336,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception exp)
             {
                 this.Logger.Write(Services.Severity.Error, exp, "UpdateMetadata", 265);
+                resp = new GenericResp { errorCode = 1, errorMessage = exp.Message };
             }
             return Ok(resp);
         }
@@ -354,6 +356,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception exp)
             {
                 this.Logger.Write(Services.Severity.Error, exp, "UpdatePath", 282);
+                resp = new GenericResp { errorCode = 1, errorMessage = exp.Message };
             }
             return Ok(resp);
         }
@@ -373,6 +376,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception exp)
             {
                 this.Logger.Write(Services.Severity.Error, exp, "UpdateItems", 299);
+                resp = new GenericResp { errorCode = 1, errorMessage = exp.Message };
             }
 
             return Ok(resp);

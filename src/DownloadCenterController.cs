@@ -77,6 +77,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "DeleteDownloadCenterPackage");
+                resp = new CVDownloadCenterResp { errList = new List<Error> { new Error { errorCode = 1003, errLogMessage = "Unexpected exception encountered while performing operation. See web server logs." } } };
             }
             return Ok(resp);
         }
@@ -215,8 +216,10 @@ namespace GALLANIX.WebServer.Controllers
                 DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
                 var loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
                 dcPackage.savedBy = loggedInUser.userId;
+                var stored = new dbPackage().getPackage(dcPackage.packageId, "");
                 if (dcPackage.extraPropContainer != null && dcPackage.extraPropContainer.customScriptDescription != null
-                    && dcPackage.extraPropContainer.customScriptDescription.appCategory == AppCategory.SCRIPT)
+                    && dcPackage.extraPropContainer.customScriptDescription.appCategory == AppCategory.SCRIPT
+                    && (stored.packageId == 0 || stored.extraPropContainer?.customScriptDescription?.appCategory == AppCategory.SCRIPT))
                 {
                     isCateUserAdmin1 = true;
                 }
@@ -233,6 +236,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "SaveDownloadCenterPackage");
+                dcPackage = new DCPackage { errorDetail = new GenericResp { errorCode = 1003, errorMessage = "Unexpected exception encountered while performing operation. See web server logs." } };
             }
             return Ok(dcPackage);
         }
@@ -266,6 +270,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "DownloadCenterSearch");
+                resp = new CVDownloadCenterResp { errorCode = 1003, errorMessage = "Unexpected exception encountered while performing operation. See web server logs." };
             }
             return Ok(resp);
         }
@@ -299,6 +304,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "ReportStoreSearch");
+                resp = new CVDownloadCenterResp { errorCode = 1003, errorMessage = "Unexpected exception encountered while performing operation. See web server logs." };
             }
 
             return Ok(resp);

@@ -43,11 +43,14 @@ namespace WebServer.Tests
             int id = await Package(this.admin, new { name = "Tool", categoryId = category });
             Assert.Equal(3012, ErrorCode((await this.reviewer.Post("saveDownloadCenterPackage", new { name = "x", categoryId = category })).GetProperty("errorDetail")));
             int script = await Package(this.reviewer, new { name = "Script", categoryId = category, extraPropContainer = new { customScriptDescription = new { appCategory = 1 } } });
+            Assert.Equal(3012, ErrorCode((await this.reviewer.Post("saveDownloadCenterPackage", new { packageId = id, name = "x", categoryId = category, extraPropContainer = new { customScriptDescription = new { appCategory = 1 } } })).GetProperty("errorDetail")));
+            Assert.Equal(1003, ErrorCode((await this.admin.Post("saveDownloadCenterPackage", new { name = "x", categoryId = category, platforms = new object[] { null } })).GetProperty("errorDetail")));
             Assert.Equal("Tool", (await this.admin.Get($"getDownloadCenterPackageDetail?packageId={id}")).Str("name"));
             Assert.Equal(new[] { script }, (await this.admin.Get($"getRelatedPackages?category={category}&packageId={id}")).EnumerateArray().Select(p => p.Int("packageId")));
             Assert.Equal(3012, ListError(await this.reviewer.Get($"deleteDownloadCenterPackage?packageId={id}")));
             Assert.Equal(3012, ListError(await this.reviewer.Get($"deleteDownloadCenterPackage?packageId={id},{script}")));
             Assert.Equal(1001, ListError(await this.admin.Get("deleteDownloadCenterPackage?packageId=1,x")));
+            Assert.Equal(1003, ListError(await this.admin.Get("deleteDownloadCenterPackage")));
             Assert.Empty((await this.reviewer.Get($"deleteDownloadCenterPackage?packageId={script}")).GetProperty("errList").EnumerateArray());
             await this.admin.Get($"deleteDownloadCenterPackage?packageId={id}&softDeletePkg=1");
             Assert.True(CommServ.Instance.Packages.Find(id).deleted);
