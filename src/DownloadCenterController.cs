@@ -19,6 +19,7 @@ namespace GALLANIX.WebServer.Controllers
 {
     public class DownloadCenterController : CVControllerBase
     {
+        private const string UnexpectedError = "Unexpected exception encountered while performing operation. See web server logs.";
         IServiceProvider provider;
         private DownloadCenterOperations dcOperations { get; }
 
@@ -77,7 +78,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "DeleteDownloadCenterPackage");
-                resp = new CVDownloadCenterResp { errList = new List<Error> { new Error { errorCode = 1003, errLogMessage = "Unexpected exception encountered while performing operation. See web server logs." } } };
+                resp = new CVDownloadCenterResp { errList = new List<Error> { new Error { errorCode = 1003, errLogMessage = UnexpectedError } } };
             }
             return Ok(resp);
         }
@@ -236,7 +237,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "SaveDownloadCenterPackage");
-                dcPackage = new DCPackage { errorDetail = new GenericResp { errorCode = 1003, errorMessage = "Unexpected exception encountered while performing operation. See web server logs." } };
+                dcPackage = new DCPackage { errorDetail = new GenericResp { errorCode = 1003, errorMessage = UnexpectedError } };
             }
             return Ok(dcPackage);
         }
@@ -270,7 +271,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "DownloadCenterSearch");
-                resp = new CVDownloadCenterResp { errorCode = 1003, errorMessage = "Unexpected exception encountered while performing operation. See web server logs." };
+                resp = new CVDownloadCenterResp { errorCode = 1003, errorMessage = UnexpectedError };
             }
             return Ok(resp);
         }
@@ -304,7 +305,7 @@ namespace GALLANIX.WebServer.Controllers
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex, "ReportStoreSearch");
-                resp = new CVDownloadCenterResp { errorCode = 1003, errorMessage = "Unexpected exception encountered while performing operation. See web server logs." };
+                resp = new CVDownloadCenterResp { errorCode = 1003, errorMessage = UnexpectedError };
             }
 
             return Ok(resp);
