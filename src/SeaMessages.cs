@@ -56,9 +56,9 @@ namespace GALLANIX.WebServer.Controllers
             }
             if (!string.IsNullOrEmpty(requestBody))
             {
-                this.Logger.Write(Severity.verbose, $"Deserializing request body: [{requestBody}]", nameof(PerformGlobalSearch), 48);
+                this.Logger.Write(Severity.Verbose, $"Deserializing request body: [{requestBody}]", nameof(PerformGlobalSearch), 48);
                 searchRequest = JsonConvert.DeserializeObject<DCubeDataContract.DCubeSearchRequest>(requestBody);
-                this.Logger.Write(Severity.information, "Deserializing succeeded.", nameof(PerformGlobalSearch), 50);
+                this.Logger.Write(Severity.Information, "Deserializing succeeded.", nameof(PerformGlobalSearch), 50);
             }
             // Each field falls back to a default when the body is empty, is the JSON literal null,
             // or omits that field. The defaults are data source type 0, entity type "3", entity id
@@ -101,13 +101,13 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("dcube/tagitems")]
         public IActionResult TagSearchResults([FromBody]SETaggingRequest request)
         {
-            this.Logger.Write(Severity.critical, $"Request received for {(request.opType == CommonMsg.OperationType.OperationAdd ? "applying" : "removing")} tags", nameof(TagSearchResults), 86);
+            this.Logger.Write(Severity.Critical, $"Request received for {(request.opType == CommonMsg.OperationType.OperationAdd ? "applying" : "removing")} tags", nameof(TagSearchResults), 86);
             string searchInputJson = null;
             // Only a non-empty searchParams list is converted. A null or empty one leaves
             // searchInputJson null.
             if(request.searchRequest?.searchParams?.Count > 0)
             {
-                this.Logger.Write(Severity.information, $"Converting # {request.searchRequest.searchParams.Count} entries in data cube search request into expected format.", nameof(TagSearchResults), 90);
+                this.Logger.Write(Severity.Information, $"Converting # {request.searchRequest.searchParams.Count} entries in data cube search request into expected format.", nameof(TagSearchResults), 90);
                 // Reshapes name/value pairs into the key/value pairs of DCubeSearchRequest, the
                 // same type the global search deserializes its body into.
                 DCubeDataContract.DCubeSearchRequest searchInput = new DCubeDataContract.DCubeSearchRequest()
@@ -123,7 +123,7 @@ namespace GALLANIX.WebServer.Controllers
                     });
                 }
                 searchInputJson = JsonConvert.SerializeObject(searchInput);
-                this.Logger.Write(Severity.verbose, $"Built inputs for datacube search: [{searchInputJson}]", nameof(TagSearchResults), 105);
+                this.Logger.Write(Severity.Verbose, $"Built inputs for datacube search: [{searchInputJson}]", nameof(TagSearchResults), 105);
             }
 
             string[] tagIdsArr = null;
@@ -148,7 +148,7 @@ namespace GALLANIX.WebServer.Controllers
                 }
                 tagIds = String.Join(",", tagIdsArr);
             }
-            this.Logger.Write(Severity.information, $"Input entity type=[{request.entityType}], entityids=[{entityIds}], DataSourceType={request.dsType}, TagIds=[{tagIds}], extended security=[{(request.isExtendedSecurity ? "yes" : "no")}]",
+            this.Logger.Write(Severity.Information, $"Input entity type=[{request.entityType}], entityids=[{entityIds}], DataSourceType={request.dsType}, TagIds=[{tagIds}], extended security=[{(request.isExtendedSecurity ? "yes" : "no")}]",
                 nameof(TagSearchResults), 129);
             // The enum is passed as its numeric value in text, so an entity type whose value is 3
             // goes out as "3".
@@ -157,7 +157,7 @@ namespace GALLANIX.WebServer.Controllers
             // The handler call completes before the completion entry is logged, and its result is
             // wrapped in Ok unchanged.
             var ret = Ok(this.seaMessagesHandler.TagOperation(entityType, entityIds, request.handler, (int)request.dsType, request.isExtendedSecurity, searchInputJson, tagIds, request.opType, request.isAsync));
-            this.Logger.Write(Severity.critical, "Completed processing request.", nameof(TagSearchResults), 138);
+            this.Logger.Write(Severity.Critical, "Completed processing request.", nameof(TagSearchResults), 138);
             return ret;
         }
 

@@ -6,9 +6,8 @@ namespace GALLANIX.WebServer.Services
 {
     public enum Severity
     {
-        Verbose = LogLevel.Trace, verbose = LogLevel.Trace, Debug = LogLevel.Debug,
-        Information = LogLevel.Information, information = LogLevel.Information,
-        Error = LogLevel.Error, critical = LogLevel.Critical
+        Verbose = LogLevel.Trace, Debug = LogLevel.Debug, Information = LogLevel.Information,
+        Error = LogLevel.Error, Critical = LogLevel.Critical
     }
 
     public class Logger
