@@ -705,7 +705,7 @@ namespace GALLANIX.WebServer.Controllers
                 };
             }
             this.Logger.Write(DM2WebLib.dmConst.dmLogMsgCategory.LDB_INFO, $"Requested inputs: setId = {tagSetId}, ownership options = {getContainersReq.getContainerOptions}", "GetAllTags", 589);
-            return (new TagsImpl()).GetAllTags(getContainersReq);
+            return new TagsImpl().GetAllTags(getContainersReq);
 
         }
 
@@ -916,8 +916,8 @@ namespace GALLANIX.WebServer.Controllers
 
             bool isExport = this.GetConvertParameter<bool>("isExport", false, "getCaseManagerList");
             int caseId = this.GetConvertParameter<int>("caseId", 0, "getCaseManagerList");
-            string customerIdList = this.GetConvertParameter<string>("caseIdList", string.Empty, "getCaseManagerList");
-            return Ok(dm2MessagesHandler.getCaseManagerList((int)userId, pageConfig, sortDir, isExport, caseId, customerIdList));
+            string caseIdList = this.GetConvertParameter<string>("caseIdList", string.Empty, "getCaseManagerList");
+            return Ok(dm2MessagesHandler.getCaseManagerList((int)userId, pageConfig, sortDir, isExport, caseId, caseIdList));
         }
 
         /// <summary>
@@ -967,14 +967,14 @@ namespace GALLANIX.WebServer.Controllers
         /// Get Analytics Client
         /// </summary>
         /// <param name="similarityCheck"></param>
-        /// <param name="searchCheck"></param> 
+        /// <param name="clientId"></param> 
         /// <returns></returns>
         [HttpGet("getAnalyticsClients")]
         public IActionResult GetAnalyticsClients()
         {
-            int siteMode = this.GetConvertParameter<int>("siteMode", (int)-1, "GetAnalyticsClients");
-            string searchCheck = this.GetConvertParameter<string>("clientId", null, "GetAnalyticsClients");
-            return Ok(dm2MessagesHandler.GetAnalyticsClients(siteMode, searchCheck));
+            int siteMode = this.GetConvertParameter<int>("siteMode", -1, "GetAnalyticsClients");
+            string clientId = this.GetConvertParameter<string>("clientId", null, "GetAnalyticsClients");
+            return Ok(dm2MessagesHandler.GetAnalyticsClients(siteMode, clientId));
         }
 
         /// <summary>
@@ -999,8 +999,8 @@ namespace GALLANIX.WebServer.Controllers
         public IActionResult GetAnalyticsGroups()
         {
             // 1: to identify it is for analytics client group. 2 is for Math Analytics search groups
-            int siteMode = this.GetConvertParameter<int>("siteMode", (int)-1, "GetAnalyticsGroups");
-            int analyticsReqType = this.GetConvertParameter<int>("analyticsReqType", (int)-1, "GetAnalyticsGroups");
+            int siteMode = this.GetConvertParameter<int>("siteMode", -1, "GetAnalyticsGroups");
+            int analyticsReqType = this.GetConvertParameter<int>("analyticsReqType", -1, "GetAnalyticsGroups");
             string clientGrpId = this.GetConvertParameter<string>("clientGrpId", null, "GetAnalyticsGroups");
             return Ok(dm2MessagesHandler.GetAnalyticsGroups(siteMode, analyticsReqType, clientGrpId));
         }
@@ -1008,7 +1008,7 @@ namespace GALLANIX.WebServer.Controllers
         [HttpGet("getAnalyticsGroupsMultiCS")]
         public IActionResult getAnalyticsGroupsMultiCS()
         {
-            int analyticsReqType = this.GetConvertParameter<int>("analyticsReqType", (int)-1, "getAnalyticsGroupsMultiCS");
+            int analyticsReqType = this.GetConvertParameter<int>("analyticsReqType", -1, "getAnalyticsGroupsMultiCS");
             return Ok(dm2MessagesHandler.GetAnalyticsGroupsMultiCS(analyticsReqType, this.WebSessionInfo));
         }
 
@@ -1542,7 +1542,7 @@ namespace GALLANIX.WebServer.Controllers
         {
             CVSimpleSearchResp retResult = new SearchImpl().SearchEx(searchReq, SearchType.SYNC_SEARCH);
 
-            this.Logger.Write(DM2WebLib.dmConst.dmLogMsgCategory.CV_INFO, "Sync response string [" + (retResult.searchResult) + "]", "DoSyncSearch", 1256);
+            this.Logger.Write(DM2WebLib.dmConst.dmLogMsgCategory.CV_INFO, "Sync response string [" + retResult.searchResult + "]", "DoSyncSearch", 1256);
             return Ok(retResult.searchResult);
         }
 
@@ -1554,9 +1554,9 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("doMathAnalyticsSearch")]
         public IActionResult DoMathAnalyticsSearch([FromBody] CVSearchReq searchReq)
         {
-            CVSimpleSearchResp retResult = (new SearchImplMathAnalytics() as SearchImpl).SearchEx(searchReq, SearchType.MATH_ANALYTICS_SEARCH);
+            CVSimpleSearchResp retResult = new SearchImplMathAnalytics().SearchEx(searchReq, SearchType.MATH_ANALYTICS_SEARCH);
 
-            this.Logger.Write(DM2WebLib.dmConst.dmLogMsgCategory.CV_INFO, "doMathAnalyticsSearch response string [" + (retResult.searchResult) + "]", "DoMathAnalyticsSearch", 1266);
+            this.Logger.Write(DM2WebLib.dmConst.dmLogMsgCategory.CV_INFO, "doMathAnalyticsSearch response string [" + retResult.searchResult + "]", "DoMathAnalyticsSearch", 1266);
             return Ok(retResult.searchResult);
         }
 
@@ -1591,11 +1591,11 @@ namespace GALLANIX.WebServer.Controllers
 
             EDMDownloadFileType downloadFileType = default(EDMDownloadFileType);
             DM2ContentIndexingMsg.DM2EntityType containerType = default(DM2ContentIndexingMsg.DM2EntityType);
-            int downloadFileTypeCountainerID = this.GetConvertParameter<int>("fileType", (int)downloadFileType, "ExportSearchResults");
+            int downloadFileTypeID = this.GetConvertParameter<int>("fileType", (int)downloadFileType, "ExportSearchResults");
             int containerTypeID = this.GetConvertParameter<int>("containerType", (int)containerType, "ExportSearchResults");
-            if (downloadFileTypeCountainerID > 0 && Enum.IsDefined(typeof(EDMDownloadFileType), downloadFileTypeCountainerID))
+            if (downloadFileTypeID > 0 && Enum.IsDefined(typeof(EDMDownloadFileType), downloadFileTypeID))
             {
-                downloadFileType = (EDMDownloadFileType)downloadFileTypeCountainerID;
+                downloadFileType = (EDMDownloadFileType)downloadFileTypeID;
             }
             if (containerTypeID > 0 && Enum.IsDefined(typeof(DM2ContentIndexingMsg.DM2EntityType), containerTypeID))
             {
