@@ -41,9 +41,9 @@ namespace GALLANIX.WebServer.Controllers
             CVDownloadCenterResp resp = null;
             try
             {
-                bool isCateUserAdmin1 = false;
+                bool isCategoryAdmin = false;
                 DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
-                hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
+                hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCategoryAdmin);
                 List<int> packageIds = packageId.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(pkgId => int.Parse(pkgId)).ToList();
                 if (packageIds.Count == 1)
                 {
@@ -52,10 +52,10 @@ namespace GALLANIX.WebServer.Controllers
                     if (package.extraPropContainer != null && package.extraPropContainer.customScriptDescription != null
                          && package.extraPropContainer.customScriptDescription.appCategory == AppCategory.SCRIPT)
                     {
-                        isCateUserAdmin1 = true;
+                        isCategoryAdmin = true;
                     }
                 }
-                if(isCateUserAdmin1)
+                if(isCategoryAdmin)
                 {
                     int softDelete = GetConvertParameter<int>("softDeletePkg", 0, "DeleteDownloadCenterPackage");
                     int proceedOnFailure = GetConvertParameter<int>("proceedOnFailure", 0, "DeleteDownloadCenterPackage");
@@ -89,15 +89,15 @@ namespace GALLANIX.WebServer.Controllers
             try
             {
                 pack = new dbPackage().GetReportPackage(reportGUID, engineVersion);
-                bool isCateUserAdmin1 = false;
+                bool isCategoryAdmin = false;
                 DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
-                UserEntity loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
+                UserEntity loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCategoryAdmin);
                 if (pack.extraPropContainer != null && pack.extraPropContainer.customScriptDescription != null
                     && pack.extraPropContainer.customScriptDescription.appCategory == AppCategory.SCRIPT)
                 {
-                    isCateUserAdmin1 = true;
+                    isCategoryAdmin = true;
                 }
-                if (!isCateUserAdmin1)
+                if (!isCategoryAdmin)
                 {
                     pack = new DCPackage();
                     pack.errorDetail = hnd.MethodNotAllowed(loggedInUser);
@@ -121,14 +121,14 @@ namespace GALLANIX.WebServer.Controllers
         [HttpGet("ImportPackages")]
         public IActionResult ImportPackages()
         {
-            bool isCateUserAdmin1 = false;
+            bool isCategoryAdmin = false;
             GenericResp resp = null;
             try
             {
                 
                 DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
-                UserEntity loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
-                if (isCateUserAdmin1)
+                UserEntity loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCategoryAdmin);
+                if (isCategoryAdmin)
                 {
                     resp = PackageMgmt.importPackages(false);
                     if (resp == null)
@@ -180,10 +180,10 @@ namespace GALLANIX.WebServer.Controllers
                 Logger.Write(Severity.Information,
                     "Call recieved for the packages reassociate", "ReassociateDownloadCenterPackages");
 
-                bool isCateUserAdmin1 = false;
+                bool isCategoryAdmin = false;
                 DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
-                UserEntity loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
-                if (isCateUserAdmin1)
+                UserEntity loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCategoryAdmin);
+                if (isCategoryAdmin)
                 {
                     resp = new dbPackage().ReassociatePackages(entityType, oldEntityId, newEntityId);
                 }
@@ -197,7 +197,7 @@ namespace GALLANIX.WebServer.Controllers
                 Logger.Write(Severity.Error, ex,
                     "ReassociateDownloadCenterPackages");
                 resp.errorCode = 1003;
-                resp.errorMessage = "Unexpected exception encountered while performing operation. See web server logs.";
+                resp.errorMessage = UnexpectedError;
             }
 
             return Ok(resp);
@@ -213,18 +213,18 @@ namespace GALLANIX.WebServer.Controllers
         {
             try
             {
-                bool isCateUserAdmin1 = false;
+                bool isCategoryAdmin = false;
                 DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
-                var loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
+                var loggedInUser = hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCategoryAdmin);
                 dcPackage.savedBy = loggedInUser.userId;
                 var stored = new dbPackage().getPackage(dcPackage.packageId, "");
                 if (dcPackage.extraPropContainer != null && dcPackage.extraPropContainer.customScriptDescription != null
                     && dcPackage.extraPropContainer.customScriptDescription.appCategory == AppCategory.SCRIPT
                     && (stored.packageId == 0 || stored.extraPropContainer?.customScriptDescription?.appCategory == AppCategory.SCRIPT))
                 {
-                    isCateUserAdmin1 = true;
+                    isCategoryAdmin = true;
                 }
-                if (isCateUserAdmin1)
+                if (isCategoryAdmin)
                 {
                     dcPackage = PackageMgmt.savePackage(dcPackage);
                 }
@@ -331,10 +331,10 @@ namespace GALLANIX.WebServer.Controllers
         
         private void setDownloadCenterSearchRequestSiteMode(CVSearchReq searchReq)
         {
-            bool isCateUserAdmin1 = false;
+            bool isCategoryAdmin = false;
             DownloadCenterMessagesHandler hnd = new DownloadCenterMessagesHandler();
-            hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCateUserAdmin1);
-            if (isCateUserAdmin1)
+            hnd.GetLoggedInUserAndCheckCapability(Permissiontype.DOWNLOAD_CENTER_ADMIN, ref isCategoryAdmin);
+            if (isCategoryAdmin)
             {
                 searchReq.mode = SiteMode.SITE_DM2_DOWNLOAD_CENTER_ADMIN;
             }
