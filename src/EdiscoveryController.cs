@@ -38,24 +38,21 @@ namespace GALLANIX.WebServer.Controllers
         [HttpGet("EDiscoveryClients/CaseManagerDetails/{clientId}")]
         public IActionResult GetCaseManagerClientProperties(int clientId)
         {
-                // Builds a separate handler from the stored provider instead of using
-                // ediscoveryHandler. Both come from the same provider.
-                EdiscoveryHandler handler = new EdiscoveryHandler(provider);
-                return Ok(handler.GetCaseManagerClientProperties(clientId));
+            // Builds a separate handler from the stored provider instead of using
+            // ediscoveryHandler. Both come from the same provider.
+            return Ok(new EdiscoveryHandler(provider).GetCaseManagerClientProperties(clientId));
         }
 
         [HttpGet("EDiscoveryClients/CaseManagerHolds/{caseId}")]
         public IActionResult GetCaseManagerHold(int caseId)
         {
-            EdiscoveryHandler handler = new EdiscoveryHandler(provider);
-            return Ok(handler.GetCaseManagerHold(caseId));
+            return Ok(new EdiscoveryHandler(provider).GetCaseManagerHold(caseId));
         }
 
         [HttpPost("EDiscoveryClients/CaseDefinitions")]
         public IActionResult CaseDefinitions([FromBody] IdaMsg.CMDefinitionReq definitionReq)
         {
-            EdiscoveryHandler handler = new EdiscoveryHandler(provider);
-            return Ok(handler.CaseDefinitions(definitionReq));
+            return Ok(new EdiscoveryHandler(provider).CaseDefinitions(definitionReq));
         }
 
         #endregion //Case Manager Routes
@@ -435,8 +432,7 @@ namespace GALLANIX.WebServer.Controllers
         {
             // summaryType is whatever the route segment holds. Nothing here limits it to content
             // or inventory before it reaches the handler.
-            DM2ContentIndexingMsg.ActivateSummaryResponse response = ediscoveryHandler.getEDiscoverySummary(summaryType);
-            return Ok(response);
+            return Ok(ediscoveryHandler.getEDiscoverySummary(summaryType));
         }
 
         /// <summary>
@@ -670,18 +666,18 @@ namespace GALLANIX.WebServer.Controllers
         /// Sets the client properties
         /// </summary>
         /// <param name="clientId">subclient id or the plan id based on whether the client is backup client or not</param>
-        /// <param name="Request">properties that should be set</param>
+        /// <param name="request">properties that should be set</param>
         /// <returns></returns>
         [HttpPut("EDiscoveryClients/{clientId}")]
-        public IActionResult SetEDiscoveryClientProperties(int clientId, [FromBody] AppMsg.SetEDiscoveryClientPropertiesRequest Request)
+        public IActionResult SetEDiscoveryClientProperties(int clientId, [FromBody] AppMsg.SetEDiscoveryClientPropertiesRequest request)
         {
             // A missing body, or one without eDiscoveryClientProp, is rejected with 400 and code
             // 447 before the handler runs. The handler can therefore read
-            // Request.eDiscoveryClientProp without a null test. The other actions in this
+            // request.eDiscoveryClientProp without a null test. The other actions in this
             // controller pass their body through without such a check.
-            if (Request == null || Request.eDiscoveryClientProp == null)
+            if (request == null || request.eDiscoveryClientProp == null)
                 throw new HandlerException(HttpStatusCode.BadRequest, "Payload is empty or Not enough information. Please provide a valid Request", 447);
-            return Ok(ediscoveryHandler.SetEDiscoveryClientProperties(clientId, Request));
+            return Ok(ediscoveryHandler.SetEDiscoveryClientProperties(clientId, request));
         }
 
         /// <summary>
