@@ -26,19 +26,17 @@ namespace GALLANIX.WebServer.Controllers {
 			// later sends them with its message; the cloud object id and user name are read but
 			// not kept.
 			WebSessionInfo.GetLoggedInUserInfo( out userCloudObjId, out LoggedInUserId, out userName );
-			CurrentLocaleId = ( int )WebSessionInfo.LocaleId;
+			CurrentLocaleId = WebSessionInfo.LocaleId;
 		}
 
 		[HttpGet( "AnalyticsServers" )] 
 		public IActionResult GetAnalyticsServers() {
-			string[] res = new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServers();
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServers() );
 		}
 
 		[HttpGet( "AnalyticsServers/id/{cloudid}" )]
 		public IActionResult GetAnalyticsServerById( int cloudId ) {
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServerById( cloudId );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServerById( cloudId ) );
 		}
 
 		/// <summary>
@@ -47,14 +45,12 @@ namespace GALLANIX.WebServer.Controllers {
 		/// </summary>
 		[HttpGet( "AnalyticsServers/{rolename}/{*cloudid}" )]
 		public IActionResult GetAnalyticsServerByRoleAndId( string rolename, int cloudId ) {
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServerByRoleAndId( rolename, cloudId );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServerByRoleAndId( rolename, cloudId ) );
 		}
 
 		[HttpGet( "AnalyticsServers/indexserverclient/{indexserverClientId}" )]
 		public IActionResult GetAnalyticsServerByIndexServerClientId( int indexserverClientId ) {
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServerByIndexServerClientId( indexserverClientId );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().GetAnalyticsServerByIndexServerClientId( indexserverClientId ) );
 		}
 
 		[HttpGet( "IndexServers" )]
@@ -73,8 +69,7 @@ namespace GALLANIX.WebServer.Controllers {
 			string roleIds = GetConvertParameter<string>( "roleIds", String.Empty, "AnalyticsServersWithPermission" );
 			string roleOp = GetConvertParameter<string>( "roleOp", "OR", "AnalyticsServersWithPermission" );
 
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().AnalyticsServersWithPermission( permissionId, cloudId, cloudType, roleIds, roleOp );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().AnalyticsServersWithPermission( permissionId, cloudId, cloudType, roleIds, roleOp ) );
 		}
 
 		/// <summary>
@@ -83,8 +78,7 @@ namespace GALLANIX.WebServer.Controllers {
 		/// </summary>
 		[HttpPost( "convertSOAPXml" )]
 		public IActionResult convertSOAPXml( [FromBody] string payload ) {
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().convertSOAPXml( payload );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().convertSOAPXml( payload ) );
 		}
 
 		[HttpGet( "getClientNameSuggestions" )]
@@ -95,22 +89,19 @@ namespace GALLANIX.WebServer.Controllers {
 			int pageSize = GetConvertParameter<int>( "pageSize", "getClientNameSuggestions" );
 			int exactMatch = GetConvertParameter<int>( "exactMatch", "getClientNameSuggestions" );
 
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().getClientNameSuggestions( clientId, name, offset, pageSize, exactMatch );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().getClientNameSuggestions( clientId, name, offset, pageSize, exactMatch ) );
 		}
 
 		[HttpPost( "submitLegalHoldJob" )]
 		public IActionResult submitLegalHoldJob( [FromBody] ContainerItemOpearationReq requestObj ) {
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().submitLegalHoldJob( requestObj );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().submitLegalHoldJob( requestObj ) );
 		}
 
 		[HttpPost( "performSearch" )]
 		public IActionResult SecuredSearch( [FromBody] CVSearchReq searchReq ) {
 			// Unlike the other actions, this uses the DM2 message handler and returns its response
 			// object, not a string.
-			var resp = new GALLANIX.WebServer.Handlers.DM2.DM2MessagesHandler().processSearchRequest( searchReq );
-			return Ok( resp );
+			return Ok( new GALLANIX.WebServer.Handlers.DM2.DM2MessagesHandler().processSearchRequest( searchReq ) );
 		}
 
 		[HttpPost( "{templatename}/addToReviewSet" )] 
@@ -123,8 +114,7 @@ namespace GALLANIX.WebServer.Controllers {
 			// rawquery and searchengine are read on their own with empty defaults, and the whole
 			// query-parameter set is also passed to the handler.
 			var searchParams = GetQueryParameters();
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().addItemsToReviewSet( templatename, keyword, containerName, rawqueryExp, searchengine, searchParams );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().addItemsToReviewSet( templatename, keyword, containerName, rawqueryExp, searchengine, searchParams ) );
 		}
 
 		[HttpPost( "addSearchResultsToReviewSet" )]
@@ -136,14 +126,12 @@ namespace GALLANIX.WebServer.Controllers {
 			string searchengine = GetConvertParameter<string>( "searchengine", String.Empty, "addSearchResultsToReviewSet" );
 			var searchParams = GetQueryParameters();
 
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().addSearchResultsToReviewSet( containerName, isSoapXML, payload, rawqueryExp, searchengine, searchParams );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().addSearchResultsToReviewSet( containerName, isSoapXML, payload, rawqueryExp, searchengine, searchParams ) );
 		}
 
 		[HttpPost( "getContainerItems" )]
 		public IActionResult GetContainerItems( [FromBody] GetContainerItemReq req ) {
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().GetContainerItems( req );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().GetContainerItems( req ) );
 		}
 
 		[HttpGet( "{templatename}/Search" )]
@@ -155,8 +143,7 @@ namespace GALLANIX.WebServer.Controllers {
 			string searchengine = GetConvertParameter<string>( "searchengine", String.Empty, "TemplateSearch" );
 
 			var searchParams = GetQueryParameters();
-			string res = new GALLANIX.WebServer.Handlers.WebSearch().TemplateSearch( templatename, keyword, offset, pagesize, rawqueryExp, searchengine, searchParams );
-			return Ok( res );
+			return Ok( new GALLANIX.WebServer.Handlers.WebSearch().TemplateSearch( templatename, keyword, offset, pagesize, rawqueryExp, searchengine, searchParams ) );
 		}
 
 		[HttpGet( "SearchEngines" )]
@@ -164,8 +151,7 @@ namespace GALLANIX.WebServer.Controllers {
 			EVGuiMsg.FASTCloudListReq request = new EVGuiMsg.FASTCloudListReq();
 			// The result is cast to ProcessingInfoBase, so whatever ProcessMessage returns must
 			// derive from it, or the cast throws InvalidCastException.
-			var resp = ( ProcessingInfoBase )ProcessMessage( request, typeof( EVGuiMsg.FASTCloudListResp ), LoggedInUserId, CurrentLocaleId, "GetSearchEngines", (int)TransactionNames.TASK_TM_GET_EV_SEARCHENGINES_REQ );
-			return Ok( resp );
+			return Ok( ( ProcessingInfoBase )ProcessMessage( request, typeof( EVGuiMsg.FASTCloudListResp ), LoggedInUserId, CurrentLocaleId, "GetSearchEngines", (int)TransactionNames.TASK_TM_GET_EV_SEARCHENGINES_REQ ) );
 		}
 	}
 }
