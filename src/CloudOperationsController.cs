@@ -31,11 +31,9 @@ namespace GALLANIX.WebServer.Controllers
         public CloudOperationsController(IServiceProvider provider) : base(provider)
         {
             System.Guid loggedInUserGuid;
-            int loggedInUserId;
             string userName;
-            this.WebSessionInfo.GetLoggedInUserInfo(out loggedInUserGuid, out loggedInUserId, out userName);
-            this.LoggedInUserId = loggedInUserId;
-            this.CurrentLocaleId = (int) this.WebSessionInfo.LocaleId; 
+            this.WebSessionInfo.GetLoggedInUserInfo(out loggedInUserGuid, out this.LoggedInUserId, out userName);
+            this.CurrentLocaleId = this.WebSessionInfo.LocaleId; 
         }
 
 
