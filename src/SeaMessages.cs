@@ -150,13 +150,13 @@ namespace GALLANIX.WebServer.Controllers
             }
             this.Logger.Write(Severity.Information, $"Input entity type=[{request.entityType}], entityids=[{entityIds}], DataSourceType={request.dsType}, TagIds=[{tagIds}], extended security=[{(request.isExtendedSecurity ? "yes" : "no")}]",
                 nameof(TagSearchResults), 129);
-            // The enum is passed as its numeric value in text, so an entity type whose value is 3
-            // goes out as "3".
-            string entityType = ((int)request.entityType).ToString();
+            // The entity type is passed as its number in text, so an entity type of 3 goes out as
+            // "3".
+            string entityType = request.entityType.ToString();
 
             // The handler call completes before the completion entry is logged, and its result is
             // wrapped in Ok unchanged.
-            var ret = Ok(this.seaMessagesHandler.TagOperation(entityType, entityIds, request.handler, (int)request.dsType, request.isExtendedSecurity, searchInputJson, tagIds, request.opType, request.isAsync));
+            var ret = Ok(this.seaMessagesHandler.TagOperation(entityType, entityIds, request.handler, request.dsType, request.isExtendedSecurity, searchInputJson, tagIds, request.opType, request.isAsync));
             this.Logger.Write(Severity.Critical, "Completed processing request.", nameof(TagSearchResults), 138);
             return ret;
         }
@@ -734,10 +734,9 @@ namespace GALLANIX.WebServer.Controllers
         [HttpGet("dcube/search/{datasourceId}/admin/luke")]
         public JsonResult PerformLukeHandler(string datasourceId)
         {
-            var ret = this.seaMessagesHandler.PerformLukeHandler(datasourceId);
             // Json serializes the handler's result object, whereas the search routes send JSON
             // text that is already built.
-            return Json(ret);
+            return Json(this.seaMessagesHandler.PerformLukeHandler(datasourceId));
         }
 
         [HttpGet("dcube/search/{datasourceId}/{handler}")]
@@ -898,8 +897,7 @@ namespace GALLANIX.WebServer.Controllers
         [HttpPost("dcube/AuditCoreDetails/{datasourceId}")]
         public JsonResult PopulateAuditCoreDetails(string datasourceId, [FromBody]string jsonData)
         {
-            var ret = this.seaMessagesHandler.PopulateAuditCoreDetails(datasourceId, jsonData);
-            return Json(ret);
+            return Json(this.seaMessagesHandler.PopulateAuditCoreDetails(datasourceId, jsonData));
         }
 
         [CVRequestResponseLog(false, false)]
