@@ -65,7 +65,7 @@ namespace GALLANIX.WebServer.Controllers
             // "all" and handler "default". Malformed JSON throws from DeserializeObject before any
             // search runs.
             int dSType = searchRequest?.dataSourceTypeId ?? 0;
-            string entityType = string.IsNullOrEmpty(searchRequest?.entityType) ? 3.ToString() : searchRequest.entityType;
+            string entityType = string.IsNullOrEmpty(searchRequest?.entityType) ? "3" : searchRequest.entityType;
             string entityId = string.IsNullOrEmpty(searchRequest?.entityId) ? "all" : searchRequest.entityId;
             string handler = string.IsNullOrEmpty(searchRequest?.handler) ? "default" : searchRequest.handler;
             // Extended file security and virtual server data are both fixed to true here. The
@@ -520,7 +520,7 @@ namespace GALLANIX.WebServer.Controllers
             int coreId = GetConvertParameter<int>("coreId", 0, nameof(GetDataSourcesBasicInfo));
             // type stays a string that defaults to "0", while the other values are parsed as int
             // or bool.
-            string type = GetConvertParameter<string>("type", 0.ToString(), nameof(GetDataSourcesBasicInfo));
+            string type = GetConvertParameter<string>("type", "0", nameof(GetDataSourcesBasicInfo));
             int cloudId = GetConvertParameter<int>("cloudId", 0, nameof(GetDataSourcesBasicInfo));
             bool retrieveUrl = GetConvertParameter<bool>("retrieveurl", false, nameof(GetDataSourcesBasicInfo));
             bool handlersOnly = GetConvertParameter<bool>("handlersonly", false, nameof(GetDataSourcesBasicInfo));
